@@ -1,7 +1,6 @@
 using System;
 using FTM.Services;
 using FTM.Shared;
-using WebServiceProxies.API3;
 using Sync.ATM3.JSON;
 
 namespace FTM.Sync.Manager

@@ -1,9 +1,7 @@
 using FTM.Shared;
 using FTM.Sync.Data;
-using FTM.Sync.Manager.Download.Recovery;
 using FTM.Sync.Shared;
 using FTM.Sync.Shared.API3;
-using FTM.Sync.Shared.Infrastructure;
 using MyFamily.Shared.Interfaces;
 using Sync.ATM3;
 using Sync.ATM3.JSON;
@@ -16,6 +14,8 @@ using WebServiceProxies.API3.ServiceProvider;
 using FTM.Services;
 using MediaTag = FTM.Data.DF.Sync.DataObjects.MediaTag;
 using StoredCitationReference = FTM.Data.DF.Sync.DataObjects.CitationReference;
+using Person = FTM.Sync.Data.Person;
+using Citation = FTM.Sync.Data.Citation;
 
 namespace FTM.Sync.Manager
 {

@@ -3,7 +3,6 @@ using FTM.Sync.Manager;
 using FTM.Sync.Shared;
 using FTM.Shared;
 
-using FTM.Sync.Mapping;
 
 namespace FTM.Sync.Manager
 

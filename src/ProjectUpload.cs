@@ -5,7 +5,6 @@ using FTM.Sync.Shared.API3;
 using FTM.Shared;
 using System;
 using System.Collections.Generic;
-using WebServiceProxies.API3;
 using WebServiceProxies.API3.Exception;
 using WebServiceProxies.API3.ServiceProvider;
 using System.Linq;
@@ -342,7 +341,7 @@ namespace FTM.Sync.Manager
                 }
             }
             // Sync state is saved whether or not mappings were imported.
-            syncManager.SetSyncState(syncState, Alert: true);
+            syncManager.SetSyncState(syncState, true);
         }
 
         #endregion

@@ -2,7 +2,6 @@ namespace FTM.Sync.Manager
 {
     using FTM.Connectivity;
     using FTM.Shared;
-    using FTM.Sync.Mapping;
     using FTM.Sync.Shared;
     using Microsoft.Practices.CompositeUI.EventBroker;
     using System;

@@ -5,12 +5,8 @@ using FTM.Services;
 using WebServiceProxies.SyncService;
 using System.IO;
 using System.Collections.Generic;
-using FTM.Sync.Mapping;
 using FTM.Sync.Shared;
-using Microsoft.Practices.CompositeUI;
 using FTM.Shared;
-using FTM.Shared.Services;
-using FTM.Shared.Logging;
 using Ionic.Zip;
 using WebServiceProxies;
 

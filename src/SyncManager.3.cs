@@ -1,7 +1,6 @@
 using FTM.Data.NextDB;
 using FTM.Shared;
 using FTM.Sync.Data;
-using FTM.Sync.Mapping;
 using FTM.Sync.Shared;
 using TaldaTor.Shared.Interfaces;
 using System;

@@ -1,9 +1,7 @@
 using FTM.Data.DF.Sync;
 using FTM.Data.DF.Sync.DataObjects;
-using FTM.Services.Data.Tree.FS;
 using FTM.Shared;
 using FTM.Sync.Data;
-using FTM.Sync.Mapping;
 using FTM.Sync.Shared;
 using TaldaTor.Shared;
 using System;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using FTM.Sync.Data;
-using FTM.Sync.Mapping;
 using FTM.Sync.Shared;
 using DF = FTM.Data.DF.Sync;
 using FTM.Data.DF.Utils;

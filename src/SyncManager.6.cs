@@ -13,17 +13,9 @@ using FTM.Sync.Data;
 using FTM.Sync.Shared;
 using FTM.Shared;
 using FTM.Services;
-using FTM.Services.Data;
 using FTM.Utilities;
 using FTM.Data.NextDB;
-using TaldaTor.Data;
 using TaldaTor.Shared;
-using TaldaTor.Utilities;
-using WebServices;
-using WebServices.Contracts;
-using FTM.Sync.Mapping;
-using FTM.Sync.Atm;
-using FtmQuery = FTM.Data.NextDB.Query;
 using System.Runtime.Serialization.Json;
 
 namespace FTM.Sync.Manager

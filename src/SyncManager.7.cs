@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using FTM.Data.DB;
 using FTM.Data.NextDB;
 using FTM.Shared;
 using FTM.Sync.Data;

@@ -1,4 +1,3 @@
-using FTM.Data.DB;
 using FTM.Data.DF.Sync.DataObjects;
 using FTM.Data.NextDB;
 using FTM.Sync.Data;
@@ -7,6 +6,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OperationType = FTM.Sync.Data.OperationType;
+using Person = FTM.Sync.Data.Person;
+using Fact = FTM.Sync.Data.Fact;
+using Citation = FTM.Sync.Data.Citation;
+using CitationReference = FTM.Sync.Data.CitationReference;
+using Artifact = FTM.Sync.Data.Artifact;
+using Repository = FTM.Sync.Data.Repository;
+using Source = FTM.Sync.Data.Source;
 
 namespace FTM.Sync.Manager
 {

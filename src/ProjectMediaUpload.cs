@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FTM.Services;
+using FTM.Shared;
+using FTM.Sync.Data;
+using FTM.Sync.Manager.Tasks;
+using FTM.Sync.Shared;
+using FTM.Sync.Shared.API3;
+using Sync.ATM3;
+using Sync.ATM3.JSON;
+using Sync.ATM3.Model;
+using WebServiceProxies.API3.ServiceProvider;
+
+namespace FTM.Sync.Manager
+{
+    /// <summary>
+    /// Sends only the media of a project (deleted, changed and new media records) to the linked
+    /// online tree; persons, sources and the mappings of other items are left alone.
+    /// </summary>
+    internal class ProjectMediaUpload : ProjectUpload
+    {
+        internal ProjectMediaUpload(Project project)
+            : base(project, null, null)
+        {
+            syncState.TaskType = SyncType.MediaExport;
+        }
+
+        internal new void DoUpload(object data)
+        {
+            UploadProject();
+            syncManager.OnMediaUploaded(new FtmSyncProject(syncState, projectData));
+        }
+
+        /// <summary>
+        /// No project file and no new upload session: the media go to the tree already linked.
+        /// </summary>
+        protected override void PrepareData()
+        {
+            uploadState = UploadState.Transform;
+            projectData.AmtId = syncState.TreeId > 0 ? syncState.TreeId.ToString() : null;
+        }
+
+        protected override void PushChanges()
+        {
+            syncManager.OnUploadFileStarted(syncState);
+            uploadState = UploadState.Upload;
+            AP3TreesDataWriter writer = new AP3TreesDataWriter(SchemaType.ProjectPackage);
+            writer.Project = projectData;
+            writer.SetTreeID(syncState.TreeId);
+            new ProjectUploaderMedia(projectData, syncManager, writer).Upload(MediasLocalPathes, 50);
+            syncManager.OnUploadFileCompleted(syncState);
+            uploadState = UploadState.Process;
+        }
+
+        protected override void PrepareImport()
+        {
+        }
+
+        /// <summary>
+        /// The media mappings were imported by the media uploader.
+        /// </summary>
+        protected override void ImportMappings()
+        {
+            uploadState = UploadState.Import;
+            MappingsImported = true;
+        }
+
+        /// <summary>
+        /// Records the online version after the upload so it is not taken for an online change.
+        /// </summary>
+        protected override void UploadComplete()
+        {
+            uploadState = UploadState.Complete;
+            syncState.Status.State = SyncState.Synchronized;
+            syncManager.UpdateOnlineTreeModified(syncState);
+        }
+
+        /// <summary>
+        /// Removes a temporary media item from the online tree; true when the service reports no error.
+        /// </summary>
+        internal bool RemoveTempMediaByAmtID(string tempMediaAMTId)
+        {
+            if (string.IsNullOrEmpty(tempMediaAMTId) || syncState.TreeId <= 0)
+                return false;
+            try
+            {
+                var request = new API3UpdateContainerRequest
+                {
+                    Container = new Container
+                    {
+                        Media = new List<Media>
+                        {
+                            new Media
+                            {
+                                Us = EntityBase.UsEnum.Remove,
+                                Tgid = GidHelper.GenerateTreeGID(syncState.TreeId),
+                                Mid = tempMediaAMTId
+                            }
+                        }
+                    }
+                };
+                var result = new UpdateContainerProvider(request).SendRequest();
+                if (result == null || (result.Errors?.Any() ?? false))
+                {
+                    SyncLog.AddLogEntry($"Error removing temp media {tempMediaAMTId}: {result?.ToJson() ?? string.Empty}");
+                    return false;
+                }
+                var settings = syncManager.GetSettings();
+                if (settings != null && settings.TemporaryImageMediaID == tempMediaAMTId)
+                {
+                    settings.TemporaryImageMediaID = string.Empty;
+                    syncManager.SetSetting(settings);
+                }
+                return true;
+            }
+            catch (Exception exc)
+            {
+                SyncLog.AddLogEntry(exc, $"Can't remove temp media {tempMediaAMTId}");
+                return false;
+            }
+        }
+    }
+}
