@@ -1027,7 +1027,7 @@ namespace FTM.Sync.Manager
 			// The change set is written to a fixed name per project in the shared temp folder,
 			// replacing the previous run's file. A copy is saved into the sync log zip under a
 			// time-stamped name.
-			string deltaFileName = $"{FileUtils.SharedTempDirectory}\\{syncManager.FtmProjectId}_IncrementalDownload.xml";
+			string deltaFileName = System.IO.Path.Combine(FileUtils.SharedTempDirectory, $"{syncManager.FtmProjectId}_IncrementalDownload.xml");
 
 			ITreesDataWriter dataWriter = DataWriterCreator.Create(SchemaType.Aurora);
 			IProvideData provider = ProvideDataCreator.Create(projectData, deltaFileName);

@@ -319,7 +319,7 @@ namespace FTM.Sync.Manager
                         var atmId = name.Id;
                         if (string.IsNullOrEmpty(atmId)) continue;
                         var localId = _syncManager.GetFactFtmId(atmId, projPersonID);
-                        if (nameId.IdStr == localId) continue;
+                        if (nameId.FullId == localId) continue;
 
                         var exists = DataManager?.NextDB.DbFactManager.Get((int)nameId.Id) != null;
 
@@ -352,7 +352,7 @@ namespace FTM.Sync.Manager
                         var atmId = gender.Id;
                         if (string.IsNullOrEmpty(atmId)) continue;
                         var localId = _syncManager.GetFactFtmId(atmId, projPersonID);
-                        if (genderId.IdStr == localId) continue;
+                        if (genderId.FullId == localId) continue;
 
                         var exists = DataManager?.NextDB.DbFactManager.Get((int)genderId.Id) != null;
 
@@ -383,7 +383,7 @@ namespace FTM.Sync.Manager
                         var atmId = @event.Id;
                         if (string.IsNullOrEmpty(atmId)) continue;
                         var localId = _syncManager.GetFactFtmId(atmId, projPersonID);
-                        if (eventId.IdStr == localId) continue;
+                        if (eventId.FullId == localId) continue;
 
                         var exists = DataManager?.NextDB.DbFactManager.Get((int)eventId.Id) != null;
 

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using FTM.Services;
 using FTM.Shared;
+using FTM.Sync.Data;
 using FTM.Sync.Shared;
 
 namespace FTM.Sync.Manager
@@ -27,6 +30,18 @@ namespace FTM.Sync.Manager
         {
             string name = Guid.TryParse(projectId, out Guid id) ? id.ToString("D") : projectId;
             return FileUtils.CreateTempFile($"{name}_{syncState.TaskType}", ".xml", true);
+        }
+
+        /// <summary>
+        /// The files of the project's new media items (not online yet, numeric local id), for the
+        /// media uploader to store before the records are sent.
+        /// </summary>
+        internal static List<MediaUploaded> NewMediaFiles(Project project)
+        {
+            return project?.Artifacts
+                .Where(a => a.Operation == OperationType.ModifyOnServer && string.IsNullOrEmpty(a.AmtId) && !string.IsNullOrEmpty(a.FileName))
+                .Select(a => int.TryParse(string.IsNullOrEmpty(a.ClientId) ? a.Id : a.ClientId, out int id) ? new MediaUploaded { Id = id, Path = a.FileName } : null)
+                .Where(m => m != null).ToList();
         }
 
         /// <summary>

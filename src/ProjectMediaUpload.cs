@@ -15,13 +15,14 @@ using WebServiceProxies.API3.ServiceProvider;
 namespace FTM.Sync.Manager
 {
     /// <summary>
-    /// Sends only the media of a project (deleted, changed and new media records) to the linked
+    /// Sends only the media of a project (deleted, changed and new media records, and the files of the
+    /// new ones) to the linked
     /// online tree; persons, sources and the mappings of other items are left alone.
     /// </summary>
     internal class ProjectMediaUpload : ProjectUpload
     {
         internal ProjectMediaUpload(Project project)
-            : base(project, null, null)
+            : base(project, null, NewMediaFiles(project))
         {
             syncState.TaskType = SyncType.MediaExport;
         }
@@ -45,12 +46,29 @@ namespace FTM.Sync.Manager
         {
             syncManager.OnUploadFileStarted(syncState);
             uploadState = UploadState.Upload;
+            UploadMediaFiles();
             AP3TreesDataWriter writer = new AP3TreesDataWriter(SchemaType.ProjectPackage);
             writer.Project = projectData;
             writer.SetTreeID(syncState.TreeId);
             new ProjectUploaderMedia(projectData, syncManager, writer).Upload(MediasLocalPathes, 50);
             syncManager.OnUploadFileCompleted(syncState);
             uploadState = UploadState.Process;
+        }
+
+        /// <summary>
+        /// Stores online the files of the new media items, so that the media uploader attaches them; a
+        /// file that cannot be stored goes to MediaFilesErrors.
+        /// </summary>
+        private void UploadMediaFiles()
+        {
+            var failed = new List<Tuple<int, Exception>>();
+            MediaFilesErrors.Clear();
+            API3MediaFilesUploader.Instance.ProcessUploadMediaToAncestry(ref projectData, MediasLocalPathes, failed, new Dictionary<string, string>(),
+                id => syncManager.IgnoreUnsupportedMedia(id), MAX_TASK_COUNT, MAX_FAIL_COUNT);
+            foreach (var item in failed)
+            {
+                MediaFilesErrors[item.Item1] = Tuple.Create(item.Item2, MediasLocalPathes.First(m => m.Id == item.Item1).Path);
+            }
         }
 
         protected override void PrepareImport()

@@ -60,6 +60,7 @@ namespace FTM.Sync.Manager
             // The provider is set up before the flags change, so a failed open still leaves the
             // manager marked as initialized with no supporting components started.
             var opened = this.dataProvider.DF_OpenDatabase(dfSyncManager, createIfNotExists);
+            this.databaseName = opened ? new System.Data.SQLite.SQLiteConnectionStringBuilder(this.ftmConnectionString).DataSource : null;
             this.isInitialized = true;
             this.databaseClosing = false;
             // Supporting components are only started when the database really opened, so with

@@ -946,7 +946,7 @@ namespace FTM.Sync.Manager
         {
             if (IsReady)
             {
-                var bulkUpload = new ProjectUpload(projectData, extraDataFile, null);
+                var bulkUpload = new ProjectUpload(projectData, extraDataFile, ProjectBase.NewMediaFiles(projectData));
                 bulkUpload.DoUpload(importOptions);
             }
         }
@@ -954,7 +954,7 @@ namespace FTM.Sync.Manager
 		[Obsolete("The method should not be public anymore.", false)]
 		public FtmSyncState UploadProject(Data.Project projectData, string extraDataFile)
         {
-            var bulkUpload = new ProjectUpload(projectData, extraDataFile, null);
+            var bulkUpload = new ProjectUpload(projectData, extraDataFile, ProjectBase.NewMediaFiles(projectData));
             return bulkUpload.UploadProject();
         }
 

@@ -39,8 +39,8 @@ namespace FTM.Sync.Manager
         }
         public void AbortSync()
         {
-            // GetCurrentState is used without a null check here, so a null state throws.
-            var state = GetCurrentState();
+            // The stored state carries no sync id; the task state adds this machine's one.
+            var state = GetTaskState();
             AbortSync(state.SyncId);
         }
 
@@ -65,7 +65,7 @@ namespace FTM.Sync.Manager
         }
         public void CancelSync()
         {
-            var state = GetCurrentState();
+            var state = GetTaskState();
             CancelSync(state.SyncId);
         }
         public bool IncrementalSyncHasBeenAbortedOrCancelled { get { return _incrementalSyncHasBeenAbortedOrCancelled; } }

@@ -439,7 +439,7 @@ namespace FTM.Sync.Manager
                     AmtId = string.Format("{0}_{1}_{2}",
                         GidHelper.GetIdentifier(person.Gid),
                         GidHelper.GetIdentifier(rel.Tgid),
-                        downloadScope.hw.GetRoleAmt(rel.T))
+                        (int)FTM.Sync.Shared.API3.AP3TreesDataReader.RoleOf(rel))
                 }) == 0;
             }
         }

@@ -477,7 +477,7 @@ namespace FTM.Sync.Manager
                                         // ClientId, and a non-numeric id aborts the transaction.
                                         citationComposite.ParseCitation(cReference.ClientId);
                                         long citationID = long.Parse(citationComposite.Id);
-                                        if (!dataProvider.SyncArtifactReferenceProvider.Exists(artifactReference.AmtId, cReference.CitationId,
+                                        if (!dataProvider.SyncArtifactReferenceProvider.Exists(artifactReference.AmtId, cReference.ClientId,
                                             citationID, 3))
                                         {
                                             try

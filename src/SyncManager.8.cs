@@ -201,7 +201,7 @@ namespace FTM.Sync.Manager
                     {
                         // Only Added facts with an empty online id are matched. ToList takes a
                         // snapshot before the ids are set.
-                        foreach (Fact ftmFact in ftmPerson.Facts.Where(f => f.AmtId == "" && f.Operation == OperationType.Added).ToList())
+                        foreach (Fact ftmFact in ftmPerson.Facts.Where(f => string.IsNullOrEmpty(f.AmtId) && f.Operation == OperationType.Added).ToList())
                         {
                             var factMapping = personMapping.Facts.Where(f => f.ClientId == ftmFact.ClientId).FirstOrDefault();
                             if (factMapping != null)

@@ -74,6 +74,18 @@ namespace FTM.Sync.Manager
 
         public void MakeRecoverIfNeed()
         {
+            var settings = GetSettings();
+            if (string.IsNullOrEmpty(settings?.StartUpdateByAncServerTime) || string.IsNullOrEmpty(settings.CrashUpdateByAncServerTime))
+                return;
+            var start = DateTime.Parse(settings.StartUpdateByAncServerTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+            var end = DateTime.Parse(settings.CrashUpdateByAncServerTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+            var treeId = GetCurrentState()?.TreeId ?? 0;
+            ProcessRemoveDuplicatePersonsEventsAndRelations(treeId, start, end);
+            ProcessRemoveDuplicatePersonsCitations(treeId, start, end);
+            ProcessRemoveDuplicateSources(treeId, start, end);
+            ProcessRemoveDuplicateRepositories(treeId, start, end);
+            if (!HasErrors && !_cancelHandled)
+                MakeSuccessRestore();
         }
 
         /// <summary>
@@ -428,11 +440,14 @@ namespace FTM.Sync.Manager
             var tasksCount = MaxTaskCount;
 
             var tasks = new Task[tasksCount];
+            // The tasks page through the persons changed since startupdate. The action above is not
+            // started: it queues the same persons again each round and does not end.
+            var scope = new TreeDownloadScope(this, treeGid, startupdate, downloadPersonsNoteInfoOneByOne, downloadPersonsInfoOneByOneWithoutEvidences);
             try
             {
                 for (var i = 0; i < tasksCount; i++)
                 {
-                    tasks[i] = new Task(action);
+                    tasks[i] = new Task(scope.DownloadTreePages);
                     tasks[i].Start();
                 }
 
@@ -464,6 +479,7 @@ namespace FTM.Sync.Manager
                 return;
             }
 
+            downloadTree = scope.downloadTree;
             HashSet<Gid> deletedPersons = new HashSet<Gid>();
 
             Dictionary<string, HashSet<string>> deletedEventsFromPerson = new Dictionary<string, HashSet<string>>();
@@ -496,8 +512,9 @@ namespace FTM.Sync.Manager
                         }
                     }
 
+                    var factScope = new PersonFactScope { personFtmID = personFtmID, relationScope = new PersonRelationScope { person = person, downloadScope = scope } };
                     //events
-                    var deletedEvents = GetItemsToDelete(person.Events, startupdate, endupdate, eventEquivalentGid => eventEquivalentGid != person.Gid.V);
+                    var deletedEvents = GetItemsToDelete(person.Events, startupdate, endupdate, factScope.IsUnmappedFact);
                     if (deletedEvents.Count > 0)
                     {
                         if (!deletedEventsFromPerson.ContainsKey(person.Gid.V))
@@ -515,7 +532,7 @@ namespace FTM.Sync.Manager
                     }
 
                     //names
-                    var deletedNames = GetItemsToDelete(person.Names, startupdate, endupdate, nameEquivalentGid => nameEquivalentGid != person.Gid.V);
+                    var deletedNames = GetItemsToDelete(person.Names, startupdate, endupdate, factScope.IsUnmappedFactInSecondPass);
                     if (deletedNames.Count > 0)
                     {
                         if (!deletedNamesFromPerson.ContainsKey(person.Gid.V))
@@ -531,7 +548,7 @@ namespace FTM.Sync.Manager
                     }
 
                     //genders
-                    var deletedGenders = GetItemsToDelete(person.Genders, startupdate, endupdate, genderEquivalentGid => genderEquivalentGid != person.Gid.V);
+                    var deletedGenders = GetItemsToDelete(person.Genders, startupdate, endupdate, factScope.IsUnmappedFactInThirdPass);
                     if (deletedGenders.Count > 0)
                     {
                         if (!deletedGendersFromPerson.ContainsKey(person.Gid.V))
@@ -547,7 +564,7 @@ namespace FTM.Sync.Manager
                     }
 
                     //family relations
-                    var deletedfamilyRelations = GetFamilyRelationsToDelete(person.Family, startupdate, endupdate, familyRelation => familyRelation.Gid.V != person.Gid.V);
+                    var deletedfamilyRelations = GetFamilyRelationsToDelete(person.Family, startupdate, endupdate, factScope.relationScope.IsRelationshipUnowned);
                     if (deletedfamilyRelations.Count > 0)
                     {
                         if (!deletedFamilyRelationsFromPerson.ContainsKey(person.Gid.V))

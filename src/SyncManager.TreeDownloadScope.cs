@@ -17,7 +17,7 @@ namespace FTM.Sync.Manager
         {
             internal readonly SyncManager hw;
             private readonly ConcurrentDictionary<Gid, Note> personNotes = new ConcurrentDictionary<Gid, Note>();
-            private readonly API3DownloadTreeResponse downloadTree = new API3DownloadTreeResponse { PersonsCollection = new List<Person>() };
+            internal readonly API3DownloadTreeResponse downloadTree = new API3DownloadTreeResponse { PersonsCollection = new List<Person>() };
             private bool haveItems = true;
             private int currentPage;
             private readonly object downloadTreeLock = new object();

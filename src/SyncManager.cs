@@ -147,7 +147,7 @@ namespace FTM.Sync.Manager
         /// <summary>
         /// Mapping file downloaded
         /// </summary>
-        public event EventHandler<EventArgs<Project>> MappingsFileDownloaded = (_a, _c) => { };
+        public event EventHandler<EventArgs<Project>> MappingsFileDownloaded;
         
         /// <summary>
         /// Mapping file import Statring

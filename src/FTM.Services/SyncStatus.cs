@@ -8,8 +8,9 @@ namespace FTM.Services
         NotSet = 0,
         Processing,
         Complete,
-        Success,
         Synchronized,
+        // The state row a finished sync leaves (SetSyncState) reads back as Synchronized.
+        Success = Synchronized,
         Failed
     }
 

@@ -210,8 +210,7 @@ namespace FTM.Sync.Shared.API3
 
             foreach (var family in (online.Family ?? new List<FamilyRelation>()).Where(f => f?.Tgid != null))
             {
-                var role = Enum.TryParse<Role>(family.Mod, true, out var parsed) && parsed != Role.None ? parsed
-                    : family.T == FamilyRelation.TEnum.SPOUSE ? Role.Spouse : Role.Other;
+                var role = RoleOf(family);
                 var relationship = new Relationship
                 {
                     AmtId = RelationshipComposite.ComposeAmtId(person.AmtId, GidHelper.GetIdentifier(family.Tgid), role),
@@ -253,6 +252,10 @@ namespace FTM.Sync.Shared.API3
             person.Facts.Add(fact);
             if (fact.Operation == OperationType.Add) _newFacts[fact.AmtId] = fact;
         }
+
+        /// <summary>The role the link's target plays for the person (the last part of a relationship's online id).</summary>
+        public static Role RoleOf(FamilyRelation family) => Enum.TryParse<Role>(family.Mod, true, out var parsed) && parsed != Role.None ? parsed
+            : family.T == FamilyRelation.TEnum.SPOUSE ? Role.Spouse : Role.Other;
 
         /// <summary>
         /// Links a media to the person, or to one of its facts or citations; the reference ids read

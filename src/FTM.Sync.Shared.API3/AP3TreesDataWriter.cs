@@ -538,7 +538,8 @@ namespace FTM.Sync.Shared.API3
 
         /// <summary>
         /// Puts the online ids of a map (sent fact id → online id) on the facts, and the online ids of
-        /// relationships whose people are both online.
+        /// relationships whose people are both online, of citation references ("{citation}_{fact}",
+        /// fact empty for the person) and of media references.
         /// </summary>
         public void UpdateProject(Dictionary<string, string> map, ref Project project)
         {
@@ -559,6 +560,18 @@ namespace FTM.Sync.Shared.API3
                     {
                         relationship.AmtId = RelationshipComposite.ComposeAmtId(person.AmtId, targetAmtId, relationship.Role);
                     }
+                }
+                foreach (var citation in person.Citations.Where(c => !string.IsNullOrEmpty(c.AmtId)))
+                {
+                    foreach (var reference in citation.References.Where(r => string.IsNullOrEmpty(r.AmtId) && r.Operation != OperationType.Delete))
+                    {
+                        var factAmtId = IsPersonFactId(reference.FactId) ? string.Empty : FindFact(person, reference.FactId)?.AmtId;
+                        reference.AmtId = string.IsNullOrEmpty(factAmtId) && !IsPersonFactId(reference.FactId) ? null : citation.AmtId + "_" + factAmtId;
+                    }
+                }
+                foreach (var reference in person.Artifacts.Where(r => string.IsNullOrEmpty(r.AmtId)))
+                {
+                    reference.AmtId = MediaAmtId(reference);
                 }
             }
         }

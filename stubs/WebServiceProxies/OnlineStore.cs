@@ -449,7 +449,7 @@ namespace WebServiceProxies
             var changed = false;
             foreach (var fact in sent ?? new List<T>())
             {
-                var existing = stored.FirstOrDefault(x => x.Id == fact.Id);
+                var existing = fact.Us == Us.Insert ? null : stored.FirstOrDefault(x => x.Id == fact.Id);
                 if (fact.Us == Us.D)
                 {
                     changed |= existing != null && stored.Remove(existing);

@@ -136,15 +136,18 @@ namespace WebServiceProxies.SyncService
 
         public IDictionary<string, string> GetMediasTitles(long treeId, IEnumerable<string> artifactList) => Titles(treeId, artifactList, d => d.Media, m => m.Mid, (d, m) => m.Caption ?? m.FileName);
 
+        /// <summary>Ends the sync's last job (jobs run at once, so a finished one too) unless it failed already; a sync with no job gets an ended one.</summary>
         private static void EndJob(Guid syncId, string reason) => OnlineStore.Use(s =>
         {
             var job = s.Job(syncId);
-            if (job != null && job.State == SyncState.Processing)
+            if (job != null && job.State != SyncState.Failed)
             {
                 job.State = SyncState.Failed;
                 job.Error = reason;
                 s.Save();
             }
+            else if (job == null && s.SyncRecord(syncId, out var tree) != null)
+                s.RunJob(tree, j => throw new OperationCanceledException(reason), syncId);
         });
 
         public void AbortSync(Guid syncId) => EndJob(syncId, "The sync was aborted");
@@ -240,9 +243,9 @@ namespace WebServiceProxies.SyncService
         private static Guid Export(Guid syncId, bool full, bool idsOnly) => OnlineStore.Use(s =>
         {
             var record = s.SyncRecord(syncId, out var tree);
-            tree = tree ?? s.Own(0);
             var since = full || idsOnly ? (DateTime?)null : record?.LastSync;
-            return s.RunJob(tree, job => s.Export(s.Own(tree.Id), job, since, SchemaType.Incremental, idsOnly), idsOnly ? syncId : Guid.Empty);
+            return s.RunJob(tree, job => s.Export(s.Own(tree?.Id ?? throw new KeyNotFoundException($"No sync {syncId}")), job, since, SchemaType.Incremental, idsOnly),
+                idsOnly ? syncId : Guid.Empty);
         });
 
         public Guid BeginIncrementalSync(Guid syncId, string projectName) => Export(syncId, false, false);

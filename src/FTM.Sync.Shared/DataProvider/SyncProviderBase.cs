@@ -37,9 +37,12 @@ namespace FTM.Sync.Shared
             return Db.ScalarString($"SELECT {FtmColumn} FROM [{Table}] WHERE {AmtColumn} = @p0 LIMIT 1", amtId);
         }
 
+        /// <summary>
+        /// The online id of a local id; a row kept without an online id (an item not online yet) maps nothing.
+        /// </summary>
         public string GetItemAmtId(string ftmId)
         {
-            return Db.ScalarString($"SELECT {AmtColumn} FROM [{Table}] WHERE {FtmColumn} = @p0 LIMIT 1", ftmId);
+            return Db.ScalarString($"SELECT {AmtColumn} FROM [{Table}] WHERE {FtmColumn} = @p0 AND {AmtColumn} IS NOT NULL LIMIT 1", ftmId);
         }
 
         public bool IsTemplate(string amtId)

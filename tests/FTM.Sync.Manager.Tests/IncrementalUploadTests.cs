@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using FTM.Services;
+using FTM.Shared;
+using FTM.Sync.Data;
+using FTM.Sync.Shared;
+using WebServiceProxies;
+using Xunit;
+
+namespace FTM.Sync.Manager.Tests
+{
+    /// <summary>Jobs 12-14: upload local changes, validate an upload, upload media, on the sample tree uploaded by job 7.</summary>
+    public class IncrementalUploadTests
+    {
+        private static Project Uploaded(TestEnv env)
+        {
+            var project = SampleTree.Build(env);
+            Assert.Equal(SyncState.Synchronized, SampleTree.Upload(env, project).Status.State);
+            return project;
+        }
+
+        /// <summary>
+        /// The change set: new person 4 (fact 10) shown in new media 2, the child's birth (fact 9) moved, the couple's
+        /// spouse link (owner 1) removed on both sides; files for media 2, media 3 (missing) and media 4 (of a type not supported).
+        /// </summary>
+        private static Project Changes(TestEnv env, out List<MediaUploaded> files)
+        {
+            var m = env.Manager;
+            var image = Path.Combine(env.Root, "ann.png");
+            File.Copy(Path.Combine(env.Root, "photo.png"), image);
+            var unsupported = Path.Combine(env.Root, "notes.xyz");
+            File.WriteAllText(unsupported, "notes");
+            files = new List<MediaUploaded> { new MediaUploaded { Id = 2, Path = image }, new MediaUploaded { Id = 3, Path = Path.Combine(env.Root, "gone.png") },
+                new MediaUploaded { Id = 4, Path = unsupported } };
+
+            var child = new Person { Id = "3", ClientId = "3", AmtId = m.GetPersonAmtId(3), Operation = OperationType.Update };
+            child.Facts.Add(new Fact { Id = "9", ClientId = "9_3", AmtId = m.GetFactAmtId("9_3"), Token = "Birth", Date = Date.Parse("4 Apr 1931"), Place = "Salem", Preferred = true, Operation = OperationType.Update });
+            var added = new Person { Id = "4", ClientId = "4", Operation = OperationType.Add };
+            added.Facts.Add(new Fact { Id = "10", ClientId = "10_4", Token = FactTokenName.Name, Given = "Ann", Family = "Smith", Preferred = true, Operation = OperationType.Add });
+            added.Artifacts.Add(new ArtifactReference { Id = "2", ClientId = "2", Operation = OperationType.Add, PersonReferences = { new PersonReference { Operation = OperationType.Add } } });
+            var project = new Project { Id = env.ProjectId.ToString(), Name = "Smith family", People = { child, added } };
+            foreach (var (source, target) in new[] { ("1", "2"), ("2", "1") })
+            {
+                var clientId = RelationshipComposite.ComposeFtmId(source, target, "1");
+                var person = new Person { Id = source, ClientId = source, AmtId = m.GetPersonAmtId(source), Operation = OperationType.Update };
+                person.Relationships.Add(new Relationship { Id = "1", ClientId = clientId, AmtId = m.GetRelationshipAmtId(clientId), Source = source, Target = target, Role = Role.Spouse, Operation = OperationType.Delete });
+                project.People.Add(person);
+            }
+            foreach (var file in files)
+                project.Artifacts.Add(new Artifact { Id = file.Id.ToString(), ClientId = file.Id.ToString(), Wid = file.Id.ToString(), Name = "Ann", FileName = file.Path, Operation = OperationType.ModifyOnServer });
+            return project;
+        }
+
+        /// <summary>Starts a background job and waits (bounded) for the manager's event that reports its end.</summary>
+        private static T Await<T>(Action<EventHandler<EventArgs<T>>> subscribe, Action start)
+        {
+            var done = new TaskCompletionSource<T>();
+            subscribe((o, e) => done.TrySetResult(e.Data));
+            start();
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "the job did not report its end");
+            return done.Task.Result;
+        }
+
+        private static StoredTreeData Online(long treeId) => OnlineStore.Use(s => OnlineStore.Clone<StoredTreeData>(s.Data(s.Find(treeId))));
+
+        private static StoredTree Tree(long treeId) => OnlineStore.Use(s => OnlineStore.Clone<StoredTree>(s.Find(treeId)));
+
+        private static global::Sync.ATM3.Model.Person OnlinePerson(StoredTreeData d, string amtId) => d.Persons.Single(p => OnlineStore.IdOf(p.Gid) == amtId);
+
+        [Fact]
+        public void IncrementalUploadSendsChangeSetMapsNewItemsAndEnds()
+        {
+            using (var env = new TestEnv())
+            {
+                Uploaded(env);
+                var m = env.Manager;
+                var changes = Changes(env, out var files);
+                var state = Await<FtmSyncState>(h => m.UploadComplete += h, () =>
+                {
+                    m.PrepareIncrementalUpload(changes, null, files);
+                    m.StartIncrementalUpload();
+                });
+                Assert.Null(m.Error);
+                Assert.Equal(SyncState.Synchronized, state.Status.State);
+
+                var online = Online(state.TreeId);
+                var ann = OnlinePerson(online, m.GetPersonAmtId(4));
+                Assert.Equal("Ann", ann.Names.Single().G);
+                Assert.Equal(m.GetFactAmtId("10_4"), ann.Names.Single().Id);
+                var birth = OnlinePerson(online, m.GetPersonAmtId(3)).Events.Single(e => e.T == "Birth");
+                Assert.Equal(("4 Apr 1931", "Salem"), (birth.Date, birth.Place));
+                Assert.DoesNotContain(OnlinePerson(online, m.GetPersonAmtId(1)).Family, f => OnlineStore.IdOf(f.Tgid) == m.GetPersonAmtId(2));
+                Assert.DoesNotContain(OnlinePerson(online, m.GetPersonAmtId(2)).Family, f => OnlineStore.IdOf(f.Tgid) == m.GetPersonAmtId(1));
+                var media = online.Media.Single(x => x.Mid == m.GetArtifactAmtIdByFtmId("2"));
+                Assert.Equal(m.GetPersonAmtId(4), OnlineStore.IdOf(media.Links.Single().PersonGid));
+
+                var error = m.GetUploadedMediaFilesErrors().Single();
+                Assert.Equal((3, files[1].Path), (error.Key, error.Value.Item2));
+                Assert.IsType<FileNotFoundException>(error.Value.Item1);
+                Assert.Equal((false, true), (m.IsMediaUnsupported(2), m.IsMediaUnsupported(4)));
+                Assert.Empty(m.GetSettings().CrashUpdateByAncServerTime);
+
+                m.EndIncrementalSync();
+                Assert.Null(m.GetUploadedMediaFilesErrors());
+                var tree = Tree(state.TreeId);
+                Assert.Equal(tree.Modified, tree.Syncs.Single(s => s.SyncId == state.SyncId).LastSync);
+            }
+        }
+
+        [Fact]
+        public void FailedIncrementalUploadReportsAndKeepsTheRecoveryWindow()
+        {
+            using (var env = new TestEnv())
+            {
+                Uploaded(env);
+                var m = env.Manager;
+                var gone = global::Sync.ATM3.GidHelper.GenerateGID(m.GetPersonAmtId(3), "1030", m.GetCurrentState().TreeId.ToString());
+                new WebServiceProxies.API3.ServiceProvider.DeletePersonsServiceProvider
+                {
+                    PersonsRequest = new global::Sync.ATM3.JSON.API3DeletePersonsRequest { PersonGids = { new global::Sync.ATM3.Model.MemberTreePersonGid(gone.V) } }
+                }.SendRequest();
+                FtmSyncStatus reported = null;
+                m.StatusChanged += (o, e) => reported = e.Data;
+
+                var state = Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalUpload(Changes(env, out _), null));
+                Assert.Equal(SyncState.Failed, state.Status.State);
+                Assert.NotNull(m.Error);
+                Assert.NotNull(reported);
+                Assert.Equal(SyncState.Failed, m.GetCurrentState().Status.State);
+                var settings = m.GetSettings();
+                Assert.NotEmpty(settings.StartUpdateByAncServerTime);
+                Assert.True(DateTime.Parse(settings.CrashUpdateByAncServerTime) > DateTime.Parse(settings.StartUpdateByAncServerTime));
+            }
+        }
+
+        [Fact]
+        public void ValidateUploadSendsChangeSetButKeepsTheSyncState()
+        {
+            using (var env = new TestEnv())
+            {
+                Uploaded(env);
+                var m = env.Manager;
+                var before = m.GetCurrentState();
+                var state = Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalValidateUpload(Changes(env, out _)));
+                Assert.Null(m.Error);
+                Assert.Equal(SyncType.ValidateIncrementalUpload, state.TaskType);
+                Assert.Equal("Ann", OnlinePerson(Online(state.TreeId), m.GetPersonAmtId(4)).Names.Single().G);
+                var after = m.GetCurrentState();
+                Assert.True(Tree(state.TreeId).Modified > before.TreeModified);
+                Assert.Equal((before.TreeModified, before.LastSync, before.TaskType), (after.TreeModified, after.LastSync, after.TaskType));
+            }
+        }
+
+        [Fact]
+        public void MediaUploadSendsMediaWhoseFileTheTreeUploadMissedAndRemovesTempMedia()
+        {
+            using (var env = new TestEnv())
+            {
+                var project = SampleTree.Build(env);
+                var image = Path.Combine(env.Root, "photo.png");
+                File.Move(image, image + ".away");
+                Assert.Equal(SyncState.Synchronized, SampleTree.Upload(env, project).Status.State);
+                var m = env.Manager;
+                Assert.Null(m.GetArtifactAmtIdByFtmId(SampleTree.MediaId));
+                File.Move(image + ".away", image);
+
+                var result = Await<FtmSyncProject>(h => m.MediaUploaded += h, () => m.InitiateMediaUpload(project));
+                Assert.Null(m.Error);
+                Assert.Equal(SyncState.Synchronized, result.SyncState.Status.State);
+                var amtId = m.GetArtifactAmtIdByFtmId(SampleTree.MediaId);
+                var media = Online(result.SyncState.TreeId).Media.Single();
+                Assert.Equal((amtId, "Portrait"), (media.Mid, media.Caption));
+                Assert.Equal(m.GetPersonAmtId(1), OnlineStore.IdOf(media.Links.Single().PersonGid));
+
+                var settings = m.GetSettings();
+                settings.TemporaryImageMediaID = amtId;
+                m.SetSetting(settings);
+                Assert.True(m.MediaAPI3UploadRemoveTempMedia(project, amtId));
+                Assert.Empty(Online(result.SyncState.TreeId).Media);
+                Assert.Empty(m.GetSettings().TemporaryImageMediaID);
+            }
+        }
+
+        [Fact]
+        public void MediaUploadUpdatesEditedAndRemovesDeletedMedia()
+        {
+            using (var env = new TestEnv())
+            {
+                var project = Uploaded(env);
+                var m = env.Manager;
+                var artifact = project.Artifacts.Single();
+                Assert.Equal(m.GetArtifactAmtIdByFtmId(SampleTree.MediaId), artifact.AmtId);
+                artifact.Name = "Portrait, 1920";
+                artifact.Operation = OperationType.AddNew;
+                var state = m.MediaUpload(project);
+                Assert.Equal(SyncState.Synchronized, state.Status.State);
+                var media = Online(state.TreeId).Media.Single();
+                Assert.Equal(("Portrait, 1920", m.GetPersonAmtId(1)), (media.Caption, OnlineStore.IdOf(media.Links.Single().PersonGid)));
+
+                artifact.Operation = OperationType.DeleteOnServer;
+                Assert.Equal(SyncState.Synchronized, m.MediaUpload(project).Status.State);
+                Assert.Empty(Online(state.TreeId).Media);
+            }
+        }
+    }
+}
