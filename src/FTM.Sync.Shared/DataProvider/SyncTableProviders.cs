@@ -7,10 +7,10 @@ namespace FTM.Sync.Shared
     /// <summary>
     /// Sync_Repository: local repository id to online id.
     /// </summary>
-    public class SyncRepositoryProvider : SyncProviderBase
+    public class SyncRepositoryProvider : SyncIdMapProvider
     {
         public SyncRepositoryProvider(DataProvider db)
-            : base(db, "Sync_Repository", "FtmId", "AmtId")
+            : base(db, "Sync_Repository")
         {
         }
 
@@ -27,40 +27,22 @@ namespace FTM.Sync.Shared
         /// <summary>
         /// 0 when not mapped.
         /// </summary>
-        public long GetRepositoryFtmId(string amtId)
-        {
-            return Db.ScalarLong("SELECT FtmId FROM [Sync_Repository] WHERE AmtId = @p0 LIMIT 1", amtId);
-        }
+        public long GetRepositoryFtmId(string amtId) => FtmIdOf(amtId);
 
-        public string GetRepositoryAmtId(long ftmId)
-        {
-            return Db.ScalarString("SELECT AmtId FROM [Sync_Repository] WHERE FtmId = @p0 LIMIT 1", ftmId);
-        }
+        public string GetRepositoryAmtId(long ftmId) => AmtIdOf(ftmId);
 
-        public List<Repository> GetAllRepositories()
-        {
-            return Db.Query("SELECT ID, FtmId, AmtId FROM [Sync_Repository] ORDER BY ID",
-                r => new Repository { ID = r.GetInt64(0), FtmId = DataProvider.GetLong(r, 1), AmtId = DataProvider.GetText(r, 2) });
-        }
+        public List<Repository> GetAllRepositories() => GetAll((id, ftmId, amtId) => new Repository { ID = id, FtmId = ftmId, AmtId = amtId });
 
-        public void DeleteRepository(string amtId)
-        {
-            Db.Execute("DELETE FROM [Sync_Repository] WHERE AmtId = @p0", amtId);
-        }
-
-        private void Add(long ftmId, string amtId, DateTime created, DateTime modified, int? template)
-        {
-            Db.Execute("INSERT INTO [Sync_Repository] (FtmId, AmtId, CreatedTime, ModifiedTime, IsTemplate) VALUES (@p0, @p1, @p2, @p3, @p4)", ftmId, amtId, created, modified, template);
-        }
+        public void DeleteRepository(string amtId) => DeleteByAmtId(amtId);
     }
 
     /// <summary>
     /// Sync_Source: local source id to online id.
     /// </summary>
-    public class SyncSourceProvider : SyncProviderBase
+    public class SyncSourceProvider : SyncIdMapProvider
     {
         public SyncSourceProvider(DataProvider db)
-            : base(db, "Sync_Source", "FtmId", "AmtId")
+            : base(db, "Sync_Source")
         {
         }
 
@@ -77,30 +59,48 @@ namespace FTM.Sync.Shared
         /// <summary>
         /// 0 when not mapped.
         /// </summary>
-        public long GetSourceFtmId(string amtId)
+        public long GetSourceFtmId(string amtId) => FtmIdOf(amtId);
+
+        public string GetSourceAmtId(long ftmId) => AmtIdOf(ftmId);
+
+        public List<Source> GetAllSources() => GetAll((id, ftmId, amtId) => new Source { ID = id, FtmId = ftmId, AmtId = amtId });
+
+        public void DeleteSource(string amtId) => DeleteByAmtId(amtId);
+    }
+
+    /// <summary>
+    /// A table that maps a numeric local id (FtmId) to an online id (AmtId).
+    /// </summary>
+    public abstract class SyncIdMapProvider : SyncProviderBase
+    {
+        protected SyncIdMapProvider(DataProvider db, string table)
+            : base(db, table, "FtmId", "AmtId")
         {
-            return Db.ScalarLong("SELECT FtmId FROM [Sync_Source] WHERE AmtId = @p0 LIMIT 1", amtId);
         }
 
-        public string GetSourceAmtId(long ftmId)
+        protected void Add(long ftmId, string amtId, DateTime created, DateTime modified, int? template)
         {
-            return Db.ScalarString("SELECT AmtId FROM [Sync_Source] WHERE FtmId = @p0 LIMIT 1", ftmId);
+            Db.Execute($"INSERT INTO [{Table}] (FtmId, AmtId, CreatedTime, ModifiedTime, IsTemplate) VALUES (@p0, @p1, @p2, @p3, @p4)", ftmId, amtId, created, modified, template);
         }
 
-        public List<Source> GetAllSources()
+        protected long FtmIdOf(string amtId)
         {
-            return Db.Query("SELECT ID, FtmId, AmtId FROM [Sync_Source] ORDER BY ID",
-                r => new Source { ID = r.GetInt64(0), FtmId = DataProvider.GetLong(r, 1), AmtId = DataProvider.GetText(r, 2) });
+            return Db.ScalarLong($"SELECT FtmId FROM [{Table}] WHERE AmtId = @p0 LIMIT 1", amtId);
         }
 
-        public void DeleteSource(string amtId)
+        protected string AmtIdOf(long ftmId)
         {
-            Db.Execute("DELETE FROM [Sync_Source] WHERE AmtId = @p0", amtId);
+            return Db.ScalarString($"SELECT AmtId FROM [{Table}] WHERE FtmId = @p0 LIMIT 1", ftmId);
         }
 
-        private void Add(long ftmId, string amtId, DateTime created, DateTime modified, int? template)
+        protected List<T> GetAll<T>(Func<long, long, string, T> make)
         {
-            Db.Execute("INSERT INTO [Sync_Source] (FtmId, AmtId, CreatedTime, ModifiedTime, IsTemplate) VALUES (@p0, @p1, @p2, @p3, @p4)", ftmId, amtId, created, modified, template);
+            return Db.Query($"SELECT ID, FtmId, AmtId FROM [{Table}] ORDER BY ID", r => make(r.GetInt64(0), DataProvider.GetLong(r, 1), DataProvider.GetText(r, 2)));
+        }
+
+        protected void DeleteByAmtId(string amtId)
+        {
+            Db.Execute($"DELETE FROM [{Table}] WHERE AmtId = @p0", amtId);
         }
     }
 
