@@ -22,7 +22,6 @@ namespace FTM.Data.DF.Sync.DataObjects
 
     public enum MediaStatus
     {
-        None = 0,
         UploadRejected = 1,
         // A rejected upload is how media gets marked unsupported, so both names mean one state.
         UnsupportedFormat = UploadRejected
@@ -30,11 +29,6 @@ namespace FTM.Data.DF.Sync.DataObjects
 
     public enum MediaSubtypeEnum
     {
-        Unknown = 0,
-        Image,
-        Audio,
-        Video,
-        Document
     }
 
     /// <summary>

@@ -101,9 +101,6 @@ namespace FTM.Data.DF.DataObjectProvider
     {
         public enum OperationType
         {
-            Insert,
-            Update,
-            Delete
         }
     }
 }

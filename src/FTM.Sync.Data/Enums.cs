@@ -74,16 +74,12 @@ namespace FTM.Sync.Data
         Person = None,
         Fact = 1,
         Relationship = 2,
-        Citation = 3,
-        Media = 4,
-        Source = 5
+        Media = 4
     }
 
     public enum ArtifactReferenceOwnerType
     {
-        Person = 1,
-        Fact = 2,
-        Citation = 3
+        Fact = 2
     }
 
     public enum EntityType

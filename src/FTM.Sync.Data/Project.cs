@@ -28,11 +28,6 @@ namespace FTM.Sync.Data
         /// <summary>People needed by the change set but absent from it (filled while mapping ids).</summary>
         public List<Person> MissingPeople { get; set; } = new List<Person>();
         public List<Citation> MissingCitations { get; set; } = new List<Citation>();
-
-        public string ToString(string format)
-        {
-            return $"Project Id={Id} Name={Name} AmtId={AmtId} People={People?.Count ?? 0}";
-        }
     }
 
     public class Statistics

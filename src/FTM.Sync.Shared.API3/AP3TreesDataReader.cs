@@ -36,10 +36,7 @@ namespace FTM.Sync.Shared.API3
         public AP3TreesDataReader(long treeId, SchemaType schemaType)
         {
             _treeId = treeId;
-            SchemaType = schemaType;
         }
-
-        public SchemaType SchemaType { get; }
 
         /// <summary>Citations, sources and repositories whose links could not be read; they are left out.</summary>
         public void SetFailedItems(Dictionary<Gid, List<Gid>> failedCitations, Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources, Dictionary<Gid, List<Gid>> failedRepositories)

@@ -34,10 +34,8 @@ namespace FTM.Sync.Shared.API3
 
         public AP3TreesDataWriter(SchemaType schemaType)
         {
-            SchemaType = schemaType;
         }
 
-        public SchemaType SchemaType { get; }
         public Project Project
         {
             get { return _project; }
@@ -133,12 +131,17 @@ namespace FTM.Sync.Shared.API3
 
         public void UpdateProjectRepositories(Dictionary<string, Gid> map, ref Project project, ref Dictionary<string, string> repoGidAMT)
         {
-            foreach (var repo in project.Repositories.Where(r => string.IsNullOrEmpty(r.AmtId)))
+            MapNewIds(project.Repositories, "9002", map, repoGidAMT);
+        }
+
+        /// <summary>Puts the online ids of the items just created (temporary gid → new gid) on the items and in ids.</summary>
+        private void MapNewIds(IEnumerable<Identity> items, string typeCode, Dictionary<string, Gid> map, Dictionary<string, string> ids)
+        {
+            foreach (var item in items.Where(i => string.IsNullOrEmpty(i.AmtId)))
             {
-                if (map.TryGetValue(GidHelper.GenerateGID(repo.Id, "9002", Tree).V, out var gid))
+                if (map.TryGetValue(GidHelper.GenerateGID(item.Id, typeCode, Tree).V, out var gid))
                 {
-                    repo.AmtId = GidHelper.GetIdentifier(gid);
-                    repoGidAMT[repo.Id] = repo.AmtId;
+                    ids[item.Id] = item.AmtId = GidHelper.GetIdentifier(gid);
                 }
             }
         }
@@ -168,14 +171,7 @@ namespace FTM.Sync.Shared.API3
 
         public void UpdateProjectSources(Dictionary<string, Gid> map, ref Project project, ref Dictionary<string, string> sourceGidAMT)
         {
-            foreach (var source in project.Sources.Where(s => string.IsNullOrEmpty(s.AmtId)))
-            {
-                if (map.TryGetValue(GidHelper.GenerateGID(source.Id, "9001", Tree).V, out var gid))
-                {
-                    source.AmtId = GidHelper.GetIdentifier(gid);
-                    sourceGidAMT[source.Id] = source.AmtId;
-                }
-            }
+            MapNewIds(project.Sources, "9001", map, sourceGidAMT);
         }
 
         public API3UpdateContainerRequest ModifySources(List<Source> sources, Dictionary<string, string> repoGidAMT)

@@ -36,7 +36,6 @@ namespace Sync.ATM3.Model
     {
         public string G { get; set; }
         public string S { get; set; }
-        public string Prefix { get; set; }
         public string Suffix { get; set; }
     }
 
@@ -219,8 +218,6 @@ namespace Sync.ATM3.Model
         public string Caption { get; set; }
         public string Description { get; set; }
         public string Date { get; set; }
-        public string Place { get; set; }
-        public string Category { get; set; }
         public bool Private { get; set; }
         public List<PersonLink> Links { get; set; } = new List<PersonLink>();
     }
@@ -259,8 +256,6 @@ namespace Sync.ATM3.Model
     public class Tree : EntityBase
     {
         public string Name { get; set; }
-        public string Description { get; set; }
-        public bool Private { get; set; }
         public bool ExcludeInSearch { get; set; }
         public Gid RootPersonGid { get; set; }
     }

@@ -8,10 +8,6 @@ namespace Sync.ATM3.Model
     /// </summary>
     public class Gid : IEquatable<Gid>
     {
-        public Gid()
-        {
-        }
-
         public Gid(string v, string type = null)
         {
             V = v;
@@ -150,15 +146,6 @@ namespace Sync.ATM3
             var v = gid?.V;
             var last = v?.LastIndexOf(':') ?? -1;
             return last > 0 && v.LastIndexOf(':', last - 1) >= 0 ? v.Substring(last + 1) : null;
-        }
-
-        /// <summary>The type code of a gid made by this helper, or null.</summary>
-        public static string GetTypeCode(Gid gid)
-        {
-            var v = gid?.V;
-            var last = v?.LastIndexOf(':') ?? -1;
-            var middle = last > 0 ? v.LastIndexOf(':', last - 1) : -1;
-            return middle < 0 ? null : v.Substring(middle + 1, last - middle - 1);
         }
 
         private static string Compose(string id, string typeCode, string treeId)

@@ -6,10 +6,9 @@ using Sync.ATM3.Model;
 
 namespace Sync.ATM3.JSON
 {
-    /// <summary>A request that names the service endpoint it is sent to.</summary>
+    /// <summary>A request sent to a service endpoint.</summary>
     public interface IAPI3Endpoint
     {
-        string Url { get; }
     }
 
     /// <summary>A bare endpoint for a body that does not name its own.</summary>
@@ -17,10 +16,7 @@ namespace Sync.ATM3.JSON
     {
         public API3PostRequest(string url)
         {
-            Url = url;
         }
-
-        public string Url { get; }
     }
 
     public class ServiceError
@@ -68,7 +64,6 @@ namespace Sync.ATM3.JSON
 
     public class AddMediaResponse
     {
-        public Dictionary<string, ServiceError> Errors { get; set; }
         public int ErrorCode { get; set; }
     }
 
@@ -80,8 +75,6 @@ namespace Sync.ATM3.JSON
 
     public class API3UpdateContainerRequest : UpdateContainerRequest, IAPI3Endpoint
     {
-        public string Url => "/btas/container/update";
-
         /// <summary>True when sending the request twice does no harm, so a failed send may be repeated.</summary>
         public bool UpdateContainerCanBeRetry { get; set; }
     }
@@ -99,8 +92,6 @@ namespace Sync.ATM3.JSON
     /// <summary>Which parts of the persons a get-persons call returns.</summary>
     public class GetPersonsOptions
     {
-        public bool Facts { get; set; } = true;
-        public bool Relations { get; set; } = true;
         public bool Notes { get; set; } = true;
         public bool Media { get; set; } = true;
     }
@@ -113,8 +104,6 @@ namespace Sync.ATM3.JSON
 
     public class API3GetPersonsRequest : GetPersonsRequest, IAPI3Endpoint
     {
-        public string Url => "/btas/person/getpersons";
-
         /// <summary>Facts and relations always; notes and media as asked.</summary>
         public void InitializeOptions(bool notes, bool media)
         {
@@ -153,7 +142,6 @@ namespace Sync.ATM3.JSON
 
     public class API3CreatePersonsRequest : IAPI3Endpoint
     {
-        public string Url => "/btas/person/addpersons";
         public MemberTreeGid TreeGid { get; set; }
         public List<Person> Persons { get; set; } = new List<Person>();
     }
@@ -171,7 +159,6 @@ namespace Sync.ATM3.JSON
             PersonGids = new List<MemberTreePersonGid>();
         }
 
-        public string Url => "/btas/person/deletepersons";
         public List<MemberTreePersonGid> PersonGids { get; set; }
     }
 
@@ -196,7 +183,6 @@ namespace Sync.ATM3.JSON
 
     public class API3ListPersonsRequest : ListPersonsRequest, IAPI3Endpoint
     {
-        public string Url => "/btas/person/listpersons";
     }
 
     public class ListPersonsResponse : API3Response
@@ -222,7 +208,6 @@ namespace Sync.ATM3.JSON
     /// <summary>One page of a tree's items of one kind.</summary>
     public abstract class IOBaseRequest : IAPI3Endpoint
     {
-        public abstract string Url { get; }
         public MemberTreeGid TreeGid { get; set; }
         public IOOptions Options { get; set; }
         public string Rows { get; set; }
@@ -231,17 +216,14 @@ namespace Sync.ATM3.JSON
 
     public class API3IOListTreePersons : IOBaseRequest
     {
-        public override string Url => "/btas/io/listtreepersons";
     }
 
     public class API3IOListTreeCitations : IOBaseRequest
     {
-        public override string Url => "/btas/io/listtreecitations";
     }
 
     public class API3IOListTreeCitationSources : IOBaseRequest
     {
-        public override string Url => "/btas/io/listtreecitationsources";
     }
 
     public class IOContainerResponse : API3Response

@@ -6,22 +6,13 @@ namespace Microsoft.Practices.CompositeUI.EventBroker
 {
     public enum ThreadOption
     {
-        Publisher,
-        Background,
         UserInterface
     }
 
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class EventSubscriptionAttribute : Attribute
     {
         public EventSubscriptionAttribute(string topic, ThreadOption thread)
         {
-            Topic = topic;
-            Thread = thread;
         }
-
-        public string Topic { get; }
-
-        public ThreadOption Thread { get; }
     }
 }

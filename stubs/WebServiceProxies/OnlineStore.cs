@@ -37,8 +37,6 @@ namespace WebServiceProxies
         public long Id;
         public string Owner;
         public string Name;
-        public bool ExcludeInSearch;
-        public int Rights;
         public string RootPerson;
         public DateTime Modified;
         public List<StoredSync> Syncs = new List<StoredSync>();
@@ -189,14 +187,22 @@ namespace WebServiceProxies
             return index.LastStamp = stamp;
         }
 
-        internal StoredTree CreateTree(string name, bool excludeInSearch, int rights, DateTime stamp)
+        internal StoredTree CreateTree(string name, DateTime stamp)
         {
-            var tree = new StoredTree { Id = ++index.LastTreeId, Owner = User, Name = name, ExcludeInSearch = excludeInSearch, Rights = rights, Modified = stamp };
-            tree.Syncs.Add(new StoredSync { SyncId = Guid.NewGuid(), MachineName = MyContext.Current.MachineName, LastSync = stamp });
+            var tree = new StoredTree { Id = ++index.LastTreeId, Owner = User, Name = name, Modified = stamp };
+            Link(tree, Guid.NewGuid(), stamp);
             index.Trees.Add(tree);
             index.CurrentTrees[User] = tree.Id;
             data[tree.Id] = new StoredTreeData();
             return tree;
+        }
+
+        /// <summary>Links this machine to the tree anew: its earlier sync records go, one with this id starts at lastSync.</summary>
+        internal static void Link(StoredTree tree, Guid syncId, DateTime lastSync)
+        {
+            var machine = MyContext.Current.MachineName;
+            tree.Syncs.RemoveAll(x => string.Equals(x.MachineName, machine, StringComparison.OrdinalIgnoreCase));
+            tree.Syncs.Add(new StoredSync { SyncId = syncId, MachineName = machine, LastSync = lastSync });
         }
 
         internal void RemoveTree(StoredTree tree)
@@ -247,36 +253,64 @@ namespace WebServiceProxies
 
         #region Updates
 
-        /// <summary>Applies a container as its items' Us say; all of it or, on any error, nothing.</summary>
-        internal UpdateContainerResponse UpdateContainer(Container c)
+        /// <summary>Runs a write on a tree: kept (the tree modified at its stamp and saved) when it gives no error, dropped otherwise; an exception is a ServiceException error.</summary>
+        private T Commit<T>(T response, Func<DateTime, StoredTree> open, Action<StoredTree, StoredTreeData, DateTime> apply) where T : API3Response
         {
-            var response = new UpdateContainerResponse { Errors = new Dictionary<string, ServiceError>() };
-            var errors = response.Errors;
+            var errors = response.Errors = new Dictionary<string, ServiceError>();
             StoredTree tree = null;
             try
             {
                 var stamp = NextStamp();
-                var treeItem = c.Trees?.FirstOrDefault();
-                if (treeItem != null)
-                    response.UpdateTreesResponse = new UpdateTreesResponse();
+                tree = open(stamp);
+                apply(tree, Data(tree), stamp);
+                if (errors.Count == 0)
+                {
+                    tree.Modified = stamp;
+                    Save(tree);
+                }
+            }
+            catch (Exception e)
+            {
+                errors["ServiceException"] = new ServiceError { Message = e.Message };
+            }
+            if (errors.Count > 0)
+            {
+                response.ErrorCode = 1;
+                if (tree != null)
+                    Discard(tree);
+            }
+            response.ServerDateTime = Now;
+            return response;
+        }
+
+        /// <summary>Applies a container as its items' Us say; all of it or, on any error, nothing.</summary>
+        internal UpdateContainerResponse UpdateContainer(Container c)
+        {
+            var response = new UpdateContainerResponse();
+            var treeItem = c.Trees?.FirstOrDefault();
+            if (treeItem != null)
+                response.UpdateTreesResponse = new UpdateTreesResponse();
+            return Commit(response, stamp =>
+            {
                 if (treeItem != null && treeItem.Us == Us.Insert && TreeOf(treeItem.Gid) <= 0)
                 {
-                    tree = CreateTree(treeItem.Name, treeItem.ExcludeInSearch, 0, stamp);
-                    response.UpdateTreesResponse.GidMap[treeItem.Gid?.V ?? string.Empty] = GidHelper.GenerateTreeGID(tree.Id);
+                    var created = CreateTree(treeItem.Name, stamp);
+                    response.UpdateTreesResponse.GidMap[treeItem.Gid?.V ?? string.Empty] = GidHelper.GenerateTreeGID(created.Id);
+                    return created;
                 }
-                else
+                var tree = Own(new[] { treeItem?.Gid }.Concat(c.Media?.Select(m => m.Tgid) ?? new Gid[0]).Concat(c.Persons?.Select(p => p.Gid) ?? new Gid[0])
+                    .Concat(c.Citations?.Select(x => x.Gid) ?? new Gid[0]).Concat(c.Sources?.Select(x => x.Gid) ?? new Gid[0])
+                    .Concat(c.Repositories?.Select(x => x.Gid) ?? new Gid[0]).Concat(c.MediaTags?.Select(x => x.PersonGid) ?? new Gid[0])
+                    .Select(TreeOf).FirstOrDefault(id => id > 0));
+                if (treeItem?.Us == Us.E)
                 {
-                    tree = Own(new[] { treeItem?.Gid }.Concat(c.Media?.Select(m => m.Tgid) ?? new Gid[0]).Concat(c.Persons?.Select(p => p.Gid) ?? new Gid[0])
-                        .Concat(c.Citations?.Select(x => x.Gid) ?? new Gid[0]).Concat(c.Sources?.Select(x => x.Gid) ?? new Gid[0])
-                        .Concat(c.Repositories?.Select(x => x.Gid) ?? new Gid[0]).Concat(c.MediaTags?.Select(x => x.PersonGid) ?? new Gid[0])
-                        .Select(TreeOf).FirstOrDefault(id => id > 0));
-                    if (treeItem?.Us == Us.E)
-                    {
-                        tree.Name = treeItem.Name ?? tree.Name;
-                        tree.RootPerson = treeItem.RootPersonGid == null ? tree.RootPerson : IdOf(treeItem.RootPersonGid);
-                    }
+                    tree.Name = treeItem.Name ?? tree.Name;
+                    tree.RootPerson = treeItem.RootPersonGid == null ? tree.RootPerson : IdOf(treeItem.RootPersonGid);
                 }
-                var d = Data(tree);
+                return tree;
+            }, (tree, d, stamp) =>
+            {
+                var errors = response.Errors;
                 if (c.Repositories?.Count > 0)
                     MergeItems(d, tree, d.Repositories, c.Repositories, "repository", RepositoryType, response.AddCitationRepositoriesResponse = new AddCitationRepositoriesResponse(), stamp, errors, null);
                 if (c.Sources?.Count > 0)
@@ -307,73 +341,25 @@ namespace WebServiceProxies
                 }
                 foreach (var tag in c.MediaTags ?? new List<MediaTag>())
                     ApplyTag(d, tree, tag, stamp, errors);
-                if (errors.Count == 0)
-                {
-                    tree.Modified = stamp;
-                    Save(tree);
-                }
-            }
-            catch (Exception e)
-            {
-                errors["ServiceException"] = new ServiceError { Message = e.Message };
-            }
-            if (errors.Count > 0)
-            {
-                response.ErrorCode = 1;
-                if (tree != null)
-                    Discard(tree);
-            }
-            response.ServerDateTime = Now;
-            return response;
+            });
         }
 
         internal AddPersonsResponse CreatePersons(API3CreatePersonsRequest request)
         {
-            var response = new AddPersonsResponse { Errors = new Dictionary<string, ServiceError>() };
-            StoredTree tree = null;
-            try
+            var response = new AddPersonsResponse();
+            return Commit(response, stamp => Own(TreeOf(request.TreeGid)), (tree, d, stamp) =>
             {
-                tree = Own(TreeOf(request.TreeGid));
-                var d = Data(tree);
-                var stamp = NextStamp();
                 foreach (var p in request.Persons ?? new List<Person>())
                     response.GidMap[p.Gid?.V ?? string.Empty] = new MemberTreePersonGid(AddPerson(d, tree, p, stamp, response.AttributeIdMap, response.Errors).Gid.V);
-                if (response.Errors.Count == 0)
-                {
-                    tree.Modified = stamp;
-                    Save(tree);
-                }
-            }
-            catch (Exception e)
-            {
-                response.Errors["ServiceException"] = new ServiceError { Message = e.Message };
-            }
-            if (response.Errors.Count > 0 && tree != null)
-                Discard(tree);
-            response.ServerDateTime = Now;
-            return response;
+            });
         }
 
-        internal DeletePersonsResponse DeletePersons(API3DeletePersonsRequest request)
-        {
-            var response = new DeletePersonsResponse { Errors = new Dictionary<string, ServiceError>() };
-            try
+        internal DeletePersonsResponse DeletePersons(API3DeletePersonsRequest request) =>
+            Commit(new DeletePersonsResponse(), stamp => Own(request.PersonGids.Select(TreeOf).FirstOrDefault(id => id > 0)), (tree, d, stamp) =>
             {
-                var tree = Own(request.PersonGids.Select(TreeOf).FirstOrDefault(id => id > 0));
-                var d = Data(tree);
-                var stamp = NextStamp();
                 foreach (var gid in request.PersonGids)
                     DeletePerson(d, FindPerson(d, IdOf(gid)), stamp);
-                tree.Modified = stamp;
-                Save(tree);
-            }
-            catch (Exception e)
-            {
-                response.Errors["ServiceException"] = new ServiceError { Message = e.Message };
-            }
-            response.ServerDateTime = Now;
-            return response;
-        }
+            });
 
         private Person AddPerson(StoredTreeData d, StoredTree tree, Person sent, DateTime stamp, Dictionary<string, string> attributeMap, Dictionary<string, ServiceError> errors)
         {
@@ -404,9 +390,15 @@ namespace WebServiceProxies
 
         private void UpdatePerson(StoredTreeData d, StoredTree tree, Person person, Person sent, DateTime stamp, Dictionary<string, string> attributeMap, Dictionary<string, ServiceError> errors)
         {
-            var changed = MergeFacts(d, person, person.Names, sent.Names, stamp, attributeMap, errors)
-                | MergeFacts(d, person, person.Genders, sent.Genders, stamp, attributeMap, errors)
-                | MergeFacts(d, person, person.Events, sent.Events, stamp, attributeMap, errors);
+            bool Facts<T>(List<T> stored, List<T> given) where T : AttributeBase => Merge(stored, given, f => f.Id, $"{typeof(T).Name} of {person.Gid.V}", stamp, errors, (f, old) =>
+            {
+                if (old != null)
+                    return;
+                var sentId = f.Id;
+                f.Id = NextId(d, "fact");
+                attributeMap[sentId ?? f.Id] = f.Id;
+            });
+            var changed = Facts(person.Names, sent.Names) | Facts(person.Genders, sent.Genders) | Facts(person.Events, sent.Events);
             foreach (var evt in person.Events.Where(e => e.Md == stamp))
             {
                 evt.PersonGid = person.Gid;
@@ -444,44 +436,6 @@ namespace WebServiceProxies
                 person.Md = stamp;
         }
 
-        private static bool MergeFacts<T>(StoredTreeData d, Person person, List<T> stored, List<T> sent, DateTime stamp, Dictionary<string, string> attributeMap, Dictionary<string, ServiceError> errors) where T : AttributeBase
-        {
-            var changed = false;
-            foreach (var fact in sent ?? new List<T>())
-            {
-                var existing = fact.Us == Us.Insert ? null : stored.FirstOrDefault(x => x.Id == fact.Id);
-                if (fact.Us == Us.D)
-                {
-                    changed |= existing != null && stored.Remove(existing);
-                    continue;
-                }
-                if (fact.Us != Us.Insert && existing == null)
-                {
-                    errors[$"{typeof(T).Name} {person.Gid.V} {fact.Id}"] = new ServiceError { Message = $"The {typeof(T).Name} {fact.Id} does not exist" };
-                    continue;
-                }
-                if (fact.Us == Us.NoAction)
-                    continue;
-                var item = Clone<T>(fact);
-                item.Us = Us.NoAction;
-                item.Md = stamp;
-                if (existing == null)
-                {
-                    item.Id = NextId(d, "fact");
-                    item.Cd = stamp;
-                    stored.Add(item);
-                    attributeMap[fact.Id ?? item.Id] = item.Id;
-                }
-                else
-                {
-                    item.Cd = existing.Cd;
-                    stored[stored.IndexOf(existing)] = item;
-                }
-                changed = true;
-            }
-            return changed;
-        }
-
         private static void DeletePerson(StoredTreeData d, Person person, DateTime stamp)
         {
             if (person == null || !d.Persons.Remove(person))
@@ -504,22 +458,29 @@ namespace WebServiceProxies
                 item.Md = stamp;
         }
 
-        private void MergeItems<T>(StoredTreeData d, StoredTree tree, List<T> stored, List<T> sent, string kind, string type, AddItemsResponse response,
-            DateTime stamp, Dictionary<string, ServiceError> errors, Action<T> normalize) where T : EntityBase
+        /// <summary>
+        /// Applies the sent items to the stored ones as their Us say (an edit or delete of an item not there is an error):
+        /// setId gives a new one its id and an edited one the stored one's (the second argument). True when anything changed.
+        /// </summary>
+        private static bool Merge<T>(List<T> stored, List<T> sent, Func<T, string> key, string kind, DateTime stamp, Dictionary<string, ServiceError> errors,
+            Action<T, T> setId, Action<T> removed = null, Action<T> normalize = null) where T : EntityBase
         {
-            foreach (var item in sent)
+            var changed = false;
+            foreach (var item in sent ?? new List<T>())
             {
-                var id = IdOf(item.Gid);
-                var existing = item.Us == Us.Insert ? null : stored.FirstOrDefault(x => IdOf(x.Gid) == id);
+                var existing = item.Us == Us.Insert ? null : stored.FirstOrDefault(x => key(x) == key(item));
                 if (item.Us == Us.D)
                 {
                     if (existing != null && stored.Remove(existing))
-                        RemoveItem(d, kind, id, stamp);
+                    {
+                        removed?.Invoke(existing);
+                        changed = true;
+                    }
                     continue;
                 }
                 if (item.Us != Us.Insert && existing == null)
                 {
-                    errors[$"{kind} {item.Gid?.V}"] = new ServiceError { Message = $"The {kind} does not exist" };
+                    errors[$"{kind} {key(item)}"] = new ServiceError { Message = $"The {kind} {key(item)} does not exist" };
                     continue;
                 }
                 if (item.Us == Us.NoAction)
@@ -527,22 +488,27 @@ namespace WebServiceProxies
                 var copy = Clone<T>(item);
                 copy.Us = Us.NoAction;
                 copy.Md = stamp;
+                copy.Cd = existing?.Cd ?? stamp;
                 normalize?.Invoke(copy);
+                setId(copy, existing);
                 if (existing == null)
-                {
-                    copy.Gid = G(NextId(d, kind), type, tree.Id);
-                    copy.Cd = stamp;
                     stored.Add(copy);
-                    response.GidMap[item.Gid?.V ?? copy.Gid.V] = copy.Gid;
-                }
                 else
-                {
-                    copy.Gid = existing.Gid;
-                    copy.Cd = existing.Cd;
                     stored[stored.IndexOf(existing)] = copy;
-                }
+                changed = true;
             }
+            return changed;
         }
+
+        private static void MergeItems<T>(StoredTreeData d, StoredTree tree, List<T> stored, List<T> sent, string kind, string type, AddItemsResponse response,
+            DateTime stamp, Dictionary<string, ServiceError> errors, Action<T> normalize) where T : EntityBase =>
+            Merge(stored, sent, x => IdOf(x.Gid), kind, stamp, errors, (x, old) =>
+            {
+                var sentGid = x.Gid;
+                x.Gid = old?.Gid ?? G(NextId(d, kind), type, tree.Id);
+                if (old == null)
+                    response.GidMap[sentGid?.V ?? x.Gid.V] = x.Gid;
+            }, x => RemoveItem(d, kind, IdOf(x.Gid), stamp), normalize);
 
         private static void RemoveItem(StoredTreeData d, string kind, string id, DateTime stamp)
         {
@@ -795,23 +761,21 @@ namespace WebServiceProxies
                 project.People.AddRange(changes.DeletedPersonsIDs.Select(g => new FTM.Sync.Data.Person { AmtId = IdOf(g), Operation = OperationType.Delete }));
             if (idsOnly)
                 project = new Project { Name = tree.Name, AmtId = project.AmtId, People = project.People.Select(p => new FTM.Sync.Data.Person { AmtId = p.AmtId }).ToList() };
-            var file = Path.Combine(Folder("files"), job.Keys[0] + ".xml");
-            DataWriterCreator.Create(type).WriteData(ProvideDataCreator.Create(project, file));
-            return file;
+            return WriteProject(project, job, type);
         }
 
         /// <summary>The project file inside an uploaded zip.</summary>
         internal Project ReadUpload(string fileId)
         {
-            var zipPath = Path.Combine(Folder("uploads"), Path.GetFileName(fileId) + ".zip");
-            var xml = Path.Combine(Folder("uploads"), Path.GetFileName(fileId) + ".xml");
+            var zipPath = UploadLocation(fileId);
+            var xml = Path.ChangeExtension(zipPath, ".xml");
             using (var zip = ZipFile.Read(zipPath))
             using (var target = File.Create(xml))
                 (zip.Entries.FirstOrDefault(e => e.FileName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidDataException("The upload holds no project file")).Extract(target);
             return DataReaderCreator.Create().ReadProject(ProvideDataCreator.Create(xml));
         }
 
-        internal string UploadLocation(string fileId) => Path.Combine(Folder("uploads"), fileId + ".zip");
+        internal string UploadLocation(string fileId) => Path.Combine(Folder("uploads"), Path.GetFileName(fileId) + ".zip");
 
         /// <summary>Puts the items of an uploaded project (a whole tree or a change set) in the tree and gives back the project with their online ids.</summary>
         internal Project Import(StoredTree tree, Project project, bool newTree)
@@ -906,10 +870,10 @@ namespace WebServiceProxies
             return project;
         }
 
-        internal string WriteProject(Project project, StoredJob job)
+        internal string WriteProject(Project project, StoredJob job, SchemaType type = SchemaType.API3)
         {
             var file = Path.Combine(Folder("files"), job.Keys[0] + ".xml");
-            DataWriterCreator.Create(SchemaType.API3).WriteData(ProvideDataCreator.Create(project, file));
+            DataWriterCreator.Create(type).WriteData(ProvideDataCreator.Create(project, file));
             return file;
         }
 

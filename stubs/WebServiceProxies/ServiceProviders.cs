@@ -22,14 +22,11 @@ namespace WebServiceProxies.API3.Exception
         public API3ResponseException(object response)
             : base(Describe(response))
         {
-            Response = response;
         }
-
-        public object Response { get; }
 
         private static string Describe(object response)
         {
-            var errors = (response as API3Response)?.Errors ?? (response as UpdateContainerResponse)?.UpdatePersonsResponse?.Errors;
+            var errors = (response as API3Response)?.Errors;
             return response == null ? "The service gave no answer" : errors?.Count > 0 ? string.Join("; ", errors.Select(e => e.Value?.Message ?? e.Key)) : "The service reported an error";
         }
     }
@@ -39,13 +36,10 @@ namespace WebServiceProxies.API3.Exception
         public API3ResponseException(TRequest request, TResponse response)
             : base(response)
         {
-            Request = request;
             Response = response;
         }
 
-        public TRequest Request { get; }
-
-        public new TResponse Response { get; }
+        public TResponse Response { get; }
     }
 }
 
@@ -128,12 +122,10 @@ namespace WebServiceProxies.API3.ServiceProvider
     /// <summary>The list and get calls: the body's type says which; an answer with errors is thrown as API3ResponseException.</summary>
     public class BaseServiceProvider<TRequest, TResponse> where TResponse : class
     {
-        private readonly IAPI3Endpoint endpoint;
         private readonly TRequest body;
 
         public BaseServiceProvider(IAPI3Endpoint endpoint, TRequest body)
         {
-            this.endpoint = endpoint;
             this.body = body;
         }
 
@@ -150,7 +142,7 @@ namespace WebServiceProxies.API3.ServiceProvider
                         case ListPersonsRequest list: return s.ListPersons(list);
                         case IOBaseRequest io: return s.ListTree(io);
                         case ListCitationRepositoriesRequest repositories: return s.ListRepositories(repositories);
-                        default: throw new NotSupportedException($"No service call {endpoint?.Url} for {typeof(TRequest).Name}");
+                        default: throw new NotSupportedException($"No service call for {typeof(TRequest).Name}");
                     }
                 });
             }
@@ -160,7 +152,7 @@ namespace WebServiceProxies.API3.ServiceProvider
             }
             catch (KeyNotFoundException e)
             {
-                response = Activator.CreateInstance(typeof(TResponse), typeof(TResponse) == typeof(GetPersonsResponse) ? new object[] { new Container() } : new object[0]) as API3Response;
+                response = (API3Response)Activator.CreateInstance(typeof(TResponse));
                 response.Errors = new Dictionary<string, ServiceError> { ["ServiceException"] = new ServiceError { Message = e.Message } };
             }
             if (response.Errors?.Count > 0)

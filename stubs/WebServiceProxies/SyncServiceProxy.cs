@@ -188,13 +188,10 @@ namespace WebServiceProxies.SyncService
         /// <summary>Starts this machine's link to the tree again from lastSync, under a new sync id.</summary>
         public Guid ResetSync(long treeId, DateTime lastSync) => OnlineStore.Use(s =>
         {
-            var tree = s.Own(treeId);
-            var machine = MyContext.Current.MachineName;
-            tree.Syncs.RemoveAll(x => string.Equals(x.MachineName, machine, StringComparison.OrdinalIgnoreCase));
-            var record = new StoredSync { SyncId = Guid.NewGuid(), MachineName = machine, LastSync = lastSync };
-            tree.Syncs.Add(record);
+            var id = Guid.NewGuid();
+            OnlineStore.Link(s.Own(treeId), id, lastSync);
             s.Save();
-            return record.SyncId;
+            return id;
         });
 
         public AuthorizationType GetUploadAuthorization() => OnlineStore.Use(s =>
@@ -215,7 +212,7 @@ namespace WebServiceProxies.SyncService
         public Guid FinalizeSyncImport(string fileId, string fileName, string projectName, string treeName, int treeRights, bool excludeInSearch) => OnlineStore.Use(s =>
         {
             var project = s.ReadUpload(fileId);
-            var tree = s.CreateTree(string.IsNullOrEmpty(treeName) ? project.Name : treeName, excludeInSearch, treeRights, s.NextStamp());
+            var tree = s.CreateTree(string.IsNullOrEmpty(treeName) ? project.Name : treeName, s.NextStamp());
             s.Save(tree);
             return s.RunJob(tree, job =>
             {
@@ -232,13 +229,9 @@ namespace WebServiceProxies.SyncService
             });
         });
 
-        public SyncStatus EndSyncImport(Guid syncId)
-        {
-            var status = CheckSyncStatus(syncId);
-            if (status.State == SyncState.Failed && OnlineStore.Use(s => s.Job(syncId)) == null)
-                status = OnlineStore.Use(s => new SyncStatus { State = SyncState.Complete, TreeId = s.Own(0).Id });
-            return status;
-        }
+        /// <summary>The import job's status; an upload made through tree requests has none, so its tree is the one it created.</summary>
+        public SyncStatus EndSyncImport(Guid syncId) => OnlineStore.Use(s => s.Job(syncId) == null && s.SyncRecord(syncId, out _) == null
+            ? new SyncStatus { State = SyncState.Complete, TreeId = s.Own(0).Id } : CheckSyncStatus(syncId));
 
         private static Guid Export(Guid syncId, bool full, bool idsOnly) => OnlineStore.Use(s =>
         {
@@ -284,22 +277,12 @@ namespace WebServiceProxies.SyncService
         {
             var tree = s.Own(treeId);
             var id = s.RunJob(tree, job => s.Export(tree, job, null, SchemaType.API3, false));
-            var machine = MyContext.Current.MachineName;
-            tree.Syncs.RemoveAll(x => string.Equals(x.MachineName, machine, StringComparison.OrdinalIgnoreCase));
-            tree.Syncs.Add(new StoredSync { SyncId = id, MachineName = machine, LastSync = tree.Modified });
+            OnlineStore.Link(tree, id, tree.Modified);
             s.Save();
             return id;
         });
 
-        public void EndSyncExport(Guid syncId) => OnlineStore.Use(s =>
-        {
-            var record = s.SyncRecord(syncId, out var tree);
-            if (record != null)
-            {
-                record.LastSync = tree.Modified;
-                s.Save();
-            }
-        });
+        public void EndSyncExport(Guid syncId) => EndIncrementalSync(syncId);
 
         /// <summary>Attaches the uploaded project's media to the tree; the job's file is the project with their online ids.</summary>
         public Guid FinalizeMediaSync(string fileId, string fileName, long treeId) => OnlineStore.Use(s =>

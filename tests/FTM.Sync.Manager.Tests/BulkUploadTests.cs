@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Globalization;
 using System.Linq;
 using FTM.Services;
@@ -14,16 +13,12 @@ namespace FTM.Sync.Manager.Tests
 {
     public class BulkUploadTests
     {
-        private static StoredTreeData Online(long treeId) => OnlineStore.Use(s => OnlineStore.Clone<StoredTreeData>(s.Data(s.Find(treeId))));
-
         private static string Id(global::Sync.ATM3.Model.Gid gid) => OnlineStore.IdOf(gid);
 
         private static SyncManager Prepared(TestEnv env, out FTM.Sync.Data.Project project)
         {
             project = SampleTree.Build(env);
-            var manager = env.Open();
-            manager.UpdateSyncState(env.ProjectId, project.Name, 2, 1033);
-            return manager;
+            return env.OpenNewSync();
         }
 
         [Fact]
@@ -50,7 +45,7 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Contains("import", progress);
                 Assert.True(progress.Count > 3);
 
-                var online = Online(state.TreeId);
+                var online = TestEnv.Online(state.TreeId);
                 var people = Enumerable.Range(1, 3).Select(p => online.Persons.Single(x => Id(x.Gid) == m.GetPersonAmtId(p))).ToList();
                 for (int p = 1; p <= 3; p++)
                 {
@@ -123,7 +118,7 @@ namespace FTM.Sync.Manager.Tests
 #pragma warning restore CS0618
 
                 Assert.Equal(SyncState.Synchronized, state.Status.State);
-                var online = Online(state.TreeId);
+                var online = TestEnv.Online(state.TreeId);
                 Assert.Equal(new[] { "John", "Mary", "Tom" }, online.Persons.Select(p => p.Names.Single().G));
                 Assert.All(online.Persons, p => Assert.True(p.Md > p.Cd && p.Events.Single().Place != null));
                 Assert.Equal(("City Archive", "Baptisms 1930"), (online.Repositories.Single().Name, online.Citations.Single().Title));
@@ -151,7 +146,7 @@ namespace FTM.Sync.Manager.Tests
 
                 Assert.Equal(SyncState.Failed, completed.Single().Status.State);
                 Assert.NotNull(m.Error);
-                Assert.Empty(Online(1).Persons);
+                Assert.Empty(TestEnv.Online(1).Persons);
                 var settings = m.GetSettings();
                 var start = DateTime.Parse(settings.StartUpdateByAncServerTime, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 var crash = DateTime.Parse(settings.CrashUpdateByAncServerTime, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
@@ -163,13 +158,7 @@ namespace FTM.Sync.Manager.Tests
         private static long TemplateRows(TestEnv env)
         {
             var tables = new[] { "Person", "Fact", "Citation", "CitationReference", "Artifact", "Repository", "Source", "Note" };
-            var sql = "SELECT " + string.Join(" + ", tables.Select(t => $"(SELECT COUNT(*) FROM Sync_{t} WHERE IsTemplate IS NOT NULL)"));
-            using (var conn = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = env.TreeFile }.ConnectionString))
-            using (var cmd = new SQLiteCommand(sql, conn))
-            {
-                conn.Open();
-                return (long)cmd.ExecuteScalar();
-            }
+            return (long)SampleTree.Sql(env, "SELECT " + string.Join(" + ", tables.Select(t => $"(SELECT COUNT(*) FROM Sync_{t} WHERE IsTemplate IS NOT NULL)")));
         }
     }
 }

@@ -27,8 +27,7 @@ namespace FTM.Sync.Manager.Tests
 
         private static SyncManager Synced(TestEnv env)
         {
-            var manager = env.Open();
-            manager.UpdateSyncState(env.ProjectId, "Smith family", 2, 1033);
+            var manager = env.OpenNewSync();
             manager.ImportRepositoryMapping(new Dictionary<string, string> { { "1", "rep1" } }, DateTime.UtcNow, DateTime.UtcNow);
             return manager;
         }

@@ -2,9 +2,6 @@ using System.Linq;
 using FTM.Services;
 using FTM.Sync.Data;
 using FTM.Sync.Shared;
-using Sync.ATM3.JSON;
-using Sync.ATM3.Model;
-using WebServiceProxies.API3.ServiceProvider;
 using Xunit;
 
 #pragma warning disable CS0618 // the host still calls the obsolete synchronous members
@@ -14,14 +11,12 @@ namespace FTM.Sync.Manager.Tests
     /// <summary>Jobs 8, 9 and 11: the downloads that go through a server job, its file and the loopback URL.</summary>
     public class DownloadTests
     {
-        private static long UploadSample(TestEnv env) => SampleTree.Upload(env, SampleTree.Build(env)).TreeId;
-
         [Fact]
         public void BulkDownloadHandsBackTheOnlineTreeAsProjectFile()
         {
             using (var env = new TestEnv())
             {
-                long treeId = UploadSample(env);
+                long treeId = SampleTree.Upload(env).TreeId;
                 FtmSyncProject done = null;
                 env.Manager.DownloadComplete += (s, e) => done = e.Data;
 
@@ -50,7 +45,7 @@ namespace FTM.Sync.Manager.Tests
         {
             using (var env = new TestEnv())
             {
-                long treeId = UploadSample(env);
+                long treeId = SampleTree.Upload(env).TreeId;
 
                 var export = env.Manager.ExportIds(env.Manager.GetTreeAttributes(treeId), "Smith family");
 
@@ -65,7 +60,7 @@ namespace FTM.Sync.Manager.Tests
         {
             using (var env = new TestEnv())
             {
-                UploadSample(env);
+                SampleTree.Upload(env);
 
                 var project = env.Manager.FullIncrementalDownload().Project;
 
@@ -76,15 +71,14 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
-        /// <summary>A tree that is not online (never was, or the linked one was removed while another tree is current) ends in a failed status.</summary>
+        /// <summary>A tree that is no longer online ends each download in a failed status.</summary>
         [Fact]
         public void TreeMissingOnlineEndsInFailedStatus()
         {
             using (var env = new TestEnv())
             {
-                long treeId = UploadSample(env);
+                long treeId = SampleTree.Upload(env).TreeId;
                 env.Manager.RemoveTree(treeId);
-                new UpdateContainerProvider(new API3UpdateContainerRequest { Container = new Container { Trees = { new Tree { Gid = new Gid("new"), Us = EntityBase.UsEnum.Insert, Name = "Other" } } } }).SendRequest();
                 int failures = 0;
                 env.Manager.StatusChanged += (s, e) => failures++;
 

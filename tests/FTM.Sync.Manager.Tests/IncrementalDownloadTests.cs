@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using FTM.Shared;
 using FTM.Sync.Data;
 using FTM.Sync.Shared;
 using FTM.Sync.Shared.API3;
-using Sync.ATM3;
 using Sync.ATM3.JSON;
 using WebServiceProxies;
 using WebServiceProxies.API3.ServiceProvider;
@@ -20,14 +18,7 @@ namespace FTM.Sync.Manager.Tests
     /// <summary>Job 10: download the online changes of an uploaded tree as a change set.</summary>
     public class IncrementalDownloadTests
     {
-        private static UpdateContainerResponse Send(Online.Container container)
-        {
-            var response = new UpdateContainerProvider(new API3UpdateContainerRequest { Container = container }).SendRequest();
-            Assert.Empty(response.Errors);
-            return response;
-        }
-
-        private static Online.Gid G(long tree, string id, string type) => GidHelper.GenerateGID(id, type, tree.ToString());
+        private static Online.Gid G(long tree, string id, string type) => OnlineStore.G(id, type, tree);
 
         private static Online.Person NewPerson(long tree, string given) => new Online.Person
         {
@@ -46,25 +37,24 @@ namespace FTM.Sync.Manager.Tests
                 string father = m.GetPersonAmtId(1), mother = m.GetPersonAmtId(2), birth = m.GetFactAmtId(SampleTree.FactClientId(1, 2)), media = project.Artifacts[0].AmtId;
                 Assert.False(string.IsNullOrEmpty(birth));
 
-                // Online: a new person, a new birth date for the father, a citation on him, a crop of his portrait, the mother deleted.
-                var sent = Send(new Online.Container
+                // Online: a new person, a new birth date for the father, a citation on him, the mother deleted, a crop of his portrait.
+                var sent = TestEnv.Send(new Online.Container
                 {
                     Persons =
                     {
                         NewPerson(tree, "Anne"),
                         new Online.Person { Gid = G(tree, father, OnlineStore.PersonType), Us = Us.NoAction,
-                            Events = { new Online.ModelEvent { Id = birth, Us = Us.E, T = "Birth", Date = "5 May 1901", Place = "Boston", Preferred = true } } }
+                            Events = { new Online.ModelEvent { Id = birth, Us = Us.E, T = "Birth", Date = "5 May 1901", Place = "Boston", Preferred = true } } },
+                        new Online.Person { Gid = G(tree, mother, OnlineStore.PersonType), Us = Us.D }
                     },
                     Citations = { new Online.Citation { Gid = G(tree, "c", OnlineStore.CitationType), Us = Us.Insert, Title = "Census 1910",
                         Links = { new Online.PersonLink { PersonGid = G(tree, father, OnlineStore.PersonType) } } } }
                 });
-                string citation = GidHelper.GetIdentifier(sent.AddCitationsResponse.GidMap[G(tree, "c", OnlineStore.CitationType).V]);
+                string citation = OnlineStore.IdOf(sent.AddCitationsResponse.GidMap[G(tree, "c", OnlineStore.CitationType).V]);
                 var writer = new AP3TreesDataWriter(SchemaType.ProjectPackage);
                 writer.SetTreeID(tree);
                 foreach (var request in writer.UpdateOrCreateCrops(new List<CropRect> { new CropRect { AmtId = father, AmtPreferredMediaId = media, X = 1, Y = 2, Width = 30, Height = 40 } }))
                     Assert.Empty(new CreateMediaTagsServiceProvider(request).SendRequest().Errors);
-                var deleted = new DeletePersonsServiceProvider { PersonsRequest = new API3DeletePersonsRequest { PersonGids = { new Online.MemberTreePersonGid(G(tree, mother, OnlineStore.PersonType).V) } } };
-                Assert.Empty(deleted.SendRequest().Errors);
 
                 var set = m.IncrementalDownload(m.GetTreeAttributes(tree, true)).Project;
 
@@ -95,9 +85,9 @@ namespace FTM.Sync.Manager.Tests
         {
             using (var env = new TestEnv())
             {
-                long tree = SampleTree.Upload(env, SampleTree.Build(env)).TreeId;
+                long tree = SampleTree.Upload(env).TreeId;
                 var m = env.Manager;
-                Send(new Online.Container { Persons = { NewPerson(tree, "Anne") } });
+                TestEnv.Send(new Online.Container { Persons = { NewPerson(tree, "Anne") } });
                 var first = m.IncrementalDownload(m.GetTreeAttributes(tree, true)).Project;
                 Assert.NotEmpty(first.People);
                 m.ImportOnlineDataComplete(first.ProjectModificationDate);
@@ -124,7 +114,7 @@ namespace FTM.Sync.Manager.Tests
         {
             using (var env = new TestEnv())
             {
-                long tree = SampleTree.Upload(env, SampleTree.Build(env)).TreeId;
+                long tree = SampleTree.Upload(env).TreeId;
                 var m = env.Manager;
                 string session = m.GetSettings().FTMSyncID, father = m.GetPersonAmtId(1);
                 SampleTree.Sql(env, "INSERT INTO Source (ID, MasterSourceID) VALUES (2, 1), (6, 1); INSERT INTO Fact (ID, PersonID) VALUES (10, 1), (11, 1);");
@@ -138,7 +128,7 @@ namespace FTM.Sync.Manager.Tests
                     var writer = new AP3TreesDataWriter(SchemaType.ProjectPackage);
                     writer.SetTreeID(tree);
                     var pair = writer.IncrementCreatePersonCitations(new List<Person> { person }, new Dictionary<string, string>(), new Dictionary<string, string>(), new Dictionary<string, string>(), owner);
-                    citations[id] = GidHelper.GetIdentifier(Send(pair.Dummy.Container).AddCitationsResponse.GidMap.Values.Single());
+                    citations[id] = OnlineStore.IdOf(TestEnv.Send(pair.Dummy.Container).AddCitationsResponse.GidMap.Values.Single());
                 }
 
                 var withFacts = Father();
@@ -150,16 +140,10 @@ namespace FTM.Sync.Manager.Tests
                 var personMap = new Dictionary<string, string>();
                 var followUps = new List<API3UpdateContainerRequest>();
                 var main = factWriter.GetPersonsRequestContainerList(new List<Person> { withFacts }, ref shared, ref personMap, ref followUps, true, session, out _, null, 0, 1).Single();
-                var facts = Send(main.Container).UpdatePersonsResponse.AttributeIdMap;
+                var facts = TestEnv.Send(main.Container).UpdatePersonsResponse.AttributeIdMap;
                 m.ImportPersonAndFactMapping(personMap, new Dictionary<string, string> { ["10_1"] = facts["10_1"] }, DateTime.UtcNow, DateTime.UtcNow);
 
-                FtmSyncProject result = null;
-                using (var done = new ManualResetEventSlim())
-                {
-                    m.DownloadComplete += (s, e) => { result = e.Data; done.Set(); };
-                    m.InitiateIncrementalDownload(m.GetTreeAttributes(tree, true), null, null, env.TreeData);
-                    Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
-                }
+                var result = TestEnv.Await<FtmSyncProject>(h => m.DownloadComplete += h, () => m.InitiateIncrementalDownload(m.GetTreeAttributes(tree, true), null, null, env.TreeData));
 
                 Assert.Null(m.Error);
                 var queued = m.InstumentalDeleteMaps;

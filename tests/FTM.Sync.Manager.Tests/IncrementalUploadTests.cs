@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using FTM.Services;
 using FTM.Shared;
 using FTM.Sync.Data;
 using FTM.Sync.Shared;
 using WebServiceProxies;
 using Xunit;
+using Online = Sync.ATM3.Model;
 
 namespace FTM.Sync.Manager.Tests
 {
@@ -18,7 +18,7 @@ namespace FTM.Sync.Manager.Tests
         private static Project Uploaded(TestEnv env)
         {
             var project = SampleTree.Build(env);
-            Assert.Equal(SyncState.Synchronized, SampleTree.Upload(env, project).Status.State);
+            SampleTree.Upload(env, project);
             return project;
         }
 
@@ -54,21 +54,9 @@ namespace FTM.Sync.Manager.Tests
             return project;
         }
 
-        /// <summary>Starts a background job and waits (bounded) for the manager's event that reports its end.</summary>
-        private static T Await<T>(Action<EventHandler<EventArgs<T>>> subscribe, Action start)
-        {
-            var done = new TaskCompletionSource<T>();
-            subscribe((o, e) => done.TrySetResult(e.Data));
-            start();
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "the job did not report its end");
-            return done.Task.Result;
-        }
-
-        private static StoredTreeData Online(long treeId) => OnlineStore.Use(s => OnlineStore.Clone<StoredTreeData>(s.Data(s.Find(treeId))));
-
         private static StoredTree Tree(long treeId) => OnlineStore.Use(s => OnlineStore.Clone<StoredTree>(s.Find(treeId)));
 
-        private static global::Sync.ATM3.Model.Person OnlinePerson(StoredTreeData d, string amtId) => d.Persons.Single(p => OnlineStore.IdOf(p.Gid) == amtId);
+        private static Online.Person OnlinePerson(StoredTreeData d, string amtId) => d.Persons.Single(p => OnlineStore.IdOf(p.Gid) == amtId);
 
         [Fact]
         public void IncrementalUploadSendsChangeSetMapsNewItemsAndEnds()
@@ -78,7 +66,7 @@ namespace FTM.Sync.Manager.Tests
                 Uploaded(env);
                 var m = env.Manager;
                 var changes = Changes(env, out var files);
-                var state = Await<FtmSyncState>(h => m.UploadComplete += h, () =>
+                var state = TestEnv.Await<FtmSyncState>(h => m.UploadComplete += h, () =>
                 {
                     m.PrepareIncrementalUpload(changes, null, files);
                     m.StartIncrementalUpload();
@@ -86,7 +74,7 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Null(m.Error);
                 Assert.Equal(SyncState.Synchronized, state.Status.State);
 
-                var online = Online(state.TreeId);
+                var online = TestEnv.Online(state.TreeId);
                 var ann = OnlinePerson(online, m.GetPersonAmtId(4));
                 Assert.Equal("Ann", ann.Names.Single().G);
                 Assert.Equal(m.GetFactAmtId("10_4"), ann.Names.Single().Id);
@@ -117,15 +105,12 @@ namespace FTM.Sync.Manager.Tests
             {
                 Uploaded(env);
                 var m = env.Manager;
-                var gone = global::Sync.ATM3.GidHelper.GenerateGID(m.GetPersonAmtId(3), "1030", m.GetCurrentState().TreeId.ToString());
-                new WebServiceProxies.API3.ServiceProvider.DeletePersonsServiceProvider
-                {
-                    PersonsRequest = new global::Sync.ATM3.JSON.API3DeletePersonsRequest { PersonGids = { new global::Sync.ATM3.Model.MemberTreePersonGid(gone.V) } }
-                }.SendRequest();
+                var gone = OnlineStore.G(m.GetPersonAmtId(3), OnlineStore.PersonType, m.GetCurrentState().TreeId);
+                TestEnv.Send(new Online.Container { Persons = { new Online.Person { Gid = gone, Us = Online.EntityBase.UsEnum.D } } });
                 FtmSyncStatus reported = null;
                 m.StatusChanged += (o, e) => reported = e.Data;
 
-                var state = Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalUpload(Changes(env, out _), null));
+                var state = TestEnv.Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalUpload(Changes(env, out _), null));
                 Assert.Equal(SyncState.Failed, state.Status.State);
                 Assert.NotNull(m.Error);
                 Assert.NotNull(reported);
@@ -144,10 +129,10 @@ namespace FTM.Sync.Manager.Tests
                 Uploaded(env);
                 var m = env.Manager;
                 var before = m.GetCurrentState();
-                var state = Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalValidateUpload(Changes(env, out _)));
+                var state = TestEnv.Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalValidateUpload(Changes(env, out _)));
                 Assert.Null(m.Error);
                 Assert.Equal(SyncType.ValidateIncrementalUpload, state.TaskType);
-                Assert.Equal("Ann", OnlinePerson(Online(state.TreeId), m.GetPersonAmtId(4)).Names.Single().G);
+                Assert.Equal("Ann", OnlinePerson(TestEnv.Online(state.TreeId), m.GetPersonAmtId(4)).Names.Single().G);
                 var after = m.GetCurrentState();
                 Assert.True(Tree(state.TreeId).Modified > before.TreeModified);
                 Assert.Equal((before.TreeModified, before.LastSync, before.TaskType), (after.TreeModified, after.LastSync, after.TaskType));
@@ -162,16 +147,16 @@ namespace FTM.Sync.Manager.Tests
                 var project = SampleTree.Build(env);
                 var image = Path.Combine(env.Root, "photo.png");
                 File.Move(image, image + ".away");
-                Assert.Equal(SyncState.Synchronized, SampleTree.Upload(env, project).Status.State);
+                SampleTree.Upload(env, project);
                 var m = env.Manager;
                 Assert.Null(m.GetArtifactAmtIdByFtmId(SampleTree.MediaId));
                 File.Move(image + ".away", image);
 
-                var result = Await<FtmSyncProject>(h => m.MediaUploaded += h, () => m.InitiateMediaUpload(project));
+                var result = TestEnv.Await<FtmSyncProject>(h => m.MediaUploaded += h, () => m.InitiateMediaUpload(project));
                 Assert.Null(m.Error);
                 Assert.Equal(SyncState.Synchronized, result.SyncState.Status.State);
                 var amtId = m.GetArtifactAmtIdByFtmId(SampleTree.MediaId);
-                var media = Online(result.SyncState.TreeId).Media.Single();
+                var media = TestEnv.Online(result.SyncState.TreeId).Media.Single();
                 Assert.Equal((amtId, "Portrait"), (media.Mid, media.Caption));
                 Assert.Equal(m.GetPersonAmtId(1), OnlineStore.IdOf(media.Links.Single().PersonGid));
 
@@ -179,7 +164,7 @@ namespace FTM.Sync.Manager.Tests
                 settings.TemporaryImageMediaID = amtId;
                 m.SetSetting(settings);
                 Assert.True(m.MediaAPI3UploadRemoveTempMedia(project, amtId));
-                Assert.Empty(Online(result.SyncState.TreeId).Media);
+                Assert.Empty(TestEnv.Online(result.SyncState.TreeId).Media);
                 Assert.Empty(m.GetSettings().TemporaryImageMediaID);
             }
         }
@@ -197,12 +182,12 @@ namespace FTM.Sync.Manager.Tests
                 artifact.Operation = OperationType.AddNew;
                 var state = m.MediaUpload(project);
                 Assert.Equal(SyncState.Synchronized, state.Status.State);
-                var media = Online(state.TreeId).Media.Single();
+                var media = TestEnv.Online(state.TreeId).Media.Single();
                 Assert.Equal(("Portrait, 1920", m.GetPersonAmtId(1)), (media.Caption, OnlineStore.IdOf(media.Links.Single().PersonGid)));
 
                 artifact.Operation = OperationType.DeleteOnServer;
                 Assert.Equal(SyncState.Synchronized, m.MediaUpload(project).Status.State);
-                Assert.Empty(Online(state.TreeId).Media);
+                Assert.Empty(TestEnv.Online(state.TreeId).Media);
             }
         }
     }

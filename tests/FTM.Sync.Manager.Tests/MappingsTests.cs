@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using FTM.Sync.Data;
@@ -99,8 +98,7 @@ namespace FTM.Sync.Manager.Tests
             {
                 var manager = Imported(env, out _);
                 manager.UpdateSyncState(env.ProjectId, "Smith family", 2, 1033);
-                using (var conn = new SQLiteConnection("Data Source=" + env.TreeFile))
-                using (var cmd = new SQLiteCommand("DELETE FROM Fact WHERE ID = 7", conn)) { conn.Open(); cmd.ExecuteNonQuery(); }
+                SampleTree.Sql(env, "DELETE FROM Fact WHERE ID = 7");
                 var child = OnlineChild(Mod);
                 var father = Online("p1", Mod);
                 father.Artifacts.Add(new ArtifactReference { AmtId = "m1", Operation = Mod, PersonReferences = { new PersonReference { AmtId = "p1", Operation = Mod } } });

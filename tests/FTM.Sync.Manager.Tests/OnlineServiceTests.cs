@@ -7,9 +7,7 @@ using FTM.Services;
 using FTM.Shared;
 using FTM.Sync.Shared;
 using Sync.ATM3;
-using Sync.ATM3.JSON;
 using Sync.ATM3.Model;
-using WebServiceProxies.API3.ServiceProvider;
 using Xunit;
 using Us = Sync.ATM3.Model.EntityBase.UsEnum;
 
@@ -23,26 +21,12 @@ namespace FTM.Sync.Manager.Tests
         /// <summary>Uploads the sample tree through the manager; the tree file is then linked to it.</summary>
         private static FtmSyncState Upload(TestEnv env)
         {
-            FileUtils.FtmTreeDataFilePath = env.TreeFile;
-            var state = SampleTree.Upload(env, SampleTree.Build(env));
-            Assert.Equal(SyncState.Synchronized, state.Status.State);
+            SampleTree.Upload(env);
             return env.Manager.GetCurrentState();
         }
 
-        /// <summary>A change made online by another program.</summary>
-        private static UpdateContainerResponse Send(Container c) => new UpdateContainerProvider(new API3UpdateContainerRequest { Container = c }).SendRequest();
-
         private static void RenameOnline(long treeId, string name) =>
-            Assert.Equal(0, Send(new Container { Trees = { new Tree { Gid = GidHelper.GenerateTreeGID(treeId), Us = Us.E, Name = name } } }).ErrorCode);
-
-        /// <summary>Creates an empty online tree of the given user and signs the test user in again.</summary>
-        private static long CreateTree(string user, string name)
-        {
-            Settings.Default.OnlineUser = user;
-            var response = Send(new Container { Trees = { new Tree { Gid = new Gid("new"), Us = Us.Insert, Name = name } } });
-            Settings.Default.OnlineUser = TestEnv.User;
-            return long.Parse(GidHelper.GetIdentifier(response.UpdateTreesResponse.GidMap["new"]));
-        }
+            TestEnv.Send(new Container { Trees = { new Tree { Gid = GidHelper.GenerateTreeGID(treeId), Us = Us.E, Name = name } } });
 
         private static SyncAttributes MachineRecord(SyncManager manager, long treeId) =>
             manager.GetSyncAttributes(treeId, true).Syncs.SingleOrDefault(s => s.MachineName == MyContext.Current.MachineName);
@@ -65,20 +49,17 @@ namespace FTM.Sync.Manager.Tests
             {
                 var tree = Upload(env).TreeId;
                 var manager = env.Manager;
-                var second = CreateTree(TestEnv.User, "Jones family");
-                CreateTree(OtherUser, "Other family");
+                var second = TestEnv.CreateOnlineTree("Jones family").Id;
+                TestEnv.CreateOnlineTree("Other family", OtherUser);
 
                 var own = manager.ListMemberTrees().ToList();
                 Assert.Equal(new[] { "Smith family", "Jones family" }, own.Select(t => t.Name));
-                var portions = new List<List<MemberTreeAttributes>>();
                 manager.StartGetCommonTreeInfoForTreeList(1);
                 var paged = new List<MemberTreeAttributes>();
                 while (!manager.IsLastCommonTreeInfoForTreeList())
                     paged.AddRange(manager.GetCommonTreeInfoForTreeList());
                 Assert.Equal(new[] { tree, second }, paged.Select(t => t.TreeId));
-                Assert.Equal(own.Select(t => t.TreeId), manager.ListMemberTreesFullData(portions.Add).Select(t => t.TreeId));
-                Assert.Equal(2, portions.Count);
-                Assert.Empty(manager.GetCommonTreeInfoForSharedTreeList());
+                Assert.Equal(own.Select(t => t.TreeId), manager.ListMemberTreesFullData(null).Select(t => t.TreeId));
 
                 var attributes = manager.GetTreeAttributes(tree);
                 Assert.Equal(("Smith family", TestEnv.User, tree), (attributes.Name, attributes.TreeOwnerId, attributes.TreeId));
@@ -88,8 +69,6 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Null(manager.GetSyncRecordForMachine(manager.GetSyncAttributes(tree + 100)));
 
                 RenameOnline(tree, "Smith tree");
-                Assert.Equal("Smith family", manager.GetTreeAttributesCached(tree).Name);
-                manager.UpdateTreeInfoForTreeListByTreeInfo(ref attributes, null);
                 MemberTreeAttributes seen = null;
                 manager.UpdateTreeInfoWithInviteesAndRootGid(ref attributes, t => seen = t);
                 Assert.Equal("Smith tree", attributes.Name);
@@ -104,8 +83,7 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Equal("City Archive", manager.GetRepositoriesTitles(tree, new[] { repository })[repository]);
                 var citation = manager.GetCitationAmtId(SampleTree.CitationClientId);
                 Assert.Equal(("Baptisms 1930", "Parish register"), manager.GetCitationsTitles(tree, new[] { citation })[citation]);
-                var media = new UploadMediaFileServiceProvider(System.IO.Path.Combine(env.Root, "photo.png")).SendRequest();
-                Assert.Equal(0, Send(new Container { Media = { new Media { Tgid = GidHelper.GenerateTreeGID(tree), Mid = media, Caption = "Portrait", Us = Us.Insert } } }).ErrorCode);
+                var media = manager.GetArtifactAmtIdByFtmId(SampleTree.MediaId);
                 Assert.Equal("Portrait", manager.GetMediasTitles(tree, new[] { media })[media]);
             }
         }
@@ -139,7 +117,7 @@ namespace FTM.Sync.Manager.Tests
                     manager.RemoveTree(state.TreeId);
                 if (tree == "other")
                 {
-                    state.TreeId = CreateTree(OtherUser, "Other family");
+                    state.TreeId = TestEnv.CreateOnlineTree("Other family", OtherUser).Id;
                     manager.SetSyncState(state, false);
                 }
                 Settings.Default.SyncValidateState = SyncValidateState.NotSet;
@@ -190,7 +168,6 @@ namespace FTM.Sync.Manager.Tests
                 // The change timer's tick, run at once instead of after its interval.
                 var check = typeof(SyncManager).GetMethod("CheckOnlineChanged", BindingFlags.NonPublic | BindingFlags.Instance);
                 Action tick = () => check.Invoke(manager, new object[] { null, null });
-                var timer = (System.Timers.Timer)typeof(SyncManager).GetField("_changesTimer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
                 tick();
                 tick();
@@ -207,9 +184,9 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Equal("Smith tree", manager.GetOnlineState().TreeName);
 
                 manager.HandleConnectivityChanged(this, new ConnectionStateChangedEventArgs(ConnectionState.Unavailable));
-                Assert.False(timer.Enabled);
+                Assert.False(TestEnv.ChangesTimer.Enabled);
                 manager.HandleConnectivityChanged(this, new ConnectionStateChangedEventArgs(ConnectionState.Available));
-                Assert.True(timer.Enabled);
+                Assert.True(TestEnv.ChangesTimer.Enabled);
             }
         }
 

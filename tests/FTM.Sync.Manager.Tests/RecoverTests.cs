@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using FTM.Shared;
-using Sync.ATM3;
-using Sync.ATM3.JSON;
 using Sync.ATM3.Model;
 using WebServiceProxies;
-using WebServiceProxies.API3.ServiceProvider;
 using Xunit;
 using Us = Sync.ATM3.Model.EntityBase.UsEnum;
 
@@ -15,14 +12,14 @@ namespace FTM.Sync.Manager.Tests
     public class RecoverTests
     {
         /// <summary>Every person (its facts and links), citation, source and repository of the online tree, by online id.</summary>
-        private static string Online(long treeId) => OnlineStore.Use(s =>
+        private static string Online(long treeId)
         {
-            var d = s.Data(s.Find(treeId));
+            var d = TestEnv.Online(treeId);
             return string.Join("\n", d.Persons.Select(p => "P" + OnlineStore.IdOf(p.Gid) + ":" + string.Join(",", p.Names.Select(f => "n" + f.Id)
                     .Concat(p.Genders.Select(f => "g" + f.Id)).Concat(p.Events.Select(f => "e" + f.Id)).Concat(p.Family.Select(f => OnlineStore.IdOf(f.Tgid) + f.T))))
                 .Concat(d.Citations.Select(c => "C" + OnlineStore.IdOf(c.Gid))).Concat(d.Sources.Select(c => "S" + OnlineStore.IdOf(c.Gid)))
                 .Concat(d.Repositories.Select(c => "R" + OnlineStore.IdOf(c.Gid))));
-        });
+        }
 
         /// <summary>
         /// Writes online, as an upload cut off before it mapped them would, unmapped items: a person, a name on a mapped
@@ -30,8 +27,8 @@ namespace FTM.Sync.Manager.Tests
         /// </summary>
         private static DateTime WriteUnmapped(SyncManager m, long tree)
         {
-            Gid G(string id, string type) => GidHelper.GenerateGID(id, type, tree.ToString());
-            var provider = new UpdateContainerProvider(new API3UpdateContainerRequest { Container = new Container
+            Gid G(string id, string type) => OnlineStore.G(id, type, tree);
+            return TestEnv.Send(new Container
             {
                 Repositories = { new CitationRepository { Gid = G("r", OnlineStore.RepositoryType), Us = Us.Insert, Name = "Archive" } },
                 Sources = { new CitationSource { Gid = G("s", OnlineStore.SourceType), Us = Us.Insert, Title = "Census" } },
@@ -43,9 +40,7 @@ namespace FTM.Sync.Manager.Tests
                     new Person { Gid = G(m.GetPersonAmtId(3), OnlineStore.PersonType), Us = Us.E,
                         Family = { new FamilyRelation { Tgid = G(m.GetPersonAmtId(2), OnlineStore.PersonType), T = FamilyRelation.TEnum.FOSTER, Us = Us.Insert } } },
                 },
-            } });
-            Assert.Empty(provider.SendRequest().Errors);
-            return provider.ServerDateTime.Value;
+            }).ServerDateTime.Value;
         }
 
         /// <summary>Sets the markers as a failed upload of a new tree leaves them: its start (the state's 1970 time) and the crash time.</summary>
@@ -69,7 +64,7 @@ namespace FTM.Sync.Manager.Tests
         {
             using (var env = new TestEnv())
             {
-                var tree = SampleTree.Upload(env, SampleTree.Build(env)).TreeId;
+                var tree = SampleTree.Upload(env).TreeId;
                 var m = env.Manager;
                 var mapped = Online(tree);
                 SetMarkers(m, WriteUnmapped(m, tree));
@@ -88,7 +83,7 @@ namespace FTM.Sync.Manager.Tests
         {
             using (var env = new TestEnv())
             {
-                var tree = SampleTree.Upload(env, SampleTree.Build(env)).TreeId;
+                var tree = SampleTree.Upload(env).TreeId;
                 var m = env.Manager;
                 var crash = DateTime.UtcNow;
                 WriteUnmapped(m, tree);

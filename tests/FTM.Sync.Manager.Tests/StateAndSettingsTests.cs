@@ -1,13 +1,10 @@
 using System;
 using System.Configuration;
-using System.Data.SQLite;
 using System.IO;
-using System.Reflection;
 using System.Text.Json;
 using FTM.Services;
 using FTM.Shared;
 using FTM.Sync.Shared;
-using WebServiceProxies;
 using Xunit;
 
 namespace FTM.Sync.Manager.Tests
@@ -29,13 +26,13 @@ namespace FTM.Sync.Manager.Tests
                     Assert.False(manager.DeleteFiles);
                     Assert.True(manager.IsSyncAvailable);
                     Assert.Same(manager, SyncManager.Instance);
-                    Assert.True(ChangesTimer()?.Enabled);
+                    Assert.True(TestEnv.ChangesTimer?.Enabled);
 
                     manager.Dispose();
 
                     Assert.False(manager.IsSyncDataBaseExists());
                     Assert.Null(manager.Service);
-                    Assert.Null(ChangesTimer());
+                    Assert.Null(TestEnv.ChangesTimer);
                     Assert.Null(SyncManager.Instance);
                 }
             }, ("ValidateSyncData", "true"), ("DeleteTempFiles", "False"));
@@ -64,7 +61,7 @@ namespace FTM.Sync.Manager.Tests
                 Assert.True(manager.IsSyncDataBaseExists());
                 Assert.Contains(env.TreeFile, manager.GetConnectionString());
 
-                var tree = OnlineTree("Smith");
+                var tree = TestEnv.CreateOnlineTree("Smith");
                 var state = new FtmSyncState { FtmId = env.ProjectId, SyncId = tree.Syncs[0].SyncId, TreeId = tree.Id, TreeName = "Smith", TaskType = SyncType.Upload };
                 manager.SetSyncState(state);
                 using (var incremental = new SyncProjects(false))
@@ -88,7 +85,7 @@ namespace FTM.Sync.Manager.Tests
                     manager.DeleteDatabase(env.TreeFile, state, false);
 
                 Assert.False(manager.IsSyncDataBaseExists());
-                Assert.Equal(0, SyncTableCount(env.TreeFile));
+                Assert.Equal(0, SyncTableCount(env));
                 Assert.Null(SyncManager.GetCurrentState(env.TreeFile, false));
                 Assert.Equal(SyncValidateState.Unknown, Settings.Default.SyncValidateState);
                 var attributes = manager.GetSyncAttributes(tree.Id, true);
@@ -104,7 +101,7 @@ namespace FTM.Sync.Manager.Tests
                 env.Open();
                 manager.CloseDatabase();
                 SyncManager.RemoveSyncTables(env.TreeFile);
-                Assert.Equal(0, SyncTableCount(env.TreeFile));
+                Assert.Equal(0, SyncTableCount(env));
             }
         }
 
@@ -116,7 +113,7 @@ namespace FTM.Sync.Manager.Tests
                 var manager = env.Open(false);
 
                 Assert.False(manager.IsSyncDataBaseExists());
-                Assert.Equal(0, SyncTableCount(env.TreeFile));
+                Assert.Equal(0, SyncTableCount(env));
                 Assert.Null(manager.GetCurrentState());
                 Assert.Null(SyncManager.GetCurrentState(env.TreeFile, false));
                 Assert.True(File.Exists(env.TreeFile));
@@ -142,7 +139,7 @@ namespace FTM.Sync.Manager.Tests
                 Assert.True(state.IsSyncing);
                 Assert.Equal(1033, state.LocaleId);
 
-                var tree = OnlineTree("Smith");
+                var tree = TestEnv.CreateOnlineTree("Smith");
                 manager.SetSyncState(new FtmSyncState { FtmId = env.ProjectId, TreeId = tree.Id, TreeName = "Smith online", TreeRights = 2, LocaleId = 1033, TreeModified = Modified, LastSync = Modified, TaskType = SyncType.Download });
                 state = manager.GetCurrentState();
                 Assert.Equal((tree.Id, "Smith online", Modified, false), (state.TreeId, state.TreeName, state.TreeModified, state.IsSyncing));
@@ -224,22 +221,14 @@ namespace FTM.Sync.Manager.Tests
                 manager.SetSetting(all);
                 Assert.Equal(JsonSerializer.Serialize(all), JsonSerializer.Serialize(manager.GetSettings()));
 
-                FileUtils.FtmTreeDataFilePath = env.TreeFile;
-                try
-                {
-                    manager.SetEditLockState(new SyncEditLockState { MostRecenbtVersionMachine = Environment.MachineName, MostRecentVersionFilePath = env.TreeFile.ToUpperInvariant() });
-                    var lockState = manager.GetEditLockState(0);
-                    Assert.True(lockState.IsSameMachine && lockState.IsMostRecentVersion);
-                    manager.SetEditLockState(new SyncEditLockState { MostRecenbtVersionMachine = "other-machine", MostRecentVersionFilePath = env.TreeFile });
-                    lockState = manager.GetEditLockState(0);
-                    Assert.False(lockState.IsSameMachine || lockState.IsMostRecentVersion);
-                    Assert.Equal(("other-machine", env.TreeFile), (lockState.MostRecenbtVersionMachine, lockState.MostRecentVersionFilePath));
-                    Assert.Equal("g", manager.GetSettings().FTMSyncID);
-                }
-                finally
-                {
-                    FileUtils.FtmTreeDataFilePath = null;
-                }
+                manager.SetEditLockState(new SyncEditLockState { MostRecenbtVersionMachine = Environment.MachineName, MostRecentVersionFilePath = env.TreeFile.ToUpperInvariant() });
+                var lockState = manager.GetEditLockState(0);
+                Assert.True(lockState.IsSameMachine && lockState.IsMostRecentVersion);
+                manager.SetEditLockState(new SyncEditLockState { MostRecenbtVersionMachine = "other-machine", MostRecentVersionFilePath = env.TreeFile });
+                lockState = manager.GetEditLockState(0);
+                Assert.False(lockState.IsSameMachine || lockState.IsMostRecentVersion);
+                Assert.Equal(("other-machine", env.TreeFile), (lockState.MostRecenbtVersionMachine, lockState.MostRecentVersionFilePath));
+                Assert.Equal("g", manager.GetSettings().FTMSyncID);
 
                 Assert.False(manager.IsMediaUnsupported(7));
                 manager.IgnoreUnsupportedMedia(7);
@@ -250,26 +239,7 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
-        private static StoredTree OnlineTree(string name) => OnlineStore.Use(s =>
-        {
-            var tree = s.CreateTree(name, false, 0, s.NextStamp());
-            s.Save(tree);
-            return tree;
-        });
-
-        private static System.Timers.Timer ChangesTimer() =>
-            (System.Timers.Timer)typeof(SyncManager).GetField("_changesTimer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-
-        private static long SyncTableCount(string file)
-        {
-            using (var connection = new SQLiteConnection(SyncDbUtil.CreateConnectionString(file).ConnectionString))
-            using (var cmd = connection.CreateCommand())
-            {
-                connection.Open();
-                cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name LIKE 'Sync$_%' ESCAPE '$'";
-                return (long)cmd.ExecuteScalar();
-            }
-        }
+        private static long SyncTableCount(TestEnv env) => (long)SampleTree.Sql(env, "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name LIKE 'Sync$_%' ESCAPE '$'");
 
         /// <summary>Runs the body with the app settings set in the test host's configuration file, then puts the file back.</summary>
         private static void WithAppSettings(Action body, params (string Key, string Value)[] values)
