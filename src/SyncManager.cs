@@ -299,9 +299,9 @@ namespace FTM.Sync.Manager
                 MediaSyncLog.Close();
                 CloseDatabase();
                 UninitializeService();
-                UninitializeTimers();
                 if(!_isAlternateSyncManager)
                 {
+                    UninitializeTimers();
                     Instance = null;
                 }
             }

@@ -40,6 +40,7 @@ namespace WebServiceProxies
         public string RootPerson;
         public DateTime Modified;
         public List<StoredSync> Syncs = new List<StoredSync>();
+        public List<string> SharedWith = new List<string>();
     }
 
     internal sealed class StoredJob
@@ -143,6 +144,8 @@ namespace WebServiceProxies
         internal T CheckUser<T>(T value) => User != null ? value : default;
 
         internal IEnumerable<StoredTree> OwnTrees => index.Trees.Where(t => IsOwner(t));
+
+        internal IEnumerable<StoredTree> SharedTrees => index.Trees.Where(t => !IsOwner(t) && t.SharedWith.Contains(User, StringComparer.OrdinalIgnoreCase));
 
         internal DateTime Now => DateTime.UtcNow > index.LastStamp ? DateTime.UtcNow : index.LastStamp;
 

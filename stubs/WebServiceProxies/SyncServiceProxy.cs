@@ -179,7 +179,9 @@ namespace WebServiceProxies.SyncService
 
         public bool UnlinkTrees(string projectName, string treeName, bool deleteOnline) => OnlineStore.Use(s =>
         {
-            var tree = s.OwnTrees.FirstOrDefault(t => t.Name == treeName);
+            // Of the user's trees of that name, the one this machine synced last (the first of them when none is linked here).
+            var tree = s.OwnTrees.Where(t => t.Name == treeName).OrderByDescending(t => t.Syncs
+                .Where(x => string.Equals(x.MachineName, MyContext.Current.MachineName, StringComparison.OrdinalIgnoreCase)).Max(x => (DateTime?)x.LastSync)).FirstOrDefault();
             if (tree != null && deleteOnline)
                 s.RemoveTree(tree);
             return tree != null;
@@ -318,8 +320,8 @@ namespace WebServiceProxies.SyncService
             return page;
         }
 
-        /// <summary>The store keeps no sharing between users, so no tree is shared with this one.</summary>
-        public List<MemberTreeAttributes> GetCommonTreeInfoForSharedTreeList() => new List<MemberTreeAttributes>();
+        /// <summary>The trees of other owners that are shared with this user.</summary>
+        public List<MemberTreeAttributes> GetCommonTreeInfoForSharedTreeList() => OnlineStore.Use(s => s.SharedTrees.Select(Attributes).ToList());
 
         public bool IsLastCommonTreeInfoForTreeList() => pagePosition >= pageTotal;
 

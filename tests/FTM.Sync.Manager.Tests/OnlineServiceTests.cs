@@ -8,6 +8,7 @@ using FTM.Shared;
 using FTM.Sync.Shared;
 using Sync.ATM3;
 using Sync.ATM3.Model;
+using WebServiceProxies;
 using Xunit;
 using Us = Sync.ATM3.Model.EntityBase.UsEnum;
 
@@ -51,6 +52,9 @@ namespace FTM.Sync.Manager.Tests
                 var manager = env.Manager;
                 var second = TestEnv.CreateOnlineTree("Jones family").Id;
                 TestEnv.CreateOnlineTree("Other family", OtherUser);
+                var shared = TestEnv.CreateOnlineTree("Shared family", OtherUser).Id;
+                OnlineStore.Use(s => { s.Find(shared).SharedWith.Add(TestEnv.User); s.Save(); });
+                Assert.Equal(new[] { shared }, manager.GetCommonTreeInfoForSharedTreeList().Select(t => t.TreeId));
 
                 var own = manager.ListMemberTrees().ToList();
                 Assert.Equal(new[] { "Smith family", "Jones family" }, own.Select(t => t.Name));
@@ -183,6 +187,7 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Equal("Smith tree", raised[1].TreeName);
                 Assert.Equal("Smith tree", manager.GetOnlineState().TreeName);
 
+                new SyncManager(true).Dispose();
                 manager.HandleConnectivityChanged(this, new ConnectionStateChangedEventArgs(ConnectionState.Unavailable));
                 Assert.False(TestEnv.ChangesTimer.Enabled);
                 manager.HandleConnectivityChanged(this, new ConnectionStateChangedEventArgs(ConnectionState.Available));
@@ -254,6 +259,21 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Equal(new DateTime(1970, 1, 1), changed.TreeModified);
 
                 Assert.False(manager.UnlinkTrees(new FtmSyncState { TreeName = "No such tree" }, "Smith family"));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UnlinkDeletesTheSameNamedTreeThisMachineSyncedLast(bool byAttributes)
+        {
+            using (var env = new TestEnv())
+            {
+                var older = TestEnv.CreateOnlineTree("Smith family").Id;
+                var state = Upload(env);
+                var manager = env.Manager;
+                Assert.True(byAttributes ? manager.UnlinkTree(manager.GetTreeAttributes(state.TreeId, true), deleteOnline: true) : manager.UnlinkTrees(state, null, true));
+                Assert.Equal(new[] { older }, manager.ListMemberTrees().Select(t => t.TreeId));
             }
         }
 
