@@ -51,6 +51,7 @@ namespace FTM.Sync.Manager
             writer.Project = projectData;
             writer.SetTreeID(syncState.TreeId);
             new ProjectUploaderMedia(projectData, syncManager, writer).Upload(MediasLocalPathes, 50);
+            writer.UpdateProject(null, ref projectData);
             syncManager.OnUploadFileCompleted(syncState);
             uploadState = UploadState.Process;
         }
@@ -76,11 +77,12 @@ namespace FTM.Sync.Manager
         }
 
         /// <summary>
-        /// The media mappings were imported by the media uploader.
+        /// The media item mappings were imported by the media uploader; the media references are imported here.
         /// </summary>
         protected override void ImportMappings()
         {
             uploadState = UploadState.Import;
+            syncManager.ImportMediaReferenceMappings(projectData);
             MappingsImported = true;
         }
 

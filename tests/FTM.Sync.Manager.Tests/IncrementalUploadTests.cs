@@ -151,6 +151,7 @@ namespace FTM.Sync.Manager.Tests
                 var m = env.Manager;
                 Assert.Null(m.GetArtifactAmtIdByFtmId(SampleTree.MediaId));
                 File.Move(image + ".away", image);
+                project.People[0].Artifacts.Single().FactReferences.Add(new FactReference { ClientId = SampleTree.FactClientId(1, 2), FactId = "3", Operation = OperationType.Add });
 
                 var result = TestEnv.Await<FtmSyncProject>(h => m.MediaUploaded += h, () => m.InitiateMediaUpload(project));
                 Assert.Null(m.Error);
@@ -158,7 +159,10 @@ namespace FTM.Sync.Manager.Tests
                 var amtId = m.GetArtifactAmtIdByFtmId(SampleTree.MediaId);
                 var media = TestEnv.Online(result.SyncState.TreeId).Media.Single();
                 Assert.Equal((amtId, "Portrait"), (media.Mid, media.Caption));
-                Assert.Equal(m.GetPersonAmtId(1), OnlineStore.IdOf(media.Links.Single().PersonGid));
+                var (father, birth) = (m.GetPersonAmtId(1), m.GetFactAmtId(SampleTree.FactClientId(1, 2)));
+                Assert.Equal(new[] { (father, (string)null), (father, birth) }, media.Links.Select(l => (OnlineStore.IdOf(l.PersonGid), l.FactId)));
+                var link = m.GetArtifactReferences(amtId, 1).Single();
+                Assert.Equal((father, birth), (link.PersonReferences.Single().AmtId, link.FactReferences.Single().AmtId));
 
                 var settings = m.GetSettings();
                 settings.TemporaryImageMediaID = amtId;
