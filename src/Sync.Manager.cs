@@ -84,6 +84,7 @@ namespace FTM.Sync.Manager
                 if (this.dataProvider != null)
                 {
                     this.dataProvider.ConnectionChanged -= this.OnConnectionChanged;
+                    this.dataProvider.DF_CloseDatabase();
                 }
                 this.dataProvider = value;
                 if (this.dataProvider != null)

@@ -613,7 +613,7 @@ namespace FTM.Sync.Manager
 
                 using (System.Data.SQLite.SQLiteCommand cmd = connSync.CreateCommand())
                 {
-                    UpdateForSyncFilesRestore(cmd, newFtmId);
+                    succeeded = UpdateForSyncFilesRestore(cmd, newFtmId);
                 }
             }
             catch

@@ -746,7 +746,7 @@ namespace FTM.Sync.Shared.API3
             {
                 _peopleById ??= _project.People.Where(p => !string.IsNullOrEmpty(p.Id)).GroupBy(p => p.Id).ToDictionary(g => g.Key, g => g.First());
             }
-            return _peopleById.TryGetValue(personId, out var person) ? person.AmtId : null;
+            return _peopleById.TryGetValue(personId, out var person) ? person.AmtId : FTM.Sync.Manager.SyncManager.Instance?.GetPersonAmtId(personId);
         }
 
         private MemberTreePersonGid PersonGid(string amtId)

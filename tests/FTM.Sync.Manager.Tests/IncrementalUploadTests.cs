@@ -99,6 +99,26 @@ namespace FTM.Sync.Manager.Tests
         }
 
         [Fact]
+        public void RelationshipToMappedPersonOutsideTheChangeSetGoesOnline()
+        {
+            using (var env = new TestEnv())
+            {
+                Uploaded(env);
+                var m = env.Manager;
+                var son = new Person { Id = "4", ClientId = "4", Operation = OperationType.Add };
+                son.Facts.Add(new Fact { Id = "10", ClientId = "10_4", Token = FactTokenName.Name, Given = "Bob", Family = "Smith", Preferred = true, Operation = OperationType.Add });
+                var clientId = RelationshipComposite.ComposeFtmId("4", "1", "2");
+                son.Relationships.Add(new Relationship { Id = "2", ClientId = clientId, Source = "4", Target = "1", Role = Role.Father, Nature = RelationshipNature.Birth, Operation = OperationType.Add });
+                var changes = new Project { Id = env.ProjectId.ToString(), Name = "Smith family", People = { son } };
+
+                var state = TestEnv.Await<FtmSyncState>(h => m.UploadComplete += h, () => m.InitiateIncrementalUpload(changes, null));
+                Assert.Equal(SyncState.Synchronized, state.Status.State);
+                Assert.Contains(OnlinePerson(TestEnv.Online(state.TreeId), m.GetPersonAmtId(4)).Family, f => OnlineStore.IdOf(f.Tgid) == m.GetPersonAmtId(1));
+                Assert.NotEmpty(m.GetRelationshipAmtId(clientId));
+            }
+        }
+
+        [Fact]
         public void FailedIncrementalUploadReportsAndKeepsTheRecoveryWindow()
         {
             using (var env = new TestEnv())

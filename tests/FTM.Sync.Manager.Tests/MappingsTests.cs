@@ -268,6 +268,7 @@ namespace FTM.Sync.Manager.Tests
                 var manager = env.Open();
                 var project = Uploaded(env);
                 project.CropRects.Add(new CropRect { AmtId = "p1", AmtPreferredMediaId = "m1", Width = 0.5, Operation = Add });
+                project.People[0].Note.Value = "Born at home.\r\nBaptised at St Mary.";
                 string file = Path.Combine(env.Root, "project.xml"), again = file + ".2";
 
                 manager.WriteProject(project, Schema.API3, file);
@@ -278,6 +279,7 @@ namespace FTM.Sync.Manager.Tests
                 var reference = read.People[2].Citations[0].References[0];
                 Assert.Equal(("1 Jan 1900", "3_9_1", "c1_f9"), (read.People[0].Facts[2].Date.Value, reference.ClientId, reference.AmtId));
                 Assert.Equal(0.5, manager.ReadMappings(file).CropRects[0].Width);
+                Assert.Equal("Born at home.\r\nBaptised at St Mary.", read.People[0].Note.Value);
                 Assert.Throws<ArgumentNullException>(() => manager.ReadProject(Schema.API3, ""));
                 Assert.Throws<FileNotFoundException>(() => manager.ReadMappings(file + ".missing"));
                 Assert.Throws<ArgumentNullException>(() => manager.WriteProject(null, Schema.API3, file));

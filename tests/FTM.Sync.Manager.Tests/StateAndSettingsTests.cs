@@ -122,7 +122,9 @@ namespace FTM.Sync.Manager.Tests
                 Assert.Throws<ApplicationException>(() => manager.UpdateSyncState(env.ProjectId, "Smith", 2, 1033));
 
                 string missing = Path.Combine(env.Root, "missing.ftm");
+                var replaced = manager.Provider;
                 manager.OpenDatabase(new FTM.Data.DF.Sync.SyncManager(missing), env.ProjectId, false);
+                Assert.False(replaced.IsDataAvailable);
                 Assert.False(manager.IsSyncDataBaseExists());
                 Assert.False(File.Exists(missing));
             }
@@ -198,6 +200,7 @@ namespace FTM.Sync.Manager.Tests
                 manager.CloseDatabase();
                 var restoredId = Guid.NewGuid();
                 Assert.True(SyncManager.UpdateForSyncFilesRestore(env.TreeFile, restoredId));
+                Assert.False(SyncManager.UpdateForSyncFilesRestore(Path.Combine(env.Root, "missing.ftm"), restoredId));
                 Assert.Null(SyncManager.GetCurrentState(env.TreeFile, false));
                 Assert.Equal(restoredId, SyncManager.GetCurrentState(env.TreeFile, true).FtmId);
                 env.Open(false);

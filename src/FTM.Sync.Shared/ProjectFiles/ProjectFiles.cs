@@ -127,7 +127,7 @@ namespace FTM.Sync.Shared
             }
             var folder = Path.GetDirectoryName(Path.GetFullPath(data.FileName));
             Directory.CreateDirectory(folder);
-            using (var writer = XmlWriter.Create(data.FileName, new XmlWriterSettings { Indent = true }))
+            using (var writer = XmlWriter.Create(data.FileName, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
             {
                 Serializer.Serialize(writer, data.Project);
             }
