@@ -256,7 +256,7 @@ namespace FTM.Sync.Shared.API3
 
         /// <summary>
         /// Links a media to the person, or to one of its facts or citations; the reference ids read
-        /// "{mediaAmtId}_{factAmtId}" and "{mediaAmtId}_{citationAmtId}".
+        /// "{factAmtId}" and "{mediaAmtId}_{citationAmtId}".
         /// </summary>
         private static void AddMediaLink(Person person, string mediaAmtId, OperationType operation, string factAmtId, string citationAmtId)
         {
@@ -277,7 +277,7 @@ namespace FTM.Sync.Shared.API3
             }
             else if (!string.IsNullOrEmpty(factAmtId))
             {
-                reference.AddFactReference(new FactReference { AmtId = mediaAmtId + "_" + factAmtId, Operation = operation });
+                reference.AddFactReference(new FactReference { AmtId = factAmtId, Operation = operation });
             }
             else if (!reference.PersonReferences.Any(r => r.AmtId == person.AmtId))
             {

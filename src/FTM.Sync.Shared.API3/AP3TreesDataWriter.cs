@@ -31,6 +31,8 @@ namespace FTM.Sync.Shared.API3
         private int _index;
         private Project _project;
         private Dictionary<string, Person> _peopleById;
+        /// <summary>Media sent while facts they link to had no online id yet; the last tree request sends them again.</summary>
+        private readonly Dictionary<Media, Artifact> _mediaAwaitingFacts = new Dictionary<Media, Artifact>();
 
         public AP3TreesDataWriter(SchemaType schemaType)
         {
@@ -72,7 +74,7 @@ namespace FTM.Sync.Shared.API3
 
         /// <summary>
         /// isCreate: create the tree (TreeID 0) or check it exists (NoAction). Otherwise: set the root
-        /// person and resend the citations whose fact links changed, now that every fact has its id.
+        /// person and resend the citations whose fact links changed and the media that link new facts, now that every fact has its id.
         /// </summary>
         public API3UpdateContainerRequest GetUpdateTreeOffRequest(Project project, SyncImportOptions options, bool isCreate)
         {
@@ -99,6 +101,12 @@ namespace FTM.Sync.Shared.API3
                 {
                     request.Container.Citations.Add(BuildCitation(person, citation, null, CitationGid(citation.AmtId), Us.E));
                 }
+            }
+            var awaiting = _mediaAwaitingFacts.Where(m => m.Key.Us != Us.D).Select(m => m.Value).ToList();
+            ClearIndex();
+            for (var media = CreateOrModifyMediaRequest(awaiting); media != null; media = CreateOrModifyMediaRequest(awaiting))
+            {
+                request.Container.Media.AddRange(media.Container.Media.Select(m => { m.Us = Us.E; return m; }));
             }
             return request;
         }
@@ -361,6 +369,7 @@ namespace FTM.Sync.Shared.API3
                     {
                         var factIds = (reference.FactReferences ?? new List<FactReference>()).Where(f => f.Operation != OperationType.Delete)
                             .Select(f => FindFact(person, f.FactId)?.AmtId).Where(id => !string.IsNullOrEmpty(id)).ToList();
+                        if (factIds.Count < reference.FactReferences?.Count(f => f.Operation != OperationType.Delete)) _mediaAwaitingFacts[media] = artifact;
                         if ((reference.PersonReferences ?? new List<PersonReference>()).Any(r => r.Operation != OperationType.Delete) || factIds.Count == 0)
                         {
                             factIds.Insert(0, null);

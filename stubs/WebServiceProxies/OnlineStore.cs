@@ -687,11 +687,16 @@ namespace WebServiceProxies
             var d = Data(tree);
             bool Changed(EntityBase e) => since == null || (e.Md ?? e.Cd)?.Ticks > since.Value.Ticks;
             var response = new API3DownloadTreeResponse { TotalPersonsCount = d.Persons.Count, ServerDateTime = Now };
-            response.Media = d.Media.Where(m => Changed(m) || mediaIds?.Contains(m.Mid) == true).Select(Clone<Asset>).ToList();
             var persons = new HashSet<string>(d.Persons.Where(Changed).Select(p => IdOf(p.Gid)));
-            if (mediaPersons != null)
-                foreach (var m in response.Media)
-                    persons.UnionWith(mediaPersons(m.Mid) ?? new HashSet<string>());
+            // A person goes with all its media links, and a media with the people cropped from it.
+            for (var count = -1; count < persons.Count; )
+            {
+                count = persons.Count;
+                response.Media = d.Media.Where(m => Changed(m) || mediaIds?.Contains(m.Mid) == true || m.Links.Any(l => persons.Contains(IdOf(l.PersonGid)))).Select(Clone<Asset>).ToList();
+                if (mediaPersons != null)
+                    foreach (var m in response.Media)
+                        persons.UnionWith(mediaPersons(m.Mid) ?? new HashSet<string>());
+            }
             response.PersonsCollection = d.Persons.Where(p => persons.Contains(IdOf(p.Gid))).Select(Clone<Person>).ToList();
             response.CitationsCollection = d.Citations.Where(Changed).Select(Clone<Citation>).ToList();
             response.SourcesCollection = d.Sources.Where(Changed).Select(Clone<CitationSource>).ToList();

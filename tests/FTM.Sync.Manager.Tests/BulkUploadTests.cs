@@ -78,6 +78,22 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
+        /// <summary>A media linked to the father and to his birth goes online with both links, though the birth is created after the media.</summary>
+        [Fact]
+        public void MediaLinkedToANewFactGoesOnlineLinkedToIt()
+        {
+            using (var env = new TestEnv())
+            {
+                var m = Prepared(env, out var project);
+                project.People[0].Artifacts[0].FactReferences.Add(new FTM.Sync.Data.FactReference { ClientId = SampleTree.FactClientId(1, 2), FactId = "3", Operation = FTM.Sync.Data.OperationType.Add });
+
+                m.InitiateBulkUpload(project, null, new SyncImportOptions());
+
+                var links = TestEnv.Online(m.GetCurrentState().TreeId).Media.Single().Links;
+                Assert.Equal(new[] { (m.GetPersonAmtId(1), (string)null), (m.GetPersonAmtId(1), m.GetFactAmtId(SampleTree.FactClientId(1, 2))) }, links.Select(l => (Id(l.PersonGid), l.FactId)));
+            }
+        }
+
         [Fact]
         public void InitiateBulkUploadDoesNothingWhenLoggedOut()
         {

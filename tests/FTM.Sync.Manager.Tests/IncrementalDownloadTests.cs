@@ -80,6 +80,36 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
+        /// <summary>
+        /// A person edited online comes down with all its media links: the unchanged links of its portrait (to the
+        /// person and to the birth) stay as they are, and they are deletes once the portrait moved to the child.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void EditedPersonComesDownWithAllItsMediaLinks(bool moved)
+        {
+            using (var env = new TestEnv())
+            {
+                var project = SampleTree.Build(env);
+                project.People[0].Artifacts[0].FactReferences.Add(new FactReference { ClientId = SampleTree.FactClientId(1, 2), FactId = "3", Operation = OperationType.Add });
+                long tree = SampleTree.Upload(env, project).TreeId;
+                var m = env.Manager;
+                string father = m.GetPersonAmtId(1), birth = m.GetFactAmtId(SampleTree.FactClientId(1, 2));
+                var edit = new Online.Container { Persons = { new Online.Person { Gid = G(tree, father, OnlineStore.PersonType),
+                    Events = { new Online.ModelEvent { Id = birth, Us = Us.E, T = "Birth", Place = "Salem", Preferred = true } } } } };
+                if (moved)
+                    edit.Media.Add(new Online.Media { Mid = project.Artifacts[0].AmtId, Tgid = global::Sync.ATM3.GidHelper.GenerateTreeGID(tree), Us = Us.E,
+                        Links = { new Online.PersonLink { PersonGid = G(tree, m.GetPersonAmtId(3), OnlineStore.PersonType) } } });
+                TestEnv.Send(edit);
+
+                var links = m.IncrementalDownload(m.GetTreeAttributes(tree, true)).Project.People.Single(p => p.AmtId == father).Artifacts.Single().AllReferences;
+
+                Assert.Equal(new[] { father, birth }, links.Select(r => r.AmtId));
+                Assert.All(links, r => Assert.Equal(moved ? OperationType.Delete : OperationType.None, r.Operation));
+            }
+        }
+
         [Fact]
         public void RunAgainWithoutOnlineChangeDownloadsNothing()
         {
