@@ -80,6 +80,7 @@ namespace FTM.Sync.Manager
             var start = DateTime.Parse(settings.StartUpdateByAncServerTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             var end = DateTime.Parse(settings.CrashUpdateByAncServerTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             var treeId = GetCurrentState()?.TreeId ?? 0;
+            HasErrors = false;
             ProcessRemoveDuplicatePersonsEventsAndRelations(treeId, start, end);
             ProcessRemoveDuplicatePersonsCitations(treeId, start, end);
             ProcessRemoveDuplicateSources(treeId, start, end);
@@ -512,7 +513,7 @@ namespace FTM.Sync.Manager
                         }
                     }
 
-                    var factScope = new PersonFactScope { personFtmID = personFtmID, relationScope = new PersonRelationScope { person = person, downloadScope = scope } };
+                    var factScope = new PersonFactScope { personFtmID = GetPersonFtmId(person.Gid.GetIdentifier()), relationScope = new PersonRelationScope { person = person, downloadScope = scope } };
                     //events
                     var deletedEvents = GetItemsToDelete(person.Events, startupdate, endupdate, factScope.IsUnmappedFact);
                     if (deletedEvents.Count > 0)

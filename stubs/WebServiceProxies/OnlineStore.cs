@@ -156,7 +156,7 @@ namespace WebServiceProxies
 
         internal static Gid G(string id, string type, long tree) => GidHelper.GenerateGID(id, type, tree.ToString());
 
-        /// <summary>The tree a call works on (tree 0: the tree the user worked on last, e.g. the one the upload created); it must be the user's.</summary>
+        /// <summary>The tree a call works on (tree 0: the tree the user's upload created last); it must be the user's.</summary>
         internal StoredTree Own(long id)
         {
             if (id <= 0)
@@ -164,7 +164,6 @@ namespace WebServiceProxies
             var tree = Find(id) ?? throw new KeyNotFoundException($"Tree {id} does not exist");
             if (!IsOwner(tree))
                 throw new UnauthorizedAccessException(AuthorizationFailed);
-            index.CurrentTrees[User] = tree.Id;
             return tree;
         }
 

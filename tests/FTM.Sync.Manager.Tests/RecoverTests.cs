@@ -98,5 +98,58 @@ namespace FTM.Sync.Manager.Tests
                 AssertMarkersCleared(m);
             }
         }
+
+        /// <summary>
+        /// A recovery that fails signed out removes nothing and keeps the markers, and the next one on the same manager
+        /// runs afresh; a mapped person another program changed after the crash keeps his mapped facts.
+        /// </summary>
+        [Fact]
+        public void RecoversAfterAFailedRunAndKeepsMappedFactsOfAPersonChangedAfterTheCrash()
+        {
+            using (var env = new TestEnv())
+            {
+                var tree = SampleTree.Upload(env).TreeId;
+                var m = env.Manager;
+                var mapped = Online(tree);
+                SetMarkers(m, WriteUnmapped(m, tree));
+                var written = Online(tree);
+                Settings.Default.OnlineUser = null;
+                m.MakeRecoverIfNeed();
+                Settings.Default.OnlineUser = TestEnv.User;
+                Assert.Equal(written, Online(tree));
+                Assert.NotEmpty(m.GetSettings().CrashUpdateByAncServerTime);
+                var father = OnlineStore.G(m.GetPersonAmtId(1), OnlineStore.PersonType, tree);
+                TestEnv.Send(new Container { Persons = { new Person { Gid = father, Us = Us.E, Events = { new ModelEvent { Id = "d", T = "Death", Us = Us.Insert } } } } });
+                var eventId = TestEnv.Online(tree).Persons.First(p => p.Gid.V == father.V).Events.Last().Id;
+
+                m.MakeRecoverIfNeed();
+
+                Assert.Equal(mapped, Online(tree).Replace(",e" + eventId, ""));
+                AssertMarkersCleared(m);
+            }
+        }
+
+        /// <summary>After an interrupted upload of a new tree (local tree id 0), recovery cleans the tree the upload created, not another tree the user edited since.</summary>
+        [Fact]
+        public void CleansTheTreeTheUploadCreatedNotTheOneTouchedLast()
+        {
+            using (var env = new TestEnv())
+            {
+                var m = env.OpenNewSync();
+                Container Extra(long tree) => new Container { Persons = { new Person { Gid = OnlineStore.G("x", OnlineStore.PersonType, tree), Us = Us.Insert, Names = { new Name { Id = "x", G = "Extra", Us = Us.Insert } } } } };
+                var other = TestEnv.CreateOnlineTree("Other").Id;
+                TestEnv.Send(Extra(other));
+                var crashed = TestEnv.CreateOnlineTree("Smith family").Id;
+                SetMarkers(m, TestEnv.Send(Extra(crashed)).ServerDateTime.Value);
+                TestEnv.Send(Extra(other));
+                var otherOnline = Online(other);
+
+                m.MakeRecoverIfNeed();
+
+                Assert.Equal(otherOnline, Online(other));
+                Assert.Empty(Online(crashed));
+                AssertMarkersCleared(m);
+            }
+        }
     }
 }
