@@ -180,12 +180,12 @@ namespace WebServiceProxies
             return d;
         }
 
-        /// <summary>The time of a new write: later than every earlier one, by at least a second, so a trimmed compare still sees it.</summary>
+        /// <summary>The time of a new write: the clock's time, or a tick after the last write; it never runs ahead, so the offset a client measures once still holds.</summary>
         internal DateTime NextStamp()
         {
             var stamp = DateTime.UtcNow;
-            if (stamp < index.LastStamp.AddSeconds(1))
-                stamp = index.LastStamp.AddSeconds(1);
+            if (stamp <= index.LastStamp)
+                stamp = index.LastStamp.AddTicks(1);
             return index.LastStamp = stamp;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using FTM.Shared;
+using FTM.Sync.Shared;
 using Sync.ATM3.Model;
 using WebServiceProxies;
 using Xunit;
@@ -125,6 +126,27 @@ namespace FTM.Sync.Manager.Tests
                 m.MakeRecoverIfNeed();
 
                 Assert.Equal(mapped, Online(tree).Replace(",e" + eventId, ""));
+                AssertMarkersCleared(m);
+            }
+        }
+
+        /// <summary>Recovery run right after an upload cut off once its people were written removes what it wrote, though the service stamped it in a burst.</summary>
+        [Fact]
+        public void RecoversRightAfterAnUploadCutOffMidway()
+        {
+            using (var env = new TestEnv())
+            {
+                var project = SampleTree.Build(env);
+                var m = env.OpenNewSync();
+                var progress = 0;
+                m.CurrentProgressIsMargee += (s, e) => { if (++progress == 2) Settings.Default.OnlineUser = null; };
+                m.InitiateBulkUpload(project, null, new SyncImportOptions());
+                Settings.Default.OnlineUser = TestEnv.User;
+                Assert.NotEmpty(TestEnv.Online(1).Persons.SelectMany(p => p.Names));
+
+                m.MakeRecoverIfNeed();
+
+                Assert.Empty(TestEnv.Online(1).Persons.SelectMany(p => p.Names));
                 AssertMarkersCleared(m);
             }
         }
