@@ -30,6 +30,9 @@ namespace WebServiceProxies
         public Guid SyncId;
         public string MachineName;
         public DateTime LastSync;
+
+        /// <summary>Whether the record is this machine's.</summary>
+        public bool OnThisMachine() => string.Equals(MachineName, MyContext.Current.MachineName, StringComparison.OrdinalIgnoreCase);
     }
 
     internal sealed class StoredTree
@@ -202,9 +205,8 @@ namespace WebServiceProxies
         /// <summary>Links this machine to the tree anew: its earlier sync records go, one with this id starts at lastSync.</summary>
         internal static void Link(StoredTree tree, Guid syncId, DateTime lastSync)
         {
-            var machine = MyContext.Current.MachineName;
-            tree.Syncs.RemoveAll(x => string.Equals(x.MachineName, machine, StringComparison.OrdinalIgnoreCase));
-            tree.Syncs.Add(new StoredSync { SyncId = syncId, MachineName = machine, LastSync = lastSync });
+            tree.Syncs.RemoveAll(x => x.OnThisMachine());
+            tree.Syncs.Add(new StoredSync { SyncId = syncId, MachineName = MyContext.Current.MachineName, LastSync = lastSync });
         }
 
         internal void RemoveTree(StoredTree tree)

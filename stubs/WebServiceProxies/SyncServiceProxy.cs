@@ -167,7 +167,7 @@ namespace WebServiceProxies.SyncService
         public void RemoveSync(Guid syncId, long treeId) => OnlineStore.Use(s =>
         {
             var tree = s.Find(treeId);
-            if (tree != null && tree.Syncs.RemoveAll(x => x.SyncId == syncId || (syncId == Guid.Empty && string.Equals(x.MachineName, MyContext.Current.MachineName, StringComparison.OrdinalIgnoreCase))) > 0)
+            if (tree != null && tree.Syncs.RemoveAll(x => x.SyncId == syncId || (syncId == Guid.Empty && x.OnThisMachine())) > 0)
                 s.Save();
         });
 
@@ -180,8 +180,7 @@ namespace WebServiceProxies.SyncService
         public bool UnlinkTrees(string projectName, string treeName, bool deleteOnline) => OnlineStore.Use(s =>
         {
             // Of the user's trees of that name, the one this machine synced last (the first of them when none is linked here).
-            var tree = s.OwnTrees.Where(t => t.Name == treeName).OrderByDescending(t => t.Syncs
-                .Where(x => string.Equals(x.MachineName, MyContext.Current.MachineName, StringComparison.OrdinalIgnoreCase)).Max(x => (DateTime?)x.LastSync)).FirstOrDefault();
+            var tree = s.OwnTrees.Where(t => t.Name == treeName).OrderByDescending(t => t.Syncs.Where(x => x.OnThisMachine()).Max(x => (DateTime?)x.LastSync)).FirstOrDefault();
             if (tree != null && deleteOnline)
                 s.RemoveTree(tree);
             return tree != null;
