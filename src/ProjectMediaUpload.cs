@@ -15,8 +15,8 @@ using WebServiceProxies.API3.ServiceProvider;
 namespace FTM.Sync.Manager
 {
     /// <summary>
-    /// Sends only the media of a project (deleted, changed and new media records, and the files of the
-    /// new ones) to the linked
+    /// Sends only the media of a project (deleted, changed and new media records, the files of the
+    /// new ones, and the media lists of citations whose media changed) to the linked
     /// online tree; persons, sources and the mappings of other items are left alone.
     /// </summary>
     internal class ProjectMediaUpload : ProjectUpload
@@ -52,6 +52,13 @@ namespace FTM.Sync.Manager
             writer.SetTreeID(syncState.TreeId);
             new ProjectUploaderMedia(projectData, syncManager, writer).Upload(MediasLocalPathes, 50);
             writer.UpdateProject(null, ref projectData);
+            // Citations whose media changed carry their media list online (as in the tree upload, with their other changes).
+            writer.ClearIndex();
+            for (var request = writer.ModifyPersonCitations(projectData.People, null); request != null; request = writer.ModifyPersonCitations(projectData.People, null))
+            {
+                if (new UpdateContainerProvider(request).SendRequest()?.Errors?.Any() != false)
+                    SyncLog.AddLogEntry("Error updating the media of citations: " + request.ToJson());
+            }
             syncManager.OnUploadFileCompleted(syncState);
             uploadState = UploadState.Process;
         }

@@ -255,8 +255,8 @@ namespace FTM.Sync.Shared.API3
             : family.T == FamilyRelation.TEnum.SPOUSE ? Role.Spouse : Role.Other;
 
         /// <summary>
-        /// Links a media to the person, or to one of its facts or citations; the reference ids read
-        /// "{factAmtId}" and "{mediaAmtId}_{citationAmtId}".
+        /// Links a media to the person, or to one of its facts or citations; the reference ids are the
+        /// online ids of the fact or citation.
         /// </summary>
         private static void AddMediaLink(Person person, string mediaAmtId, OperationType operation, string factAmtId, string citationAmtId)
         {
@@ -273,7 +273,7 @@ namespace FTM.Sync.Shared.API3
             }
             if (!string.IsNullOrEmpty(citationAmtId))
             {
-                reference.AddCitationReference(new CitationReference { AmtId = mediaAmtId + "_" + citationAmtId, Operation = operation });
+                reference.AddCitationReference(new CitationReference { AmtId = citationAmtId, Operation = operation });
             }
             else if (!string.IsNullOrEmpty(factAmtId))
             {

@@ -329,14 +329,23 @@ namespace FTM.Sync.Shared.API3
             };
         }
 
-        /// <summary>Online ids of the media attached to a citation (only changed links with changedOnly).</summary>
+        /// <summary>
+        /// Online ids of the media attached to a citation (only changed links with changedOnly). Otherwise the
+        /// links mapped here that the change set does not delete (nor their media) go too: the list stands for the whole one online.
+        /// </summary>
         private IEnumerable<string> MediaOfCitation(Person person, Citation citation, bool changedOnly)
         {
-            return (person.Artifacts ?? new List<ArtifactReference>())
+            IEnumerable<string> Linked(Func<ArtifactReference, FTM.Sync.Data.CitationReference, bool> take) => (person.Artifacts ?? new List<ArtifactReference>())
                 .Where(a => (a.CitationReferences ?? new List<FTM.Sync.Data.CitationReference>()).Any(r =>
-                    (r.CitationId == citation.Id || (r.ClientId != null && r.ClientId == citation.ClientId))
-                    && (changedOnly ? r.Operation != OperationType.None : r.Operation != OperationType.Delete)))
-                .Select(a => MediaAmtId(a)).Where(id => !string.IsNullOrEmpty(id)).Distinct();
+                    (r.CitationId == citation.Id || (r.ClientId != null && r.ClientId == citation.ClientId)) && take(a, r)))
+                .Select(a => MediaAmtId(a));
+            var media = Linked((a, r) => changedOnly ? r.Operation != OperationType.None : r.Operation != OperationType.Delete);
+            if (!changedOnly && !string.IsNullOrEmpty(citation.AmtId) && long.TryParse(person.Id, out var personId))
+            {
+                media = media.Concat((FTM.Sync.Manager.SyncManager.Instance?.GetMediaReferences(personId) ?? new List<ArtifactReference>())
+                    .Where(a => a.CitationReferences.Any(r => r.CitationId == citation.Id) && Project?.Artifacts.Any(x => x.AmtId == a.AmtId && x.Operation == OperationType.Delete) != true).Select(a => a.AmtId).Except(Linked((a, r) => a.Operation == OperationType.Delete || r.Operation == OperationType.Delete)));
+            }
+            return media.Where(id => !string.IsNullOrEmpty(id)).Distinct();
         }
 
         #endregion
@@ -362,10 +371,10 @@ namespace FTM.Sync.Shared.API3
                     Date = artifact.Date?.Value,
                     Private = artifact.IsPrivate
                 };
+                bool OfMedia(ArtifactReference r) => r.AmtId == artifact.AmtId || (!string.IsNullOrEmpty(r.ClientId) && r.ClientId == artifact.ClientId);
                 foreach (var person in (Project?.People ?? new List<Person>()).Where(p => !string.IsNullOrEmpty(p.AmtId)))
                 {
-                    foreach (var reference in (person.Artifacts ?? new List<ArtifactReference>()).Where(r => r.Operation != OperationType.Delete
-                        && (r.AmtId == artifact.AmtId || (!string.IsNullOrEmpty(r.ClientId) && r.ClientId == artifact.ClientId))))
+                    foreach (var reference in (person.Artifacts ?? new List<ArtifactReference>()).Where(r => r.Operation != OperationType.Delete && OfMedia(r)))
                     {
                         var factIds = (reference.FactReferences ?? new List<FactReference>()).Where(f => f.Operation != OperationType.Delete)
                             .Select(f => FindFact(person, f.FactId)?.AmtId).Where(id => !string.IsNullOrEmpty(id)).ToList();
@@ -380,9 +389,32 @@ namespace FTM.Sync.Shared.API3
                         }
                     }
                 }
+                foreach (var (personAmtId, factId) in KeptMediaLinks(artifact, OfMedia).Where(k => !media.Links.Any(l => l.PersonGid.V == PersonGid(k.Item1).V && l.FactId == k.Item2)))
+                {
+                    media.Links.Add(new PersonLink { PersonGid = PersonGid(personAmtId), FactId = factId });
+                }
                 request.Container.Media.Add(media);
             }
             return request;
+        }
+
+        /// <summary>
+        /// The links of a media mapped here (person online id, fact online id or null) that the change set does not
+        /// delete: an edit's links stand for the whole list online, so they go with the new ones.
+        /// </summary>
+        private IEnumerable<(string, string)> KeptMediaLinks(Artifact artifact, Func<ArtifactReference, bool> ofMedia)
+        {
+            var manager = FTM.Sync.Manager.SyncManager.Instance;
+            var mapped = manager?.GetArtifactReferences(artifact.AmtId).FirstOrDefault();
+            if (mapped == null) return Enumerable.Empty<(string, string)>();
+            var composite = new FactComposite();
+            bool Deleted(string personAmtId, string factAmtId) => (Project?.People ?? new List<Person>()).Any(p => p.AmtId == personAmtId
+                && (p.Operation == OperationType.Delete || (p.Artifacts ?? new List<ArtifactReference>()).Any(r => ofMedia(r) && (r.Operation == OperationType.Delete
+                    || (factAmtId == null ? r.PersonReferences.Any(x => x.Operation == OperationType.Delete)
+                        : r.FactReferences.Any(f => f.Operation == OperationType.Delete && (FindFact(p, f.FactId)?.AmtId ?? f.AmtId) == factAmtId))))));
+            return mapped.PersonReferences.Select(r => (manager.GetPersonAmtId(r.Id), (string)null))
+                .Concat(mapped.FactReferences.Select(r => composite.ParseFact(r.Id) && long.TryParse(composite.Owner, out var owner) ? (manager.GetPersonAmtId(owner), manager.GetFactAmtId(r.Id)) : (null, null)))
+                .Where(l => !string.IsNullOrEmpty(l.Item1) && l.Item2 != string.Empty && !Deleted(l.Item1, l.Item2)).ToList();
         }
 
         /// <summary>Crop requests in batches; a zero rectangle clears the person's crop.</summary>

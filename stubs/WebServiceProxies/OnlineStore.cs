@@ -577,6 +577,9 @@ namespace WebServiceProxies
             asset.Height = existing?.Height;
             foreach (var link in asset.Links)
                 link.PersonGid = PersonRef(d, tree, link.PersonGid, errors);
+            // A person who lost a link to the media has changed too.
+            foreach (var p in d.Persons.Where(p => existing?.Links.Any(l => IdOf(l.PersonGid) == IdOf(p.Gid)) == true && !asset.Links.Any(l => IdOf(l.PersonGid) == IdOf(p.Gid))))
+                p.Md = stamp;
             if (existing != null)
                 d.Media[d.Media.IndexOf(existing)] = asset;
             else
@@ -692,7 +695,7 @@ namespace WebServiceProxies
             bool Changed(EntityBase e) => since == null || (e.Md ?? e.Cd)?.Ticks > since.Value.Ticks;
             var response = new API3DownloadTreeResponse { TotalPersonsCount = d.Persons.Count, ServerDateTime = Now };
             var persons = new HashSet<string>(d.Persons.Where(Changed).Select(p => IdOf(p.Gid)));
-            // A person goes with all its media links, and a media with the people cropped from it.
+            // A person goes with all its media and citation links, and a media with the people cropped from it.
             for (var count = -1; count < persons.Count; )
             {
                 count = persons.Count;
@@ -702,7 +705,7 @@ namespace WebServiceProxies
                         persons.UnionWith(mediaPersons(m.Mid) ?? new HashSet<string>());
             }
             response.PersonsCollection = d.Persons.Where(p => persons.Contains(IdOf(p.Gid))).Select(Clone<Person>).ToList();
-            response.CitationsCollection = d.Citations.Where(Changed).Select(Clone<Citation>).ToList();
+            response.CitationsCollection = d.Citations.Where(c => Changed(c) || c.Links.Any(l => persons.Contains(IdOf(l.PersonGid)))).Select(Clone<Citation>).ToList();
             response.SourcesCollection = d.Sources.Where(Changed).Select(Clone<CitationSource>).ToList();
             response.RepositoriesCollection = d.Repositories.Where(Changed).Select(Clone<CitationRepository>).ToList();
             foreach (var del in d.Deleted.Where(x => since == null || x.At.Ticks > since.Value.Ticks))

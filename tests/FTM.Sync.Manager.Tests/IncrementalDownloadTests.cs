@@ -82,7 +82,8 @@ namespace FTM.Sync.Manager.Tests
 
         /// <summary>
         /// A person edited online comes down with all its media links: the unchanged links of its portrait (to the
-        /// person and to the birth) stay as they are, and they are deletes once the portrait moved to the child.
+        /// person and to the birth) stay as they are. Once the portrait moved to the child, with no edit of him, he
+        /// comes down too, and they are deletes.
         /// </summary>
         [Theory]
         [InlineData(false)]
@@ -96,9 +97,11 @@ namespace FTM.Sync.Manager.Tests
                 long tree = SampleTree.Upload(env, project).TreeId;
                 var m = env.Manager;
                 string father = m.GetPersonAmtId(1), birth = m.GetFactAmtId(SampleTree.FactClientId(1, 2));
-                var edit = new Online.Container { Persons = { new Online.Person { Gid = G(tree, father, OnlineStore.PersonType),
-                    Events = { new Online.ModelEvent { Id = birth, Us = Us.E, T = "Birth", Place = "Salem", Preferred = true } } } } };
-                if (moved)
+                var edit = new Online.Container();
+                if (!moved)
+                    edit.Persons.Add(new Online.Person { Gid = G(tree, father, OnlineStore.PersonType),
+                        Events = { new Online.ModelEvent { Id = birth, Us = Us.E, T = "Birth", Place = "Salem", Preferred = true } } });
+                else
                     edit.Media.Add(new Online.Media { Mid = project.Artifacts[0].AmtId, Tgid = global::Sync.ATM3.GidHelper.GenerateTreeGID(tree), Us = Us.E,
                         Links = { new Online.PersonLink { PersonGid = G(tree, m.GetPersonAmtId(3), OnlineStore.PersonType) } } });
                 TestEnv.Send(edit);
@@ -107,6 +110,27 @@ namespace FTM.Sync.Manager.Tests
 
                 Assert.Equal(new[] { father, birth }, links.Select(r => r.AmtId));
                 Assert.All(links, r => Assert.Equal(moved ? OperationType.Delete : OperationType.None, r.Operation));
+            }
+        }
+
+        /// <summary>A person edited online comes down with his unchanged citation and its media, linked by the citation's id.</summary>
+        [Fact]
+        public void EditedPersonComesDownWithTheMediaOfHisCitations()
+        {
+            using (var env = new TestEnv())
+            {
+                var project = SampleTree.Build(env);
+                SampleTree.CiteMedia(project);
+                long tree = SampleTree.Upload(env, project).TreeId;
+                var m = env.Manager;
+                TestEnv.Send(new Online.Container { Persons = { new Online.Person { Gid = G(tree, m.GetPersonAmtId(3), OnlineStore.PersonType),
+                    Events = { new Online.ModelEvent { Id = m.GetFactAmtId(SampleTree.CitedFactClientId), Us = Us.E, T = "Birth", Place = "Lynn", Preferred = true } } } } });
+
+                var set = m.IncrementalDownload(m.GetTreeAttributes(tree, true)).Project;
+                m.ReverseMappingsNew(set, env.TreeData.NextDB, null);
+
+                var link = set.People.Single(p => p.AmtId == m.GetPersonAmtId(3)).Artifacts.Single().CitationReferences.Single();
+                Assert.Equal((m.GetCitationAmtId(SampleTree.CitationClientId), OperationType.None, "1"), (link.AmtId, link.Operation, link.CitationId));
             }
         }
 

@@ -118,6 +118,77 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
+        /// <summary>
+        /// An edit of the portrait that links it to the mother too keeps the father's mapped links online, but not
+        /// the link to his birth that the change set deletes.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void MediaEditKeepsTheMappedLinksTheChangeSetDoesNotDelete(bool unlinkBirth)
+        {
+            using (var env = new TestEnv())
+            {
+                var project = SampleTree.Build(env);
+                var birthClientId = SampleTree.FactClientId(1, 2);
+                project.People[0].Artifacts[0].FactReferences.Add(new FactReference { Id = birthClientId, ClientId = birthClientId, FactId = "3", Operation = OperationType.Add });
+                SampleTree.Upload(env, project);
+                var m = env.Manager;
+                var (father, mother, birth, amtId) = (m.GetPersonAmtId(1), m.GetPersonAmtId(2), m.GetFactAmtId(birthClientId), project.Artifacts[0].AmtId);
+                var wife = new Person { Id = "2", ClientId = "2", AmtId = mother, Operation = OperationType.Update, Artifacts =
+                    { new ArtifactReference { Id = SampleTree.MediaId, ClientId = SampleTree.MediaId, AmtId = amtId, Operation = OperationType.Add, PersonReferences = { new PersonReference { Operation = OperationType.Add } } } } };
+                var changes = new Project { Id = env.ProjectId.ToString(), Name = "Smith family", People = { wife },
+                    Artifacts = { new Artifact { Id = SampleTree.MediaId, ClientId = SampleTree.MediaId, AmtId = amtId, Name = "Portrait", Operation = OperationType.AddNew } } };
+                if (unlinkBirth)
+                    changes.People.Add(new Person { Id = "1", ClientId = "1", AmtId = father, Operation = OperationType.Update, Artifacts = { new ArtifactReference { Id = SampleTree.MediaId,
+                        ClientId = SampleTree.MediaId, AmtId = amtId, Operation = OperationType.Update, FactReferences = { new FactReference { AmtId = birth, FactId = "3", Operation = OperationType.Delete } } } } });
+
+                var state = m.IncrementalUpload(changes, null);
+
+                Assert.Equal(SyncState.Synchronized, state.Status.State);
+                var links = TestEnv.Online(state.TreeId).Media.Single().Links.Select(l => (OnlineStore.IdOf(l.PersonGid), l.FactId));
+                Assert.Equal(unlinkBirth ? new[] { (father, (string)null), (mother, null) } : new[] { (father, null), (father, birth), (mother, null) }, links.OrderBy(l => l.Item1).ThenBy(l => l.Item2));
+            }
+        }
+
+        /// <summary>A new media attached to the child's citation joins the media the citation has online, through the change set's upload or the media upload.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NewMediaOfACitationJoinsItsMediaOnline(bool mediaUpload)
+        {
+            using (var env = new TestEnv())
+            {
+                var project = SampleTree.Build(env);
+                SampleTree.CiteMedia(project);
+                SampleTree.Upload(env, project);
+                var m = env.Manager;
+                var image = Path.Combine(env.Root, "font.png");
+                File.Copy(Path.Combine(env.Root, "photo.png"), image);
+                var cited = project.People[2].Citations[0];
+                var child = new Person { Id = "3", ClientId = "3", AmtId = m.GetPersonAmtId(3), Operation = OperationType.Update, Citations =
+                {
+                    new Citation { Id = "1", ClientId = cited.ClientId, AmtId = cited.AmtId, PersonId = "3", SourceId = m.GetSourceAmtId(1), Title = cited.Title, Page = cited.Page, Operation = OperationType.None,
+                        References = { new CitationReference { ClientId = cited.References[0].ClientId, AmtId = cited.References[0].AmtId, PersonId = "3", FactId = "9", CitationId = "1", Operation = OperationType.None } } }
+                } };
+                child.Artifacts.Add(new ArtifactReference { Id = "2", ClientId = "2", Operation = OperationType.Add, CitationReferences =
+                    { new CitationReference { Id = cited.ClientId, ClientId = cited.ClientId, CitationId = "1", Operation = OperationType.Add } } });
+                var changes = new Project { Id = env.ProjectId.ToString(), Name = "Smith family", People = { child },
+                    Artifacts = { new Artifact { Id = "2", ClientId = "2", Wid = "2", Name = "Font", FileName = image, Operation = OperationType.ModifyOnServer } } };
+
+                var state = mediaUpload ? m.MediaUpload(changes) : TestEnv.Await<FtmSyncState>(h => m.UploadComplete += h, () =>
+                {
+                    m.PrepareIncrementalUpload(changes, null, new List<MediaUploaded> { new MediaUploaded { Id = 2, Path = image } });
+                    m.StartIncrementalUpload();
+                });
+
+                Assert.Equal(SyncState.Synchronized, state.Status.State);
+                var online = TestEnv.Online(state.TreeId).Citations.Single(c => OnlineStore.IdOf(c.Gid) == cited.AmtId);
+                Assert.Equal(new[] { m.GetArtifactAmtIdByFtmId("1"), m.GetArtifactAmtIdByFtmId("2") }.OrderBy(x => x), online.MediaIds.OrderBy(x => x));
+                Assert.Equal(("Baptisms 1930", m.GetSourceAmtId(1)), (online.Title, OnlineStore.IdOf(online.SourceGid)));
+            }
+        }
+
         [Fact]
         public void FailedIncrementalUploadReportsAndKeepsTheRecoveryWindow()
         {
