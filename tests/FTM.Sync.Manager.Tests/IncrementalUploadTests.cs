@@ -131,7 +131,7 @@ namespace FTM.Sync.Manager.Tests
             {
                 var project = SampleTree.Build(env);
                 var birthClientId = SampleTree.FactClientId(1, 2);
-                project.People[0].Artifacts[0].FactReferences.Add(new FactReference { Id = birthClientId, ClientId = birthClientId, FactId = "3", Operation = OperationType.Add });
+                project.People[0].Artifacts[0].FactReferences.Add(new FactReference { ClientId = birthClientId, FactId = "3", Operation = OperationType.Add });
                 SampleTree.Upload(env, project);
                 var m = env.Manager;
                 var (father, mother, birth, amtId) = (m.GetPersonAmtId(1), m.GetPersonAmtId(2), m.GetFactAmtId(birthClientId), project.Artifacts[0].AmtId);
