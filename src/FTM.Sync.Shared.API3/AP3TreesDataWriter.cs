@@ -400,12 +400,12 @@ namespace FTM.Sync.Shared.API3
 
         /// <summary>
         /// The links of a media mapped here (person online id, fact online id or null) that the change set does not
-        /// delete: an edit's links stand for the whole list online, so they go with the new ones.
+        /// delete: an edit's links stand for the whole list online, so they go with the new ones. A new media has none.
         /// </summary>
         private IEnumerable<(string, string)> KeptMediaLinks(Artifact artifact, Func<ArtifactReference, bool> ofMedia)
         {
             var manager = FTM.Sync.Manager.SyncManager.Instance;
-            var mapped = manager?.GetArtifactReferences(artifact.AmtId).FirstOrDefault();
+            var mapped = artifact.Operation == OperationType.Add ? null : manager?.GetArtifactReferences(artifact.AmtId).FirstOrDefault();
             if (mapped == null) return Enumerable.Empty<(string, string)>();
             var composite = new FactComposite();
             bool Deleted(string personAmtId, string factAmtId) => (Project?.People ?? new List<Person>()).Any(p => p.AmtId == personAmtId
