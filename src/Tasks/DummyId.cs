@@ -61,8 +61,8 @@ namespace FTM.Sync.Manager.Tasks
                 this.FullId = string.Join("_", splittedValue);
 
                 // FullId keeps every middle part joined with underscores; IdStr and Id use only
-                // the first.
-                this.IdStr = splittedValue.First();
+                // the first. With no id part IdStr stays null and the id is invalid.
+                this.IdStr = splittedValue.FirstOrDefault();
 
                 long intId;
                 this.IsValid = long.TryParse(this.IdStr, out intId);

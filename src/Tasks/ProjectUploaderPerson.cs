@@ -26,6 +26,7 @@ namespace FTM.Sync.Manager.Tasks
         /// target to relation type. It is filled only by GetPersonsOnlineInfo.
         /// </summary>
         private readonly Dictionary<Gid, Tuple<HashSet<string>, Dictionary<Gid, FamilyRelation.TEnum>>> cacheForPersonInfo = new Dictionary<Gid, Tuple<HashSet<string>, Dictionary<Gid, FamilyRelation.TEnum>>>();
+        private readonly object cacheForPersonInfoLocker = new object();
 
         public ProjectUploaderPerson(Project project, SyncManager syncManager, AP3TreesDataWriter writer)
         {
@@ -1246,9 +1247,8 @@ namespace FTM.Sync.Manager.Tasks
                             var updatePersonResult = updatePersonProvider.SendRequest();
                             if (updatePersonResult == null)
                             {
-                                // A null response skips this container without logging or
-                                // throwing, and its mapping is still not collected.
-                                continue;
+                                Log(requestsItem, null, "Error updating person items");
+                                throw new WebServiceProxies.API3.Exception.API3ResponseException(updatePersonResult);
                             }
 
                             if (updatePersonResult.Errors?.Any() == true || updatePersonResult.UpdatePersonsResponse?.Errors?.Any() == true)
@@ -1354,7 +1354,7 @@ namespace FTM.Sync.Manager.Tasks
                         continue;
                     }
 
-                    if (container.Container.Persons.Count > 0)
+                    if ((container.Container.Persons?.Count ?? 0) > 0)
                     {
                         var newPersonsList = new List<Person>();
 
@@ -1424,7 +1424,8 @@ namespace FTM.Sync.Manager.Tasks
                     var updatePersonResult = updatePersonProvider.SendRequest();
                     if (updatePersonResult == null)
                     {
-                        continue;
+                        Log(perPersonRequest, null, "Error updating person items");
+                        throw new WebServiceProxies.API3.Exception.API3ResponseException(updatePersonResult);
                     }
 
                     if (updatePersonResult.UpdatePersonsResponse?.Errors?.Any() != true && updatePersonResult.Errors?.Any() != true)
@@ -1788,13 +1789,16 @@ namespace FTM.Sync.Manager.Tasks
 
             foreach (var personId in listOfPersonsInUpdateFactRequest)
             {
-                if (cacheForPersonInfo.TryGetValue(personId, out var personIfo))
+                lock (cacheForPersonInfoLocker)
                 {
-                    result[personId] = personIfo;
-                }
-                else
-                {
-                    getPersonsRequest.PersonGids.Add(new MemberTreePersonGid(personId.V));
+                    if (cacheForPersonInfo.TryGetValue(personId, out var personIfo))
+                    {
+                        result[personId] = personIfo;
+                    }
+                    else
+                    {
+                        getPersonsRequest.PersonGids.Add(new MemberTreePersonGid(personId.V));
+                    }
                 }
             }
 
@@ -1841,66 +1845,69 @@ namespace FTM.Sync.Manager.Tasks
                     return null;
                 }
 
-                foreach (var responsePerson in responseData.Container.Persons)
+                lock (cacheForPersonInfoLocker)
                 {
-                    if (!cacheForPersonInfo.ContainsKey(responsePerson.Gid))
+                    foreach (var responsePerson in responseData.Container.Persons)
                     {
-                        var names = new HashSet<string>();
-                        if (responsePerson.Names?.Count > 0)
+                        if (!cacheForPersonInfo.ContainsKey(responsePerson.Gid))
                         {
-                            foreach (var item in responsePerson.Names)
+                            var names = new HashSet<string>();
+                            if (responsePerson.Names?.Count > 0)
                             {
-                                if (!names.Contains(item.Id))
+                                foreach (var item in responsePerson.Names)
                                 {
-                                    names.Add(item.Id);
+                                    if (!names.Contains(item.Id))
+                                    {
+                                        names.Add(item.Id);
+                                    }
                                 }
                             }
-                        }
 
-                        if (responsePerson.Genders?.Count > 0)
-                        {
-                            foreach (var item in responsePerson.Genders)
+                            if (responsePerson.Genders?.Count > 0)
                             {
-                                // Names, genders and events share one id set, so an id is matched
-                                // regardless of which kind of fact carries it.
-                                if (!names.Contains(item.Id))
+                                foreach (var item in responsePerson.Genders)
                                 {
-                                    names.Add(item.Id);
+                                    // Names, genders and events share one id set, so an id is matched
+                                    // regardless of which kind of fact carries it.
+                                    if (!names.Contains(item.Id))
+                                    {
+                                        names.Add(item.Id);
+                                    }
                                 }
                             }
-                        }
 
-                        if (responsePerson.Events?.Count > 0)
-                        {
-                            foreach (var item in responsePerson.Events)
+                            if (responsePerson.Events?.Count > 0)
                             {
-                                if (!names.Contains(item.Id))
+                                foreach (var item in responsePerson.Events)
                                 {
-                                    names.Add(item.Id);
+                                    if (!names.Contains(item.Id))
+                                    {
+                                        names.Add(item.Id);
+                                    }
                                 }
                             }
-                        }
 
-                        var families = new Dictionary<Gid, FamilyRelation.TEnum>();
-                        if (responsePerson.Family?.Count > 0)
-                        {
-                            foreach (var item in responsePerson.Family)
+                            var families = new Dictionary<Gid, FamilyRelation.TEnum>();
+                            if (responsePerson.Family?.Count > 0)
                             {
-                                if (!families.ContainsKey(item.Tgid))
+                                foreach (var item in responsePerson.Family)
                                 {
-                                    families.Add(item.Tgid, item.T);
+                                    if (!families.ContainsKey(item.Tgid))
+                                    {
+                                        families.Add(item.Tgid, item.T);
+                                    }
                                 }
                             }
+
+                            var personTuple = new Tuple<HashSet<string>, Dictionary<Gid, FamilyRelation.TEnum>>(names, families);
+
+                            cacheForPersonInfo.Add(responsePerson.Gid, personTuple);
                         }
 
-                        var personTuple = new Tuple<HashSet<string>, Dictionary<Gid, FamilyRelation.TEnum>>(names, families);
-
-                        cacheForPersonInfo.Add(responsePerson.Gid, personTuple);
-                    }
-
-                    if (cacheForPersonInfo.TryGetValue(responsePerson.Gid, out var personIfo) && !result.ContainsKey(responsePerson.Gid))
-                    {
-                        result.Add(responsePerson.Gid, personIfo);
+                        if (cacheForPersonInfo.TryGetValue(responsePerson.Gid, out var personIfo) && !result.ContainsKey(responsePerson.Gid))
+                        {
+                            result.Add(responsePerson.Gid, personIfo);
+                        }
                     }
                 }
             }

@@ -23,6 +23,7 @@ namespace FTM.Sync.Manager.Tests
         [Theory]
         [InlineData("~FTMID_abc_0f8fad5b-d9cb-469f-a165-70867728950e")]
         [InlineData("~FTMID_42_not-a-guid")]
+        [InlineData("~FTMID_0f8fad5b-d9cb-469f-a165-70867728950e")]
         [InlineData("FTMID_42_0f8fad5b-d9cb-469f-a165-70867728950e")]
         [InlineData("")]
         public void MalformedMarkerIsInvalid(string value)
