@@ -237,7 +237,7 @@ namespace FTM.Sync.Manager.Tasks
                     syncedSources);
 
                 var dummyResponse = dummyProvider.SendRequest();
-                // A null dummy response skips the real-data stage for this batch and logs nothing,
+                // A null dummy response skips the real-data stage for this batch and is logged,
                 // yet its sources were already counted in the progress.
                 if (dummyResponse != null)
                 {
@@ -294,6 +294,10 @@ namespace FTM.Sync.Manager.Tasks
                         _syncManager.SetSourceIsTemplateToNull(amtIdsAdded);
 
                     }
+                }
+                else
+                {
+                    Log(requests.Dummy, null, "Error add Source (Dummy stage)");
                 }
             }
 
