@@ -90,10 +90,8 @@ namespace FTM.Sync.Manager
                         case "application/zip":
                         case "application/x-zip":
                         case "application/x-zip-compressed":
-                        // These two labels start with a space, so they only match a header that
-                        // carries that same leading space.
-                        case " application/x-compress":
-                        case " application/x-compressed":
+                        case "application/x-compress":
+                        case "application/x-compressed":
                             isZipFile = true;
                             // A zip body is saved beside the target with a .zip extension, so the
                             // XML can later be extracted to the original file name.

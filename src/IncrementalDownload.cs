@@ -783,7 +783,7 @@ namespace FTM.Sync.Manager
 									}
 									foreach (PersonReference artPerRef in artRef.PersonReferences)
 									{
-										if (arRef.FactReferences != null)
+										if (arRef.PersonReferences != null)
 										{
 											var perRef = arRef.PersonReferences?.Where(x => x.AmtId == artPerRef.AmtId)?.FirstOrDefault()?.AmtId;
 											if (!string.IsNullOrEmpty(perRef))

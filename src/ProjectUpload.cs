@@ -126,7 +126,7 @@ namespace FTM.Sync.Manager
             // If result is null, result.Errors?.Any() yields null and the right side then reads
             // result.UpdateTreesResponse, so a null response throws here; the catch in
             // UploadProject treats that as a failed upload.
-            if (result?.Errors?.Any() ?? result.UpdateTreesResponse?.Errors?.Any() ?? false)
+            if (result?.Errors?.Any() == true || result.UpdateTreesResponse?.Errors?.Any() == true)
             {
                 Guid guid = Guid.NewGuid();
                 SyncLog.AddLogEntry($"{guid.ToString()} Error updating tree service request: {req.ToJson()}");
@@ -195,7 +195,7 @@ namespace FTM.Sync.Manager
             updateProvider = new UpdateContainerProvider(req);
             result = updateProvider.SendRequest();
 
-            if (result?.Errors?.Any() ?? result.UpdateTreesResponse?.Errors?.Any() ?? false)
+            if (result?.Errors?.Any() == true || result.UpdateTreesResponse?.Errors?.Any() == true)
             {
                 Guid guid = Guid.NewGuid();
                 SyncLog.AddLogEntry($"{guid.ToString()} Error updating tree service request: {req.ToJson()}");
@@ -378,26 +378,33 @@ namespace FTM.Sync.Manager
         /// </summary>
         private bool ReachedThreshold(int current, int total, int threshold = 10) => current == 0 || current % threshold == 0 || current == total;
         /// <summary>
-        /// The handler added for NotifyTotalMediaCountToProcess is a lambda and is never removed,
-        /// so each call adds another subscription to the shared uploader instance.
+        /// Both handlers on the shared uploader instance are removed when the upload ends, even
+        /// when it throws.
         /// </summary>
         private void ProcessUploadMediaToAncestry(ref Project project,List<MediaUploaded> mediaToUpload, List<Tuple<int, Exception>> failedMediaIDs, Dictionary<string, string> successMedias)
         {
             syncManager.OnCurrentProgressIsBlock(GlobalStrings.UploadingMediaFiles, mediaToUpload?.Count ?? 0);
+            Action<FTM.Shared.ProcessEventArgs> totalMediaCount = (FTM.Shared.ProcessEventArgs args) => { _totalMediaToUpload = args.TotalCount; };
             API3MediaFilesUploader.Instance.MediaFileProcessed += this.Instance_MediaFileProcessed;
-            API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess += (FTM.Shared.ProcessEventArgs args) => { _totalMediaToUpload = args.TotalCount; };
-            // Reports an initial zero so progress shows before the first file finishes.
-            this.Instance_MediaFileProcessed(0);
+            API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess += totalMediaCount;
+            try
+            {
+                // Reports an initial zero so progress shows before the first file finishes.
+                this.Instance_MediaFileProcessed(0);
 
-            API3MediaFilesUploader.Instance.ProcessUploadMediaToAncestry(ref project,
-                                                                         mediaToUpload,
-                                                                         failedMediaIDs,
-                                                                         successMedias,
-                                                                         (int mediaID) => { this.syncManager?.IgnoreUnsupportedMedia(mediaID); },
-                                                                         ProjectUpload.MAX_TASK_COUNT,
-                                                                         ProjectUpload.MAX_FAIL_COUNT);
-
-            API3MediaFilesUploader.Instance.MediaFileProcessed -= this.Instance_MediaFileProcessed;
+                API3MediaFilesUploader.Instance.ProcessUploadMediaToAncestry(ref project,
+                                                                             mediaToUpload,
+                                                                             failedMediaIDs,
+                                                                             successMedias,
+                                                                             (int mediaID) => { this.syncManager?.IgnoreUnsupportedMedia(mediaID); },
+                                                                             ProjectUpload.MAX_TASK_COUNT,
+                                                                             ProjectUpload.MAX_FAIL_COUNT);
+            }
+            finally
+            {
+                API3MediaFilesUploader.Instance.MediaFileProcessed -= this.Instance_MediaFileProcessed;
+                API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess -= totalMediaCount;
+            }
         }
 
         /// <summary>
