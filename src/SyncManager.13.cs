@@ -56,8 +56,8 @@ namespace FTM.Sync.Manager
                     downloadPersonsResponse = downloadPersonsNoteInfoOneByOne(downList);
 
                     // The fallback counts as failed only when it returns no person list. A partial
-                    // list still counts as success.
-                    hw.HasErrors = downloadPersonsResponse?.Container?.Persons == null;
+                    // list still counts as success, and an error set earlier stays set.
+                    hw.HasErrors |= downloadPersonsResponse?.Container?.Persons == null;
                 }
                 catch (Exception ex)
                 {
@@ -290,7 +290,7 @@ namespace FTM.Sync.Manager
                 int currentPageCounter = 0;
                 do
                 {
-                    if (!haveItems)
+                    if (!haveItems && retryCount == 1)
                         break;
 
                     #region IOListTreePersons
@@ -314,10 +314,14 @@ namespace FTM.Sync.Manager
                             // stops one loop from claiming a page after another loop saw the end.
                             if (haveItems)
                                 currentPageCounter = ++currentPage;
+                            else
+                                currentPageCounter = 0;
                         }
                     }
 
-                    if (!haveItems || hw._cancelHandled)
+                    // Page 0 means no page was claimed. A claimed page, or one awaiting its retry,
+                    // is still requested after another loop saw the end.
+                    if (currentPageCounter == 0 || hw._cancelHandled)
                         break;
 
                     listTreePersonsRequest.Page = currentPageCounter.ToString();

@@ -177,8 +177,13 @@ namespace FTM.Sync.Manager
                     try
                     {
                         var personGid = personGids.FirstOrDefault();
-                        var person = downloadTree?.PersonsCollection?.Find(p => string.Compare(p.Gid.V, personGid.V, StringComparison.Ordinal) == 0);
-                        var hasEvidences = person?.Events?.Any(ev => ev.EventEvidences != null && ev.EventEvidences.Any()) ?? false;
+                        var hasEvidences = false;
+                        // The shared tree is read under downloadTreeLock, as the merge writes it.
+                        lock (downloadTreeLock)
+                        {
+                            var person = downloadTree?.PersonsCollection?.Find(p => string.Compare(p.Gid.V, personGid.V, StringComparison.Ordinal) == 0);
+                            hasEvidences = person?.Events?.Any(ev => ev.EventEvidences != null && ev.EventEvidences.Any()) ?? false;
+                        }
                         response = hasEvidences ? downloadPersonsInfoOneByOneWithoutEvidences(personGid) : downloadPersonsNoteInfoOneByOne(personGids);
                     }
                     finally
@@ -205,13 +210,13 @@ namespace FTM.Sync.Manager
                     downloadTree = downloadTree ?? new API3DownloadTreeResponse();
                     //changes by transcriber in progress started
                     downloadTree.OverallChangesByTranscriberInProgress = downloadTree.OverallChangesByTranscriberInProgress ?? new List<Gid>();
-                    var newTranscriberChanges = response.OverallChangesByTranscriberInProgress.Where(g => !g.Equals(endPointGid) && !downloadTree.OverallChangesByTranscriberInProgress.Contains(g));
+                    var newTranscriberChanges = (response.OverallChangesByTranscriberInProgress ?? new List<Gid>()).Where(g => !g.Equals(endPointGid) && !downloadTree.OverallChangesByTranscriberInProgress.Contains(g));
                     downloadTree.OverallChangesByTranscriberInProgress.AddRange(newTranscriberChanges);
                     //changes by transcriber in progress finished
 
                     //assets started
                     downloadTree.Media = downloadTree.Media ?? new List<Asset>();
-                    var newAssets = response.Media.Where(m => !m.Gid.Equals(endPointGid) && !downloadTree.Media.Contains(m));
+                    var newAssets = (response.Media ?? new List<Asset>()).Where(m => !m.Gid.Equals(endPointGid) && !downloadTree.Media.Contains(m));
                     downloadTree.Media.AddRange(newAssets);
                     //assets finished
 
@@ -373,7 +378,7 @@ namespace FTM.Sync.Manager
                         continue;
                     }
 
-                    if (downloadTree.PersonsCollection.Count == 0)
+                    if ((downloadTree.PersonsCollection?.Count ?? 0) == 0)
                     {
                         lock (haveItemsLock)
                         {
@@ -412,27 +417,28 @@ namespace FTM.Sync.Manager
                     for (var i = 0; i < downloadTree.PersonsCollection.Count; i++)
                     {
                         var person = downloadTree.PersonsCollection[i];
-                        if (person == null)
+                        // A person is paired with this round's key of the same identifier. Persons
+                        // of other rounds have no key here and are skipped.
+                        var k = person == null ? -1 : keys.IndexOf(GidHelper.GetIdentifier(person.Gid));
+                        if (k < 0)
                         {
                             continue;
                         }
-                        // values[i] and keys[i] are paired by index with PersonsCollection[i], so
-                        // the response must list persons in the same order as the request.
-                        if (!values[i].Contains(person.Gid.V))
+                        if (!values[k].Contains(person.Gid.V))
                         {
-                            values[i].Add(person.Gid.V);
+                            values[k].Add(person.Gid.V);
                         }
 
                         // The person's gids are queued again under their key, so the next round
                         // goes through the queued branch for these persons.
                         lock (treePersonsLock)
                         {
-                            if (!treePersons.ContainsKey(keys[i]))
+                            if (!treePersons.ContainsKey(keys[k]))
                             {
-                                treePersons.Add(keys[i], new HashSet<string>());
+                                treePersons.Add(keys[k], new HashSet<string>());
                             }
 
-                            treePersons[keys[i]].UnionWith(values[i]);
+                            treePersons[keys[k]].UnionWith(values[k]);
                         }
                     }
 
@@ -453,8 +459,8 @@ namespace FTM.Sync.Manager
                 }
 
                 // If any task fails with a RestServiceProviderException, the errors are recorded
-                // and the exception is rethrown. Any other AggregateException is swallowed, and
-                // the cancel and error checks below decide whether deletion goes ahead.
+                // and the exception is rethrown. Any other failure is recorded as an error too, so
+                // the check below skips deletion on an incomplete download.
                 Task.WaitAll(tasks);
             }
             catch (AggregateException e)
@@ -466,6 +472,8 @@ namespace FTM.Sync.Manager
                     Cancel();
                     throw;
                 }
+                HasErrors = true;
+                DownloadException = e;
             }
 
             // Deletion runs only after a full, uncancelled and error-free download. Otherwise the
