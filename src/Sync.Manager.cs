@@ -465,6 +465,7 @@ namespace FTM.Sync.Manager
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {

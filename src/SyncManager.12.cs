@@ -183,7 +183,7 @@ namespace FTM.Sync.Manager
             // Removes the online sync record first, then both local project stores, and clears
             // mappings only when the removed tree is the current one.
             var currentState = GetCurrentState();
-            RemoveSync(currentState.SyncId, treeId);
+            RemoveSync(currentState?.SyncId ?? Guid.Empty, treeId);
 
             using (var projects = new SyncProjects(true))
                 projects.RemoveProject(treeId);
@@ -602,7 +602,6 @@ namespace FTM.Sync.Manager
                         catch (Exception ex)
                         {
                             exception = ex;
-                            return false;
                         }
                         LastTreeAttributes = mta;
                         ValidateSyncState(mta, state, exception);

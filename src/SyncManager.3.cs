@@ -228,6 +228,7 @@ namespace FTM.Sync.Manager
                 catch (Exception exception)
                 {
                     trans.Rollback();
+                    throw;
                 }
             }
         }

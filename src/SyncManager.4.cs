@@ -20,8 +20,8 @@ namespace FTM.Sync.Manager
         /// </summary>
         public void ImportMappings(Project project, bool isPreValidateImport = false, bool setIsTemplateToNull = false)
         {
-            // Crop rectangles also advance currentCount below but are not part of this total.
-            long totalCount = project.People.Count + project.Artifacts.Count + project.Sources.Count + project.Repositories.Count;
+            // Crop rectangles also advance currentCount below, so they are part of this total.
+            long totalCount = project.People.Count + project.Artifacts.Count + project.Sources.Count + project.Repositories.Count + (project.CropRects?.Count ?? 0);
             long currentCount = 0;
             try
             {
@@ -52,9 +52,11 @@ namespace FTM.Sync.Manager
                     PersonEntity persEntityToUpdate = new PersonEntity();
                     
                     // A new person mapping is built only when none exists for this local id. If
-                    // one exists, it is written again only in pre-validate mode; otherwise it is
-                    // left as it is.
-                    if (dataProvider.SyncPersonProvider.GetPersonAmtId(personId) == null)
+                    // one exists, it is written again, under the person's AmtId, only in
+                    // pre-validate mode and when the stored AmtId differs; otherwise it is left
+                    // as it is.
+                    string storedAmtId = dataProvider.SyncPersonProvider.GetPersonAmtId(personId);
+                    if (storedAmtId == null)
                     {
                         // For a deleted person with no mapping, the entity stays empty, but
                         // persAmtIdToUpdate is already false, so nothing is written.
@@ -65,9 +67,11 @@ namespace FTM.Sync.Manager
                             persEntityToUpdate.ftmId = long.Parse(person.Id);
                         }                        
                     }
-                    else if (isPreValidateImport && persEntityToUpdate.amtId != person.AmtId)
+                    else if (isPreValidateImport && storedAmtId != person.AmtId)
                     {
+                        persEntityToUpdate.createDate = DateTime.UtcNow;
                         persEntityToUpdate.amtId = person.AmtId;
+                        persEntityToUpdate.ftmId = personId;
                     }
                     else
                     {
@@ -642,7 +646,7 @@ namespace FTM.Sync.Manager
                         var mediaTags = dataProvider.SyncMediaTagProvider.GetMediaTagsByPersonAmtId(crop.AmtId);
 
                         // Now, sync media tags for the person
-                        var notExist = !mediaTags.Select(x => x.MediaAmtId == crop.AmtPreferredMediaId).Any();
+                        var notExist = !mediaTags.Any(x => x.MediaAmtId == crop.AmtPreferredMediaId);
                         if (notExist)
                         {
                             dataProvider.SyncMediaTagProvider.AddTag(crop.AmtId, crop.AmtPreferredMediaId,

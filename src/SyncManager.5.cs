@@ -100,10 +100,10 @@ namespace FTM.Sync.Manager
                 return;
 
             DateTime currentTime = DateTime.UtcNow;
-            // The progress total counts people, artifacts, sources and repositories, and each of
-            // them advances cnt by one. For example, 10 people, 5 artifacts, 3 sources and 2
-            // repositories give a total of 20.
-            long total = project.People.Count + project.Artifacts.Count + project.Sources.Count + project.Repositories.Count;
+            // The progress total counts people, artifacts, sources, repositories and crop regions,
+            // and each of them advances cnt by one. For example, 10 people, 5 artifacts, 3 sources
+            // and 2 repositories give a total of 20.
+            long total = project.People.Count + project.Artifacts.Count + project.Sources.Count + project.Repositories.Count + (project.CropRects?.Count ?? 0);
             long cnt = 0;
 
             foreach (Person person in project.People)
@@ -583,8 +583,8 @@ namespace FTM.Sync.Manager
                     {
                         person.Note.Id = GetNoteFtmId(person.Note.AmtId);
                         // The note is set to Update only when it is not self-closing, not a
-                        // Delete, and has no local id.
-                        if (!person.Note.IsSelfClosing && String.IsNullOrEmpty(person.Note.Id) && person.Note.Operation != OperationType.Delete)
+                        // Delete, and already has a local id.
+                        if (!person.Note.IsSelfClosing && !String.IsNullOrEmpty(person.Note.Id) && person.Note.Operation != OperationType.Delete)
                             person.Note.Operation = OperationType.Update;
                     }
 

@@ -44,14 +44,16 @@ namespace FTM.Sync.Manager
                     missingSubLinkPeople = new Dictionary<string, Person>();
                     num = 0;
                     // Count is read again on every pass, so people appended to project.People
-                    // further down are also visited and checked by this same loop.
+                    // further down are also visited by this same loop.
                     while (num < project.People.Count)
                     {
 
                         Person person = project.People[num];
-                        if (string.IsNullOrEmpty(person.Id))
+                        // A person that carries an id is checked by that id. Self-closing people
+                        // with an id are the placeholders added below, whose record was found.
+                        if (string.IsNullOrEmpty(person.Id) || !person.IsSelfClosing)
                         {
-                            long ftmId = GetPersonFtmId(person.AmtId);
+                            long ftmId = long.TryParse(person.Id, out long carriedId) ? carriedId : GetPersonFtmId(person.AmtId);
                             // An id of zero or less counts as no local record and leaves str2
                             // empty.
                             str2 = (ftmId > 0L) ? ftmId.ToString() : string.Empty;

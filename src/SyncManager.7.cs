@@ -268,6 +268,7 @@ namespace FTM.Sync.Manager
                                     // Read before personFtmId is reset to 0, since the delete-list
                                     // check needs the original id.
                                     var isPresentInDeletedIDs = deletedPeopleIds.Contains((int)personFtmId);
+                                    var staleFtmId = personFtmId;
                                     personFtmId = 0;
                                     person.Id = String.Empty;
                                     // A person deleted locally since the last sync keeps no FTM id
@@ -288,7 +289,7 @@ namespace FTM.Sync.Manager
                                     if (!foundedMissingRelationshipsPeople.Contains(person.AmtId) && !project.MissingPeople.Contains(person))
                                     {
                                         project.MissingPeople.Add(person);
-                                        SyncLog.AddLogEntry("Adding to missing person - changed in AMT but with FtmId which is absent in FTM (AMT/FTM) : " + person.AmtId + "/" + personFtmId);
+                                        SyncLog.AddLogEntry("Adding to missing person - changed in AMT but with FtmId which is absent in FTM (AMT/FTM) : " + person.AmtId + "/" + staleFtmId);
                                     }
                                     continue;
                                 }
@@ -726,7 +727,7 @@ namespace FTM.Sync.Manager
                                 // not found locally.
                                 person.Note.OwnerId = personFtmId;
 
-                                if (!person.Note.IsSelfClosing && String.IsNullOrEmpty(person.Note.Id) && person.Note.Operation != OperationType.Delete)
+                                if (!person.Note.IsSelfClosing && !String.IsNullOrEmpty(person.Note.Id) && person.Note.Operation != OperationType.Delete)
                                     person.Note.Operation = OperationType.Change;
                             }
 

@@ -125,6 +125,61 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
+        /// <summary>Online notes on the father (note mapped) and the mother (none): only the mapped one is an update.</summary>
+        [Fact]
+        public void OnlyAMappedNoteComesBackAsAnUpdate()
+        {
+            using (var env = new TestEnv())
+            {
+                var manager = Imported(env, out _);
+                Func<Project> online = () => new Project { People = { Online("p1", Mod), Online("p2", Mod) } };
+                var (old, now) = (online(), online());
+                foreach (var person in old.People.Concat(now.People))
+                    person.Note = new Note { AmtId = person.AmtId == "p1" ? "n1" : "n2", Operation = Add };
+
+                manager.ReverseMappings(old);
+                manager.ReverseMappingsNew(now, env.TreeData.NextDB, new Project());
+
+                Assert.All(new[] { old, now }, p => Assert.Equal((Mod, Add), (p.People[0].Note.Operation, p.People[1].Note.Operation)));
+            }
+        }
+
+        /// <summary>The online change set names the mother by a local id whose record is gone from the tree.</summary>
+        [Fact]
+        public void ReverseMappingsNewDropsACarriedIdWhoseRecordIsGone()
+        {
+            using (var env = new TestEnv())
+            {
+                var manager = Imported(env, out _);
+                SampleTree.Sql(env, "DELETE FROM Person WHERE ID = 2");
+                var mother = Online("p2", Mod);
+                mother.Id = "2";
+
+                manager.ReverseMappingsNew(new Project { People = { mother } }, env.TreeData.NextDB, new Project());
+
+                Assert.Equal(("", Add, ""), (mother.Id, mother.Operation, manager.GetPersonAmtId(2)));
+            }
+        }
+
+        /// <summary>A second, pre-validate import: the father has a new online id and crops on two media.</summary>
+        [Fact]
+        public void PreValidateImportRemapsAPersonAndKeepsACropPerMedia()
+        {
+            using (var env = new TestEnv())
+            {
+                var manager = Imported(env, out var project);
+                project.People[0].AmtId = "p1b";
+                project.CropRects.Add(new CropRect { AmtId = "p1", AmtPreferredMediaId = "m1", Width = 0.5, Operation = Add });
+                project.CropRects.Add(new CropRect { AmtId = "p1", AmtPreferredMediaId = "m2", Width = 0.25, Operation = Add });
+
+                manager.ImportMappings(project, isPreValidateImport: true);
+
+                Assert.Equal(1L, manager.GetPersonFtmId("p1b"));
+                Assert.DoesNotContain(manager.GetPeople(), p => p.FtmID == 0);
+                Assert.Equal(new[] { ("m1", 0.5), ("m2", 0.25) }, manager.GetMediaTagListByPerson("p1").Select(t => (t.MediaAmtId, t.Width)));
+            }
+        }
+
         [Fact]
         public void CompositeIdsAreSplitIntoLocalIdsBothWaysAndABadOneFailsTheImport()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using FTM.Connectivity;
@@ -160,6 +161,25 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
+        /// <summary>The change check cannot read the tree's attributes because the service fails.</summary>
+        [Fact]
+        public void ServiceFailureDuringTheChangeCheckMarksTheLinkInvalid()
+        {
+            using (var env = new TestEnv())
+            {
+                Upload(env);
+                var manager = env.Manager;
+                manager.ValidateSyncState(null);
+                Assert.Equal(SyncValidateState.Valid, Settings.Default.SyncValidateState);
+                Settings.Default.OnlineStoreFolder = Directory.CreateDirectory(Path.Combine(env.Root, "broken")).FullName;
+                File.WriteAllText(Path.Combine(Settings.Default.OnlineStoreFolder, "index.json"), "{");
+
+                manager.UpdateOnlineVersionHasChanges();
+
+                Assert.Equal((SyncValidateState.Invalid, SyncValidateErrorType.Http), Validation());
+            }
+        }
+
         [Fact]
         public void OnlineChangeRaisesTreeChanged()
         {
@@ -274,6 +294,23 @@ namespace FTM.Sync.Manager.Tests
                 var manager = env.Manager;
                 Assert.True(byAttributes ? manager.UnlinkTree(manager.GetTreeAttributes(state.TreeId, true), deleteOnline: true) : manager.UnlinkTrees(state, null, true));
                 Assert.Equal(new[] { older }, manager.ListMemberTrees().Select(t => t.TreeId));
+            }
+        }
+
+        [Fact]
+        public void RemoveSyncWithNoTreeOpenRemovesThisMachinesRecord()
+        {
+            using (var env = new TestEnv())
+            {
+                var state = Upload(env);
+                var manager = env.Manager;
+                Assert.NotNull(MachineRecord(manager, state.TreeId));
+                manager.CloseDatabase();
+
+                manager.RemoveSync(state.TreeId);
+
+                Assert.Null(MachineRecord(manager, state.TreeId));
+                Assert.False(InStores(state.TreeId));
             }
         }
 
