@@ -553,7 +553,7 @@ namespace FTM.Sync.Manager
                     (oldState != SyncValidateState.Valid &&
                      Settings.Default.SyncValidateState == SyncValidateState.Valid) ||
                     (oldState == SyncValidateState.Valid &&
-                     Settings.Default.SyncValidateState == SyncValidateState.Invalid))
+                     Settings.Default.SyncValidateState != SyncValidateState.Valid))
                 {
                     OnTreeChanged(GetCurrentState());
                 }

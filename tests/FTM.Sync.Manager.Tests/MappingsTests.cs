@@ -161,7 +161,7 @@ namespace FTM.Sync.Manager.Tests
             }
         }
 
-        /// <summary>A second, pre-validate import: the father has a new online id and crops on two media.</summary>
+        /// <summary>A second, pre-validate import: the father has a new online id and crops on two media, the first set twice.</summary>
         [Fact]
         public void PreValidateImportRemapsAPersonAndKeepsACropPerMedia()
         {
@@ -171,12 +171,13 @@ namespace FTM.Sync.Manager.Tests
                 project.People[0].AmtId = "p1b";
                 project.CropRects.Add(new CropRect { AmtId = "p1", AmtPreferredMediaId = "m1", Width = 0.5, Operation = Add });
                 project.CropRects.Add(new CropRect { AmtId = "p1", AmtPreferredMediaId = "m2", Width = 0.25, Operation = Add });
+                project.CropRects.Add(new CropRect { AmtId = "p1", AmtPreferredMediaId = "m1", Width = 0.75, Operation = Add });
 
                 manager.ImportMappings(project, isPreValidateImport: true);
 
                 Assert.Equal(1L, manager.GetPersonFtmId("p1b"));
                 Assert.DoesNotContain(manager.GetPeople(), p => p.FtmID == 0);
-                Assert.Equal(new[] { ("m1", 0.5), ("m2", 0.25) }, manager.GetMediaTagListByPerson("p1").Select(t => (t.MediaAmtId, t.Width)));
+                Assert.Equal(new[] { ("m1", 0.75), ("m2", 0.25) }, manager.GetMediaTagListByPerson("p1").Select(t => (t.MediaAmtId, t.Width)));
             }
         }
 

@@ -6,7 +6,7 @@ namespace FTM.Sync.Shared
     using FTM.Data.DF.Sync.DataObjects;
 
     /// <summary>
-    /// Sync_MediaTag: the crop of a person's picture; a person has one, on one media item.
+    /// Sync_MediaTag: the crop of a person's picture; a person has one on each media item.
     /// </summary>
     public class SyncMediaTagProvider
     {
@@ -25,11 +25,11 @@ namespace FTM.Sync.Shared
         }
 
         /// <summary>
-        /// Moves the person's crop to the media item and rectangle given.
+        /// Sets the rectangle of the person's crop on the media item given.
         /// </summary>
         public void UpdateTag(string personAmtId, string mediaAmtId, double x, double y, double width, double height)
         {
-            db.Execute("UPDATE [Sync_MediaTag] SET MediaAmtId = @p1, X = @p2, Y = @p3, Width = @p4, Height = @p5 WHERE PersonAmtId = @p0",
+            db.Execute("UPDATE [Sync_MediaTag] SET X = @p2, Y = @p3, Width = @p4, Height = @p5 WHERE PersonAmtId = @p0 AND MediaAmtId = @p1",
                 personAmtId, mediaAmtId, x, y, width, height);
         }
 
