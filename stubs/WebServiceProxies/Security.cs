@@ -30,7 +30,7 @@ namespace WebServiceProxies
     }
 }
 
-// The host context lives where its caller (SyncManager.12.cs) looks for it.
+// The host context lives where its caller (SyncManager.ServiceAndTimers.cs) looks for it.
 namespace FTM.Shared
 {
     public class MyContext
