@@ -57,20 +57,20 @@ namespace FTM.Sync.Manager
 
                     // The fallback counts as failed only when it returns no person list. A partial
                     // list still counts as success, and an error set earlier stays set.
-                    hw.HasErrors |= downloadPersonsResponse?.Container?.Persons == null;
+                    manager.HasErrors |= downloadPersonsResponse?.Container?.Persons == null;
                 }
                 catch (Exception ex)
                 {
                     SyncLog.AddLogEntry(ex, "DownloadChangesTreeServiceProvider getPersonsProvider.SendRequest(): result error(s)");
 
                     downloadPersonsResponse = null;
-                    hw.HasErrors = true;
-                    hw.DownloadException = ex;
+                    manager.HasErrors = true;
+                    manager.DownloadException = ex;
                 }
 
                 // Notes are stored only when the response has persons and no error flag is set. An
                 // earlier failure on another page also blocks this.
-                if (downloadPersonsResponse?.Container?.Persons != null && !hw.HasErrors)
+                if (downloadPersonsResponse?.Container?.Persons != null && !manager.HasErrors)
                 {
                     foreach (Person downloadedPerson in downloadPersonsResponse.Container.Persons)
                     {
@@ -88,7 +88,7 @@ namespace FTM.Sync.Manager
             }
 
             /// <summary>
-            /// Single-person request with both options false. Any failure sets hw.HasErrors and
+            /// Single-person request with both options false. Any failure sets manager.HasErrors and
             /// returns null, and that flag stops the sync.
             /// </summary>
             internal GetPersonsResponse DownloadPersonOneByOne(MemberTreePersonGid personGid)
@@ -120,8 +120,8 @@ namespace FTM.Sync.Manager
 
                     //we can't download the person, so sync should be stopped
                     downloadPersonsResponse = null;
-                    hw.HasErrors = true;
-                    hw.DownloadException = ex;
+                    manager.HasErrors = true;
+                    manager.DownloadException = ex;
                 }
                 catch (Exception ex)
                 {
@@ -129,8 +129,8 @@ namespace FTM.Sync.Manager
 
                     downloadPersonsResponse = null;
 
-                    hw.HasErrors = true;
-                    hw.DownloadException = ex;
+                    manager.HasErrors = true;
+                    manager.DownloadException = ex;
                 }
 
                 return downloadPersonsResponse;
@@ -192,8 +192,8 @@ namespace FTM.Sync.Manager
 
                             //we can't download the person, so sync should be stopped
                             downloadPersonsResponse = null;
-                            hw.HasErrors = true;
-                            hw.DownloadException = ex;
+                            manager.HasErrors = true;
+                            manager.DownloadException = ex;
                         }
                     }
                     catch (Exception ex)
@@ -202,16 +202,16 @@ namespace FTM.Sync.Manager
 
                         downloadPersonsResponse = null;
 
-                        hw.HasErrors = true;
-                        hw.DownloadException = ex;
+                        manager.HasErrors = true;
+                        manager.DownloadException = ex;
 
                         // A non-API exception stops the loop at once. An API error does not.
                         break;
                     }
 
-                    // Once hw.HasErrors is set, even by an earlier page or person, no more results
+                    // Once manager.HasErrors is set, even by an earlier page or person, no more results
                     // are added.
-                    if (personResponse?.Container?.Persons != null && !hw.HasErrors)
+                    if (personResponse?.Container?.Persons != null && !manager.HasErrors)
                         downloadPersonsResponse.Container.Persons.AddRange(personResponse.Container.Persons);
                 }
 
@@ -249,7 +249,7 @@ namespace FTM.Sync.Manager
                     //OneByOne for failed person
                     SyncLog.AddLogEntry(guid + " Start One By One downloading...");
 
-                    // The one-by-one path sets hw.HasErrors itself on a fatal person error, so it
+                    // The one-by-one path sets manager.HasErrors itself on a fatal person error, so it
                     // is not set here.
                     downloadPersonsResponse = DownloadPersonsInfoOneByOne(downList);
                 }
@@ -259,11 +259,11 @@ namespace FTM.Sync.Manager
 
                     downloadPersonsResponse = null;
 
-                    hw.HasErrors = true;
-                    hw.DownloadException = ex;
+                    manager.HasErrors = true;
+                    manager.DownloadException = ex;
                 }
 
-                if (downloadPersonsResponse?.Container?.Persons != null && !hw.HasErrors)
+                if (downloadPersonsResponse?.Container?.Persons != null && !manager.HasErrors)
                 {
                     // Several page loops may run at once. PersonsCollection is shared, so appends
                     // are serialized.
@@ -301,7 +301,7 @@ namespace FTM.Sync.Manager
                     // The extra second keeps records stamped at exactly startupdate inside the
                     // cutoff.
                     listTreePersonsRequest.Options.CutoffDateTime = startupdate.AddSeconds(1);
-                    listTreePersonsRequest.Rows = hw._rowCount.ToString();
+                    listTreePersonsRequest.Rows = manager._rowCount.ToString();
 
                     // A new page number is claimed only on a first attempt. A retry reuses the
                     // same page number instead of skipping one.
@@ -321,7 +321,7 @@ namespace FTM.Sync.Manager
 
                     // Page 0 means no page was claimed. A claimed page, or one awaiting its retry,
                     // is still requested after another loop saw the end.
-                    if (currentPageCounter == 0 || hw._cancelHandled)
+                    if (currentPageCounter == 0 || manager._cancelHandled)
                         break;
 
                     listTreePersonsRequest.Page = currentPageCounter.ToString();
@@ -360,19 +360,19 @@ namespace FTM.Sync.Manager
                             continue;
                         }
 
-                        hw.HasErrors = true;
+                        manager.HasErrors = true;
                     }
                     catch (Exception ex)
                     {
                         SyncLog.AddLogEntry(ex, "DownloadChangesTreeServiceProvider listPersonsProvider.SendRequest(): result error(s)");
 
                         listPersonsResponse = null;
-                        hw.HasErrors = true;
-                        hw.DownloadException = ex;
+                        manager.HasErrors = true;
+                        manager.DownloadException = ex;
                     }
                     #endregion
 
-                    if (hw._cancelHandled || hw.HasErrors)
+                    if (manager._cancelHandled || manager.HasErrors)
                         break;
 
                     //If we have no data, we are done paging through the tree.
@@ -388,7 +388,7 @@ namespace FTM.Sync.Manager
                     // A page shorter than the row size is the last one. Its persons are still
                     // processed, but other loops stop claiming pages. For example, with a row
                     // count of 500, a page of 120 ends paging.
-                    if (listPersonsResponse.Container.Persons.Count < hw._rowCount)
+                    if (listPersonsResponse.Container.Persons.Count < manager._rowCount)
                     {
                         lock (haveItemsLock)
                         {
@@ -404,11 +404,11 @@ namespace FTM.Sync.Manager
                     foreach (Person listedPerson in listPersonsResponse.Container.Persons)
                     {
                         downList.Add(new MemberTreePersonGid(listedPerson.Gid.V));
-                        if (hw._cancelHandled)
+                        if (manager._cancelHandled)
                             break;
                     }
 
-                    if (hw._cancelHandled)
+                    if (manager._cancelHandled)
                         break;
 
                     #region Download PersonInformation
@@ -421,7 +421,7 @@ namespace FTM.Sync.Manager
                     Thread.Sleep(1);
 
                     #endregion
-                } while (!hw._cancelHandled);
+                } while (!manager._cancelHandled);
             }
 
             #endregion
@@ -438,7 +438,7 @@ namespace FTM.Sync.Manager
             /// </summary>
             internal bool IsRelationshipUnowned(FamilyRelation rel)
             {
-                return downloadScope.hw.GetRelationshipOwner(new FTM.Sync.Data.Relationship
+                return downloadScope.manager.GetRelationshipOwner(new FTM.Sync.Data.Relationship
                 {
                     AmtId = string.Format("{0}_{1}_{2}",
                         GidHelper.GetIdentifier(person.Gid),
@@ -459,7 +459,7 @@ namespace FTM.Sync.Manager
             /// </summary>
             internal bool IsUnmappedFact(string amtId)
             {
-                return string.IsNullOrEmpty(relationScope.downloadScope.hw.GetFactFtmId(amtId, personFtmID));
+                return string.IsNullOrEmpty(relationScope.downloadScope.manager.GetFactFtmId(amtId, personFtmID));
             }
 
             /// <summary>
@@ -467,7 +467,7 @@ namespace FTM.Sync.Manager
             /// </summary>
             internal bool IsUnmappedFactInSecondPass(string amtId)
             {
-                return string.IsNullOrEmpty(relationScope.downloadScope.hw.GetFactFtmId(amtId, personFtmID));
+                return string.IsNullOrEmpty(relationScope.downloadScope.manager.GetFactFtmId(amtId, personFtmID));
             }
 
             /// <summary>
@@ -475,7 +475,7 @@ namespace FTM.Sync.Manager
             /// </summary>
             internal bool IsUnmappedFactInThirdPass(string amtId)
             {
-                return string.IsNullOrEmpty(relationScope.downloadScope.hw.GetFactFtmId(amtId, personFtmID));
+                return string.IsNullOrEmpty(relationScope.downloadScope.manager.GetFactFtmId(amtId, personFtmID));
             }
         }
 

@@ -15,7 +15,7 @@ namespace FTM.Sync.Manager
         /// </summary>
         private sealed partial class TreeDownloadScope
         {
-            internal readonly SyncManager hw;
+            internal readonly SyncManager manager;
             private readonly ConcurrentDictionary<Gid, Note> personNotes = new ConcurrentDictionary<Gid, Note>();
             internal readonly API3DownloadTreeResponse downloadTree = new API3DownloadTreeResponse { PersonsCollection = new List<Person>() };
             private bool haveItems = true;
@@ -28,11 +28,11 @@ namespace FTM.Sync.Manager
             private readonly Func<List<MemberTreePersonGid>, GetPersonsResponse> downloadPersonsNoteInfoOneByOne;
             private readonly Func<MemberTreePersonGid, GetPersonsResponse> downloadPersonsInfoOneByOneWithoutEvidences;
 
-            internal TreeDownloadScope(SyncManager hw, MemberTreeGid treeGid, DateTime startupdate,
+            internal TreeDownloadScope(SyncManager manager, MemberTreeGid treeGid, DateTime startupdate,
                 Func<List<MemberTreePersonGid>, GetPersonsResponse> downloadPersonsNoteInfoOneByOne,
                 Func<MemberTreePersonGid, GetPersonsResponse> downloadPersonsInfoOneByOneWithoutEvidences)
             {
-                this.hw = hw;
+                this.manager = manager;
                 this.treeGid = treeGid;
                 this.startupdate = startupdate;
                 this.downloadPersonsNoteInfoOneByOne = downloadPersonsNoteInfoOneByOne;
