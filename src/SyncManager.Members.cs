@@ -12,9 +12,9 @@ namespace FTM.Sync.Manager
         /// <summary>
         /// Serialises the person requests of the clean-up workers.
         /// </summary>
-        private readonly object hayterLock = new object();
-        private int hayterDepth;
-        private bool hayterStoppedTimer;
+        private readonly object personRequestLock = new object();
+        private int changesTimerHoldDepth;
+        private bool holdStoppedChangesTimer;
 
         /// <summary>
         /// Person gids (member-tree form) queued per identifier for the next clean-up round.
@@ -29,24 +29,25 @@ namespace FTM.Sync.Manager
         private readonly object updatedPersonsLock = new object();
 
         /// <summary>
-        /// Hayter(false) before and Hayter(true) after each person request (calls nest): while a
-        /// request runs the online-change poll is held, and it goes on after the outermost one.
+        /// HoldChangesTimer(false) before and HoldChangesTimer(true) after each person request (calls
+        /// nest): while a request runs the online-change poll is held, and it goes on after the
+        /// outermost one.
         /// </summary>
-        private void Hayter(bool done)
+        private void HoldChangesTimer(bool done)
         {
-            lock (hayterLock)
+            lock (personRequestLock)
             {
                 if (!done)
                 {
-                    if (hayterDepth++ == 0 && _changesTimer != null && _changesTimer.Enabled)
+                    if (changesTimerHoldDepth++ == 0 && _changesTimer != null && _changesTimer.Enabled)
                     {
                         _changesTimer.Stop();
-                        hayterStoppedTimer = true;
+                        holdStoppedChangesTimer = true;
                     }
                 }
-                else if (hayterDepth > 0 && --hayterDepth == 0 && hayterStoppedTimer)
+                else if (changesTimerHoldDepth > 0 && --changesTimerHoldDepth == 0 && holdStoppedChangesTimer)
                 {
-                    hayterStoppedTimer = false;
+                    holdStoppedChangesTimer = false;
                     _changesTimer?.Start();
                 }
             }

@@ -116,14 +116,15 @@ namespace FTM.Sync.Manager
 
             var treeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
 
-            // All person requests are serialized on hayterLock. Hayter(false) is paired with
-            // Hayter(true) in finally, so the second call runs even when the request throws.
+            // All person requests are serialized on personRequestLock. HoldChangesTimer(false) is
+            // paired with HoldChangesTimer(true) in finally, so the second call runs even when the
+            // request throws.
             Func<List<MemberTreePersonGid>, GetPersonsResponse> downloadPersonsNoteInfoOneByOne = (personGids) =>
             {
-                lock (hayterLock)
+                lock (personRequestLock)
                 {
                     GetPersonsResponse response = null;
-                    Hayter(false);
+                    HoldChangesTimer(false);
                     try
                     {
                         GetPersonsServiceProvider personsServiceProvider = new GetPersonsServiceProvider();
@@ -132,7 +133,7 @@ namespace FTM.Sync.Manager
                     }
                     finally
                     {
-                        Hayter(true);
+                        HoldChangesTimer(true);
                     }
                     return response;
                 }
@@ -170,10 +171,10 @@ namespace FTM.Sync.Manager
             // the first gid is used to look the person up.
             Func<List<MemberTreePersonGid>, GetPersonsResponse> downloadPersonsInfoOneByOne = (personGids) =>
             {
-                lock (hayterLock)
+                lock (personRequestLock)
                 {
                     GetPersonsResponse response = null;
-                    Hayter(false);
+                    HoldChangesTimer(false);
                     try
                     {
                         var personGid = personGids.FirstOrDefault();
@@ -188,7 +189,7 @@ namespace FTM.Sync.Manager
                     }
                     finally
                     {
-                        Hayter(true);
+                        HoldChangesTimer(true);
                     }
                     return response;
                 }
