@@ -34,32 +34,32 @@ namespace FTM.Sync.Manager
         {
 
             Dictionary<string, Person> missingSubLinkPeople;
-            int num;
-            string str2;
+            int personIndex;
+            string ftmIdText;
 
             // Nothing is done when project is null, there are no people, or there is no database.
             if (!((project?.People?.Count ?? 0) == 0 || (ftmDatabase == null)))
             {
                 {
                     missingSubLinkPeople = new Dictionary<string, Person>();
-                    num = 0;
+                    personIndex = 0;
                     // Count is read again on every pass, so people appended to project.People
                     // further down are also visited by this same loop.
-                    while (num < project.People.Count)
+                    while (personIndex < project.People.Count)
                     {
 
-                        Person person = project.People[num];
+                        Person person = project.People[personIndex];
                         // A person that carries an id is checked by that id. Self-closing people
                         // with an id are the placeholders added below, whose record was found.
                         if (string.IsNullOrEmpty(person.Id) || !person.IsSelfClosing)
                         {
                             long ftmId = long.TryParse(person.Id, out long carriedId) ? carriedId : GetPersonFtmId(person.AmtId);
-                            // An id of zero or less counts as no local record and leaves str2
+                            // An id of zero or less counts as no local record and leaves ftmIdText
                             // empty.
-                            str2 = (ftmId > 0L) ? ftmId.ToString() : string.Empty;
+                            ftmIdText = (ftmId > 0L) ? ftmId.ToString() : string.Empty;
                             // With no local id and a Delete operation, there is nothing to remove
                             // locally, so the person is kept out of the change log.
-                            if (string.IsNullOrEmpty(str2) && (person.Operation == OperationType.Delete))
+                            if (string.IsNullOrEmpty(ftmIdText) && (person.Operation == OperationType.Delete))
                             {
                                 person.IgnoreInChangeLog = true;
                             }
@@ -68,21 +68,21 @@ namespace FTM.Sync.Manager
                                 // Only reached when no local id was found. The person is forced to
                                 // New, and the linked records it needs are appended to
                                 // project.People.
-                                if (string.IsNullOrEmpty(str2) && (person.Operation != OperationType.New))
+                                if (string.IsNullOrEmpty(ftmIdText) && (person.Operation != OperationType.New))
                                 {
                                     person.Operation = OperationType.New;
                                     SyncLog.AddLogEntry("Fixing person to new with AMTID: " + person.AmtId, null);
                                     FindMissingPersonSubObjects(project, ftmDatabase, person, ref missingSubLinkPeople);
                                     ResetPersonOp(project, ftmDatabase, person, OperationType.Modify, OperationType.New, ref missingSubLinkPeople);
-                                    foreach (Person person2 in missingSubLinkPeople.Values)
+                                    foreach (Person linkedPerson in missingSubLinkPeople.Values)
                                     {
-                                        project.People.Add(person2);
+                                        project.People.Add(linkedPerson);
                                     }
                                     // A fresh dictionary stops people already appended from being
                                     // added again the next time linked records are collected.
                                     missingSubLinkPeople = new Dictionary<string, Person>();
                                 }
-                                if (!string.IsNullOrEmpty(str2) || (person.Operation != OperationType.New))
+                                if (!string.IsNullOrEmpty(ftmIdText) || (person.Operation != OperationType.New))
                                 {
                                     if (ftmId > 0L)
                                     {
@@ -90,25 +90,25 @@ namespace FTM.Sync.Manager
                                         // local id is in deletedPersonIds.
                                         if ((person.Operation != OperationType.None) || deletedPersonIds.Contains((int) ftmId))
                                         {
-                                            object obj2 = ftmDatabase.DbPersonManager.Get((int) ftmId);
-                                            if (obj2 == null)
+                                            object dbPerson = ftmDatabase.DbPersonManager.Get((int) ftmId);
+                                            if (dbPerson == null)
                                             {
                                                 // This must be read before ftmId is cleared. Ids in
                                                 // deletedPersonIds skip DeletePerson and the
                                                 // re-adding of linked records.
-                                                bool flag2 = deletedPersonIds.Contains((int) ftmId);
+                                                bool isRecordedDelete = deletedPersonIds.Contains((int) ftmId);
                                                 ftmId = 0L;
                                                 person.Id = string.Empty;
-                                                if (!flag2)
+                                                if (!isRecordedDelete)
                                                 {
                                                     DeletePerson(person.AmtId);
                                                     if (person.Operation != OperationType.Delete)
                                                     {
                                                         FindMissingPersonSubObjects(project, ftmDatabase, person, ref missingSubLinkPeople);
                                                         ResetPersonOp(project, ftmDatabase, person, OperationType.Modify, OperationType.New, ref missingSubLinkPeople);
-                                                        foreach (Person person3 in missingSubLinkPeople.Values)
+                                                        foreach (Person linkedPerson in missingSubLinkPeople.Values)
                                                         {
-                                                            project.People.Add(person3);
+                                                            project.People.Add(linkedPerson);
                                                         }
                                                         missingSubLinkPeople = new Dictionary<string, Person>();
                                                     }
@@ -124,7 +124,7 @@ namespace FTM.Sync.Manager
                             }
                         }
 
-                        num++;
+                        personIndex++;
                     }
 
                 }
