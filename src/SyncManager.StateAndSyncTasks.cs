@@ -784,7 +784,7 @@ namespace FTM.Sync.Manager
             }
         }
 
-        public void ValidateSyncState(object blah)
+        public void ValidateSyncState(object forceRefresh)
         {
             // If there is a tree in sync, get the ft attributes and state.
             var state = GetCurrentState();
@@ -808,9 +808,9 @@ namespace FTM.Sync.Manager
 
             // The thread-pool argument can carry a boxed bool; true forces a fresh read of the
             // tree attributes.
-            if (blah != null && blah is bool?)
+            if (forceRefresh != null && forceRefresh is bool?)
             {
-                if ((blah as bool?).GetValueOrDefault(false))
+                if ((forceRefresh as bool?).GetValueOrDefault(false))
                     force = true;
             }
 
