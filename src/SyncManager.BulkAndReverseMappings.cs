@@ -192,11 +192,11 @@ namespace FTM.Sync.Manager
                                             CitationReferenceComposite citRefComp = new CitationReferenceComposite();
                                             citRefComp.ParseReference(citationsRef.ClientId);
 
-                                            long activePersonId;
+                                            long referenceCitationId;
                                             // The CitationId part of the reference composite is
-                                            // parsed into activePersonId and passed in that
+                                            // parsed into referenceCitationId and passed in that
                                             // position to AddCitationReference.
-                                            if (!Int64.TryParse(citRefComp.CitationId, out activePersonId))
+                                            if (!Int64.TryParse(citRefComp.CitationId, out referenceCitationId))
                                             {
                                                 SyncLog.AddLogEntry("CitationReference.CitationId is null or empty - skipped: " + citationsRef.ToString("f"));
                                                 // Each continue in this loop skips only this
@@ -215,7 +215,7 @@ namespace FTM.Sync.Manager
                                                 SyncLog.AddLogEntry("CitationReference.FactId is null or empty - skipped: " + citationsRef.ToString("f"));
                                                 continue;
                                             }
-                                            dataProvider.SyncCitationReferenceProvider.AddCitationReference(citationsRef.ClientId, citationsRef.AmtId, factId, reportedPersonId, activePersonId, currentTime, currentTime);
+                                            dataProvider.SyncCitationReferenceProvider.AddCitationReference(citationsRef.ClientId, citationsRef.AmtId, factId, reportedPersonId, referenceCitationId, currentTime, currentTime);
                                         }
                                     }
                                 }

@@ -190,8 +190,8 @@ namespace FTM.Sync.Manager
                             // ClientId.
                             if (!dataProvider.SyncFactProvider.UpdateFactWithBadFtmId(fact.ClientId, fact.AmtId, personId, fact.CreateDate, fact.UpdateDate))
                             {
-                                var ftmMediaId = dataProvider.SyncFactProvider.GetFactAmtId(fact.ClientId);
-                                if (string.IsNullOrEmpty(ftmMediaId))
+                                var factAmtId = dataProvider.SyncFactProvider.GetFactAmtId(fact.ClientId);
+                                if (string.IsNullOrEmpty(factAmtId))
                                 {
                                     dataProvider.SyncFactProvider.AddFact(fact.ClientId, fact.AmtId, personId, fact.CreateDate, fact.UpdateDate, (int)DataState.Created);
                                 }
@@ -294,17 +294,17 @@ namespace FTM.Sync.Manager
                                     {
                                         var crComp = new CitationReferenceComposite();
                                         crComp.ParseReference(reference.ClientId);
-                                        long personId1 = long.Parse(crComp.PersonId);
+                                        long referencePersonId = long.Parse(crComp.PersonId);
                                         long factId = long.Parse(crComp.FactId);
-                                        long citationId1 = long.Parse(crComp.CitationId);
+                                        long referenceCitationId = long.Parse(crComp.CitationId);
                                         // A citation id mismatch is only logged. The repair uses
                                         // the citation id taken from the reference's own ClientId.
-                                        if (citationId1 != citationId)
+                                        if (referenceCitationId != citationId)
                                         {
-                                            SyncLog.AddLogEntry($"Wrong Citation Reference citationId/cId {citationId}/{citationId1} detected!" + " Person: " + person.ToString("f") + " Citation: " + citation.ToString("f") + "Reference: " + reference.ToString("f"));
+                                            SyncLog.AddLogEntry($"Wrong Citation Reference citationId/cId {citationId}/{referenceCitationId} detected!" + " Person: " + person.ToString("f") + " Citation: " + citation.ToString("f") + "Reference: " + reference.ToString("f"));
                                         }
 
-                                        dataProvider.SyncCitationReferenceProvider.UpdateCitationReferenceWithBadAmtId(reference.ClientId, reference.AmtId, personId1, factId, citationId1);
+                                        dataProvider.SyncCitationReferenceProvider.UpdateCitationReferenceWithBadAmtId(reference.ClientId, reference.AmtId, referencePersonId, factId, referenceCitationId);
                                     }
                                     catch (Exception e)
                                     {
@@ -361,16 +361,16 @@ namespace FTM.Sync.Manager
                                 cr.ParseReference(reference.ClientId);
                                 long referencePersonId = long.Parse(cr.PersonId);
                                 long factId = long.Parse(cr.FactId);
-                                var citationId1 = long.Parse(cr.CitationId);
+                                var referenceCitationId = long.Parse(cr.CitationId);
                                 // As above, a mismatch is logged but does not stop the update.
-                                if (citationId1 != citationId)
+                                if (referenceCitationId != citationId)
                                 {
-                                    SyncLog.AddLogEntry($"Wrong Citation Reference citationId/cId {citationId}/{citationId1} detected!" + " Person: " + person.ToString("f") + " Citation: " + citation.ToString("f") + "Reference: " + reference.ToString("f"));
+                                    SyncLog.AddLogEntry($"Wrong Citation Reference citationId/cId {citationId}/{referenceCitationId} detected!" + " Person: " + person.ToString("f") + " Citation: " + citation.ToString("f") + "Reference: " + reference.ToString("f"));
                                 }
 
                                 try
                                 {
-                                    dataProvider.SyncCitationReferenceProvider.UpdateCitationReference(reference.ClientId, reference.AmtId, factId, referencePersonId, citationId1);
+                                    dataProvider.SyncCitationReferenceProvider.UpdateCitationReference(reference.ClientId, reference.AmtId, factId, referencePersonId, referenceCitationId);
                                 }
                                 catch (Exception e)
                                 {

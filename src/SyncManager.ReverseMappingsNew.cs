@@ -442,12 +442,12 @@ namespace FTM.Sync.Manager
 
                                             if (addTargetPerson || isTargetPersonMissingReverseRelation)
                                             {
-                                                var isTargetPersonInFtm = false;
+                                                var isTargetPersonGoneFromFtm = false;
                                                 var targetPersonFtmId = GetPersonFtmId(targetAmtID);
                                                 if (targetPersonFtmId > 0 && ftmDatabase.DbPersonManager.Get((int)targetPersonFtmId) == null)
-                                                    isTargetPersonInFtm = true;
+                                                    isTargetPersonGoneFromFtm = true;
 
-                                                if (!isTargetPersonInFtm)
+                                                if (!isTargetPersonGoneFromFtm)
                                                 {
                                                     if (addTargetPerson)
                                                     {
@@ -753,9 +753,9 @@ namespace FTM.Sync.Manager
                                         artref.Id = artFtmId;
                                         artref.ClientId = artFtmId;
 
-                                        // Despite the name, true here means the media file is gone
+                                        // True here means the media file is gone
                                         // and every reference under it must be sent again as new.
-                                        var isReferenceValid = false;
+                                        var isMediaMissing = false;
                                         int artinid;
                                         if (int.TryParse(artFtmId, out artinid))
                                         {
@@ -766,13 +766,13 @@ namespace FTM.Sync.Manager
                                                 artref.Id = String.Empty;
                                                 artref.ClientId = String.Empty;
                                                 
-                                                isReferenceValid = true;
+                                                isMediaMissing = true;
                                             }
                                             if (artref.PersonReferences != null)
                                             {
                                                 foreach (var pr in artref.PersonReferences)
                                                 {
-                                                    if (isReferenceValid)
+                                                    if (isMediaMissing)
                                                     {
                                                         pr.Operation = OperationType.New;
                                                     }
@@ -801,7 +801,7 @@ namespace FTM.Sync.Manager
                                             {
                                                 foreach (var fr in artref.FactReferences)
                                                 {
-                                                    if (isReferenceValid)
+                                                    if (isMediaMissing)
                                                     {
                                                         fr.Operation = FTM.Sync.Data.OperationType.New;
                                                     }
@@ -833,7 +833,7 @@ namespace FTM.Sync.Manager
                                             {
                                                 foreach (var pr in artref.CitationReferences)
                                                 {
-                                                    if (isReferenceValid)
+                                                    if (isMediaMissing)
                                                     {
                                                         pr.Operation = OperationType.New;
                                                     }

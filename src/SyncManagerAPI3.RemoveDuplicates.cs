@@ -21,8 +21,8 @@ namespace FTM.Sync.Manager
             // once.
             HashSet<string> citationsforremove = new HashSet<string>();
 
-            var MemberTreeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
-            var requestlistcitations = new API3IOListTreeCitations() { TreeGid = MemberTreeGid };
+            var treeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
+            var requestlistcitations = new API3IOListTreeCitations() { TreeGid = treeGid };
             requestlistcitations.Options = new IOOptions();
             // Only records changed after this point are listed. The extra second keeps records
             // stamped exactly at startupdate out of the listing, although the Cd filter below
@@ -181,8 +181,8 @@ namespace FTM.Sync.Manager
         {
             HashSet<string> sourcesforremove = new HashSet<string>();
 
-            var MemberTreeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
-            var requestlistsources = new API3IOListTreeCitationSources() { TreeGid = MemberTreeGid };
+            var treeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
+            var requestlistsources = new API3IOListTreeCitationSources() { TreeGid = treeGid };
             requestlistsources.Options = new IOOptions();
             requestlistsources.Options.CutoffDateTime = startupdate.AddSeconds(1);
             requestlistsources.Rows = _rowCount.ToString();
@@ -315,9 +315,9 @@ namespace FTM.Sync.Manager
         private void ProcessRemoveDuplicateRepositories(long treeId, DateTime startupdate, DateTime endupdate)
         {
             HashSet<string> reposforremove = new HashSet<string>();
-            var MemberTreeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
+            var treeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
             var requestlistrepo = new API3PostRequest("/btas/person/listcitationrepositories");
-            var requestlistrepores = new ListCitationRepositoriesRequest(MemberTreeGid);
+            var requestlistrepores = new ListCitationRepositoriesRequest(treeGid);
             var responseListRepoProvider = new BaseServiceProvider<ListCitationRepositoriesRequest, ListCitationRepositoriesResponse>(requestlistrepo, requestlistrepores);
             ListCitationRepositoriesResponse responseCitRepo;
             try
