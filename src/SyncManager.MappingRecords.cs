@@ -33,7 +33,7 @@ namespace FTM.Sync.Manager
       if (entry.FtmID != null && long.TryParse(entry.FtmID, out result))
         this.dataProvider.SyncNoteProvider.DeleteNoteBy(result, 3, false);
       this.dataProvider.SyncCitationReferenceProvider.DeleteByCitationIdAndPersonId(entry.CitationID, entry.OwnerID);
-      this.dataProvider.SyncArtifactReferenceProvider.DeleteByPersonAndOwnerOfType(entry.OwnerID, entry.CitationID, 3);
+      this.dataProvider.SyncArtifactReferenceProvider.DeleteByPersonAndOwnerOfType(entry.OwnerID, entry.CitationID, (int) DataSourceType.Citation);
       this.dataProvider.SyncCitationProvider.DeleteCitationByAmtId(entry.AmtID);
     }
 
@@ -49,15 +49,15 @@ namespace FTM.Sync.Manager
     public Data.Person GetPerson(long personId)
     {
       if (!this.IsSyncDataBaseExists())
-        return (Data.Person) null;
+        return null;
       Tuple<string, string> dataPerson = this.dataProvider.SyncPersonProvider.GetDataPerson(personId);
       return dataPerson != null ? new Data.Person()
       {
         Id = personId.ToString(),
         AmtId = dataPerson.Item1,
         FamilySearchStored = dataPerson.Item2,
-        Note = (Data.Note) null
-      } : (Data.Person) null;
+        Note = null
+      } : null;
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ namespace FTM.Sync.Manager
           syncRelationship.AmtId = relationship.AmtID;
           syncRelationship.ClientId = relationship.FtmID;
           syncRelationship.Nature = Data.RelationshipNature.Public;
-          syncRelationship.Role = (Data.Role) (int) relationship.Type;
+          syncRelationship.Role = (Data.Role) relationship.Type;
           syncRelationship.Source = relationship.PersonID.ToString();
           syncRelationship.Target = relationship.OtherID.ToString();
           relationshipList.Add(syncRelationship);
@@ -110,7 +110,7 @@ namespace FTM.Sync.Manager
       if (!this.IsSyncDataBaseExists())
         return new List<Data.ArtifactReference>();
       List<FTM.Data.DF.Sync.DataObjects.ArtifactReference> references = this.dataProvider.SyncArtifactReferenceProvider.GetArtifactReferencesByAmtId(amtId);
-      return this.BuildArtifactReferences((IEnumerable<FTM.Data.DF.Sync.DataObjects.ArtifactReference>) references);
+      return this.BuildArtifactReferences(references);
     }
 
     public List<Data.ArtifactReference> GetArtifactReferences(string amtId, long personId)
@@ -118,7 +118,7 @@ namespace FTM.Sync.Manager
       if (!this.IsSyncDataBaseExists())
         return new List<Data.ArtifactReference>();
       List<FTM.Data.DF.Sync.DataObjects.ArtifactReference> references = this.dataProvider.SyncArtifactReferenceProvider.GetArtifactReferencesByAmtIdAndPersonId(amtId, personId);
-      return this.BuildArtifactReferences((IEnumerable<FTM.Data.DF.Sync.DataObjects.ArtifactReference>) references);
+      return this.BuildArtifactReferences(references);
     }
 
     /// <summary>
@@ -134,7 +134,7 @@ namespace FTM.Sync.Manager
       if (!this.IsSyncDataBaseExists())
         return new List<Data.ArtifactReference>();
       List<FTM.Data.DF.Sync.DataObjects.ArtifactReference> references = this.dataProvider.SyncArtifactReferenceProvider.GetArtifactReferencesByPersonId(personId);
-      return this.BuildArtifactReferences((IEnumerable<FTM.Data.DF.Sync.DataObjects.ArtifactReference>) references);
+      return this.BuildArtifactReferences(references);
     }
 
     public List<Data.ArtifactReference> GetMediaReferences(
@@ -145,7 +145,7 @@ namespace FTM.Sync.Manager
       if (!this.IsSyncDataBaseExists())
         return new List<Data.ArtifactReference>();
       List<FTM.Data.DF.Sync.DataObjects.ArtifactReference> references = this.dataProvider.SyncArtifactReferenceProvider.GetArtifactReferencesByFtmIdAndOwnerIdOfType(ftmClientId, ownerId, ownerType);
-      return this.BuildArtifactReferences((IEnumerable<FTM.Data.DF.Sync.DataObjects.ArtifactReference>) references);
+      return this.BuildArtifactReferences(references);
     }
 
     public bool ExistsMediaReferenceMapping(
@@ -168,12 +168,12 @@ namespace FTM.Sync.Manager
       // A null input gives an empty list rather than null, so callers can always iterate the
       // result.
       if (references == null)
-        return dictionary.Values.ToList<Data.ArtifactReference>();
+        return dictionary.Values.ToList();
       // Each reference is mapped in three passes by Type: 3 (citation owner), then 2 (fact owner),
       // then 1 (person owner). References are grouped by AmtId, so one media item becomes a single
       // entry that collects all its owners. The first pass to see an AmtId decides the entry's
       // fields, and only the Type 3 pass sets Id. Other Type values are skipped.
-      foreach (FTM.Data.DF.Sync.DataObjects.ArtifactReference reference in references.Where<FTM.Data.DF.Sync.DataObjects.ArtifactReference>((Func<FTM.Data.DF.Sync.DataObjects.ArtifactReference, bool>) (r => r.Type == 3)))
+      foreach (FTM.Data.DF.Sync.DataObjects.ArtifactReference reference in references.Where(r => r.Type == (int) DataSourceType.Citation))
       {
         Data.ArtifactReference artifactReference;
         if (!dictionary.TryGetValue(reference.AmtId, out artifactReference))
@@ -189,7 +189,7 @@ namespace FTM.Sync.Manager
         // A citation owner may map to several online ids. Only the first one is used, and when
         // there is none the media AmtId fills in.
         List<string> amtIds = this.dataProvider.SyncCitationProvider.GetAmtIds(reference.OwnerId);
-        string citationAmtId = amtIds == null ? (string) null : amtIds.FirstOrDefault<string>();
+        string citationAmtId = amtIds == null ? null : amtIds.FirstOrDefault();
         artifactReference.AddCitationReference(new Data.CitationReference()
         {
           Id = reference.FtmId,
@@ -198,7 +198,7 @@ namespace FTM.Sync.Manager
           ClientId = reference.FtmId
         });
       }
-      foreach (FTM.Data.DF.Sync.DataObjects.ArtifactReference reference in references.Where<FTM.Data.DF.Sync.DataObjects.ArtifactReference>((Func<FTM.Data.DF.Sync.DataObjects.ArtifactReference, bool>) (r => r.Type == 2)))
+      foreach (FTM.Data.DF.Sync.DataObjects.ArtifactReference reference in references.Where(r => r.Type == (int) DataSourceType.Fact))
       {
         Data.ArtifactReference artifactReference;
         if (!dictionary.TryGetValue(reference.AmtId, out artifactReference))
@@ -219,7 +219,7 @@ namespace FTM.Sync.Manager
           ClientId = reference.FtmId
         });
       }
-      foreach (FTM.Data.DF.Sync.DataObjects.ArtifactReference reference in references.Where<FTM.Data.DF.Sync.DataObjects.ArtifactReference>((Func<FTM.Data.DF.Sync.DataObjects.ArtifactReference, bool>) (r => r.Type == 1)))
+      foreach (FTM.Data.DF.Sync.DataObjects.ArtifactReference reference in references.Where(r => r.Type == (int) DataSourceType.Person))
       {
         Data.ArtifactReference artifactReference;
         if (!dictionary.TryGetValue(reference.AmtId, out artifactReference))
@@ -240,7 +240,7 @@ namespace FTM.Sync.Manager
           ClientId = reference.FtmId
         });
       }
-      return dictionary.Values.ToList<Data.ArtifactReference>();
+      return dictionary.Values.ToList();
     }
 
     public string GetMediaFtmId(string amtId)
@@ -309,12 +309,12 @@ namespace FTM.Sync.Manager
     /// </summary>
     public List<string> GetFactsDeleted(long ownerId)
     {
-      return !this.IsSyncDataBaseExists() ? (List<string>) null : this.dataProvider.SyncFactDeleteProvider.GetAmtIdByOwner(ownerId);
+      return !this.IsSyncDataBaseExists() ? null : this.dataProvider.SyncFactDeleteProvider.GetAmtIdByOwner(ownerId);
     }
 
     public async Task<List<string>> GetFactsDeletedAsync(long ownerId)
     {
-      return this.IsSyncDataBaseExists() ? await this.dataProvider.SyncFactDeleteProvider.GetAmtIdByOwnerAsync(ownerId) : (List<string>) null;
+      return this.IsSyncDataBaseExists() ? await this.dataProvider.SyncFactDeleteProvider.GetAmtIdByOwnerAsync(ownerId) : null;
     }
 
     public List<Data.Artifact> GetArtifacts()
@@ -345,7 +345,7 @@ namespace FTM.Sync.Manager
     /// </summary>
     public Data.Artifact GetArtifactByAmtId(string amtMediaId)
     {
-      Data.Artifact artifact = (Data.Artifact) null;
+      Data.Artifact artifact = null;
       if (this.IsSyncDataBaseExists())
       {
         FTM.Data.DF.Sync.DataObjects.Artifact dfArtifact = this.dataProvider.SyncArtifactProvider.GetArtifactsByAmtID(amtMediaId);
@@ -401,7 +401,7 @@ namespace FTM.Sync.Manager
         return;
       long result;
       if (long.TryParse(ftmId, out result))
-        this.dataProvider.SyncNoteProvider.DeleteNoteBy(result, 4, false);
+        this.dataProvider.SyncNoteProvider.DeleteNoteBy(result, (int) Data.NoteOwnerType.Media, false);
       this.dataProvider.SyncArtifactReferenceProvider.DeleteByAmtId(amtId);
       this.dataProvider.SyncArtifactProvider.DeleteArtifact(amtId);
     }
@@ -425,7 +425,7 @@ namespace FTM.Sync.Manager
 
     public List<MediaTag> GetMediaTagListByPerson(string amtPersonId)
     {
-      return !this.IsSyncDataBaseExists() ? (List<MediaTag>) null : this.dataProvider.SyncMediaTagProvider.GetMediaTagsByPersonAmtId(amtPersonId);
+      return !this.IsSyncDataBaseExists() ? null : this.dataProvider.SyncMediaTagProvider.GetMediaTagsByPersonAmtId(amtPersonId);
     }
 
     /// <summary>
@@ -559,7 +559,7 @@ namespace FTM.Sync.Manager
           StringValue = ftmSettings.SyncErrorLogID
         }
       };
-      this.dataProvider.SyncSettingsProvider.SetSettings((IEnumerable<Setting>) settingList);
+      this.dataProvider.SyncSettingsProvider.SetSettings(settingList);
     }
 
     /// <summary>
@@ -689,8 +689,8 @@ namespace FTM.Sync.Manager
       }
       // Notes are removed with both values of the last flag, so both note kinds for owner type 0
       // are cleared.
-      this.dataProvider.SyncNoteProvider.DeleteNoteBy(personId, 0, false);
-      this.dataProvider.SyncNoteProvider.DeleteNoteBy(personId, 0, true);
+      this.dataProvider.SyncNoteProvider.DeleteNoteBy(personId, (int) Data.NoteOwnerType.Person, false);
+      this.dataProvider.SyncNoteProvider.DeleteNoteBy(personId, (int) Data.NoteOwnerType.Person, true);
       List<Citation> citationsByPerson = this.GetCitationsByPerson(personId);
       if (citationsByPerson != null)
       {
@@ -726,7 +726,7 @@ namespace FTM.Sync.Manager
         relationshipComposite.ParseAmtRelationship(relationship.AmtId);
         if (!string.IsNullOrEmpty(relationshipComposite.Target))
         {
-          Data.Person targetPerson = project.People.Where<Data.Person>((Func<Data.Person, bool>) (p => p.AmtId == relationshipComposite.Target)).FirstOrDefault<Data.Person>();
+          Data.Person targetPerson = project.People.Where(p => p.AmtId == relationshipComposite.Target).FirstOrDefault();
           if (targetPerson == null && !newRefPeople.ContainsKey(relationshipComposite.Target))
           {
             targetPerson = new Data.Person();
