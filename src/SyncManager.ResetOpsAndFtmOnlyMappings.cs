@@ -423,12 +423,12 @@ namespace FTM.Sync.Manager
                                     // Person references are keyed by media AmtId and person id, so
                                     // existing rows are not added again.
                                     if (pReference.Operation != OperationType.Delete &&
-                                        !dataProvider.SyncArtifactReferenceProvider.Exists(artifactReference.AmtId, ftmPersonId, 1))
+                                        !dataProvider.SyncArtifactReferenceProvider.Exists(artifactReference.AmtId, ftmPersonId, (int)EntityType.Person))
                                     {
                                         try
                                         {
                                             dataProvider.SyncArtifactReferenceProvider.AddArtifactReference(person.Id,
-                                                            artifactReference.AmtId, (int)ftmPersonId, (int)ftmPersonId, 1, pReference.CreateDate, pReference.UpdateDate);
+                                                            artifactReference.AmtId, (int)ftmPersonId, (int)ftmPersonId, (int)EntityType.Person, pReference.CreateDate, pReference.UpdateDate);
                                         }
                                         catch (Exception exception)
                                         {
@@ -451,12 +451,12 @@ namespace FTM.Sync.Manager
                                         factComposite.ParseFact(fReference.ClientId);
                                         long factId = long.Parse(factComposite.Id);
                                         if (!dataProvider.SyncArtifactReferenceProvider.Exists(artifactReference.AmtId, fReference.ClientId,
-                                            factId, 2))
+                                            factId, (int)EntityType.Fact))
                                         {
                                             try
                                             {
                                                 dataProvider.SyncArtifactReferenceProvider.AddArtifactReference(fReference.ClientId,
-                                                        artifactReference.AmtId, (int)ftmPersonId, (int)factId, 2, fReference.CreateDate, fReference.UpdateDate);
+                                                        artifactReference.AmtId, (int)ftmPersonId, (int)factId, (int)EntityType.Fact, fReference.CreateDate, fReference.UpdateDate);
                                             }
                                             catch (Exception exception)
                                             {
@@ -479,12 +479,12 @@ namespace FTM.Sync.Manager
                                         citationComposite.ParseCitation(cReference.ClientId);
                                         long citationID = long.Parse(citationComposite.Id);
                                         if (!dataProvider.SyncArtifactReferenceProvider.Exists(artifactReference.AmtId, cReference.ClientId,
-                                            citationID, 3))
+                                            citationID, (int)EntityType.Citation))
                                         {
                                             try
                                             {
                                                 dataProvider.SyncArtifactReferenceProvider.AddArtifactReference(cReference.ClientId,
-                                                        artifactReference.AmtId, (int)ftmPersonId, (int)citationID, 3, cReference.CreateDate, cReference.UpdateDate);
+                                                        artifactReference.AmtId, (int)ftmPersonId, (int)citationID, (int)EntityType.Citation, cReference.CreateDate, cReference.UpdateDate);
                                             }
                                             catch (Exception exception)
                                             {

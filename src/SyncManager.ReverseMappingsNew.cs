@@ -781,7 +781,7 @@ namespace FTM.Sync.Manager
                                                         // Reference kind 1 is a person reference, keyed by
                                                         // the person's FTM id; kinds 2 and 3 below are fact
                                                         // and citation references.
-                                                        var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, personFtmId, 1);
+                                                        var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, personFtmId, (int)EntityType.Person);
                                                         if (prId != null)
                                                         {
                                                             pr.Id = prId;
@@ -814,7 +814,7 @@ namespace FTM.Sync.Manager
                                                         // keep their operation.
                                                         if (factIDLookup.TryGetValue(fr.AmtId, out newFactId) && long.TryParse(newFactId, out retrievedId))
                                                         {
-                                                            var dbFrId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, 2);
+                                                            var dbFrId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, (int)EntityType.Fact);
                                                             if (dbFrId != null)
                                                             {
                                                                 fr.Id = dbFrId;
@@ -845,7 +845,7 @@ namespace FTM.Sync.Manager
                                                         // mapped earlier for this person in the same way.
                                                         if (citeAmtFtmIdLookup.TryGetValue(pr.AmtId, out newCiteId) && long.TryParse(newCiteId, out retrievedId))
                                                         {
-                                                            var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, 3);
+                                                            var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, (int)EntityType.Citation);
                                                             if (prId != null)
                                                             {
                                                                 pr.Id = prId;
