@@ -315,8 +315,7 @@ namespace FTM.Sync.Manager
 				var projId = dataProvider.SyncStateProvider.GetFtmId();
 				if (!projId.HasValue)
 					return;
-				var syncProjects = new SyncProjects(false);
-                using (syncProjects)
+                using (var syncProjects = new SyncProjects(false))
 				{
 					var bulkState = syncProjects.FindProject(projId.Value);
 					if (bulkState != null)
@@ -404,8 +403,6 @@ namespace FTM.Sync.Manager
                     FTM.Data.DF.Sync.DataObjects.State state = null;
 
                     // Get the existing state
-                    state = null;
-
                     state = dataProvider.SyncStateProvider.GetState(false);
                     if (state != null) {
                         state.TreeModified = tree.DateModified;

@@ -495,8 +495,7 @@ namespace FTM.Sync.Manager
                                     {
                                         if (!ftmFact.IgnoreInChangeLog)
                                         {
-                                            bool factChanged = this.IsFactChanged(ftmFact, amtFact);
-                                            if (factChanged)
+                                            if (this.IsFactChanged(ftmFact, amtFact))
                                             {
                                                 personConflict.Facts.Add(new FactConflict(ftmFact, amtFact));
                                             }
