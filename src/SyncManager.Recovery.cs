@@ -389,7 +389,7 @@ namespace FTM.Sync.Manager
 
                     // Person gids are rewritten into member-tree form before they are compared
                     // with the queued equivalent gids below.
-                    downloadTree.PersonsCollection?.ForEach(personGid => personGid.Gid = GenerateMemberTreePersonGid(personGid.Gid));
+                    downloadTree.PersonsCollection?.ForEach(person => person.Gid = GenerateMemberTreePersonGid(person.Gid));
 
                     if (downloadTree.PersonsCollection == null || downloadTree.PersonsCollection.Count == 0)
                     {

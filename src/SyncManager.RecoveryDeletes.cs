@@ -15,7 +15,7 @@ namespace FTM.Sync.Manager
             // A null or empty person set sends nothing. For any person that is processed, all four
             // dictionaries must be non-null because ContainsKey is called on each one.
             if (processingPersons == null || processingPersons.Count == 0) return;
-            Func<API3UpdateContainerRequest> c = () => new API3UpdateContainerRequest() { Container = new Container() { Persons = new List<Person>() } };
+            Func<API3UpdateContainerRequest> newRequest = () => new API3UpdateContainerRequest() { Container = new Container() { Persons = new List<Person>() } };
             var requests = new List<API3UpdateContainerRequest>();
             Person currPerson = new Person();
             foreach (var item in processingPersons)
@@ -29,7 +29,7 @@ namespace FTM.Sync.Manager
                     if (events != null && events.Count > 0)
                     {
                         int j = 0;
-                        var req = c();
+                        var req = newRequest();
                         // The person is marked E so it acts only as a container. Only the child
                         // items marked D are removed. The other lists are left null so they are
                         // not part of the update.
@@ -45,7 +45,7 @@ namespace FTM.Sync.Manager
                             {
                                 j = 0;
                                 requests.Add(req);
-                                req = c();
+                                req = newRequest();
                                 currPerson = new Person() { Events = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                                 req.Container.Persons.Add(currPerson);
                                 currPerson.Events = new List<ModelEvent>();
@@ -64,7 +64,7 @@ namespace FTM.Sync.Manager
                     if (names != null && names.Count > 0)
                     {
                         int j = 0;
-                        var req = c();
+                        var req = newRequest();
                         currPerson = new Person() { Names = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                         req.Container.Persons.Add(currPerson);
                         currPerson.Names = new List<Name>();
@@ -74,7 +74,7 @@ namespace FTM.Sync.Manager
                             {
                                 j = 0;
                                 requests.Add(req);
-                                req = c();
+                                req = newRequest();
                                 currPerson = new Person() { Names = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                                 req.Container.Persons.Add(currPerson);
                                 currPerson.Names = new List<Name>();
@@ -92,7 +92,7 @@ namespace FTM.Sync.Manager
                     if (genders != null && genders.Count > 0)
                     {
                         int j = 0;
-                        var req = c();
+                        var req = newRequest();
                         currPerson = new Person() { Genders = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                         req.Container.Persons.Add(currPerson);
                         currPerson.Genders = new List<Gender>();
@@ -103,7 +103,7 @@ namespace FTM.Sync.Manager
                             {
                                 j = 0;
                                 requests.Add(req);
-                                req = c();
+                                req = newRequest();
                                 currPerson = new Person() { Genders = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                                 req.Container.Persons.Add(currPerson);
                                 currPerson.Genders = new List<Gender>();
@@ -121,7 +121,7 @@ namespace FTM.Sync.Manager
                     if (rel != null && rel.Count > 0)
                     {
                         int j = 0;
-                        var req = c();
+                        var req = newRequest();
                         currPerson = new Person() { Family = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                         req.Container.Persons.Add(currPerson);
                         currPerson.Family = new List<FamilyRelation>();
@@ -131,7 +131,7 @@ namespace FTM.Sync.Manager
                             {
                                 j = 0;
                                 requests.Add(req);
-                                req = c();
+                                req = newRequest();
                                 currPerson = new Person() { Family = null, Gid = new Gid(item, null), Us = Person.UsEnum.E };
                                 req.Container.Persons.Add(currPerson);
                                 currPerson.Family = new List<FamilyRelation>();

@@ -14,7 +14,7 @@ namespace FTM.Sync.Manager
 {
     public partial class SyncManager : IDisposable
     {
-        static readonly object staticLockObject = new object();
+        static readonly object unlinkingTreeLock = new object();
         static bool unlinkingTree = false;
         #region Sync States
 
@@ -314,7 +314,7 @@ namespace FTM.Sync.Manager
             bool treeUnlinkCurrentlyActive;
             // The static flag is read and set under one lock, so when two unlink calls race, only
             // the first does the work; the second returns false without touching sync records.
-            lock (staticLockObject)
+            lock (unlinkingTreeLock)
             {
                 treeUnlinkCurrentlyActive = unlinkingTree;
                 unlinkingTree = true;
@@ -346,7 +346,7 @@ namespace FTM.Sync.Manager
                 }
                 finally
                 {
-                    lock (staticLockObject)
+                    lock (unlinkingTreeLock)
                     {
                         unlinkingTree = false;
                     }
