@@ -196,7 +196,7 @@ namespace FTM.Sync.Manager
                         {
                             syncState = SyncManager.GetCurrentState(cmd, getRestoreEntry);
                         }
-                        catch (System.Data.SQLite.SQLiteException ex1)
+                        catch (System.Data.SQLite.SQLiteException)
                         {
                             // Only a database that lacks the expected Sync_ tables is marked for
                             // deletion; a query failure on a well-formed database leaves the file
@@ -287,7 +287,7 @@ namespace FTM.Sync.Manager
 
 						        syncState.HintsSyncState = (HintsSyncState)s;
                             }
-						    catch (Exception ex2) {}
+						    catch (Exception) {}
 						}
 					}
 
