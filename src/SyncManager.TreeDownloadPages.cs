@@ -286,11 +286,11 @@ namespace FTM.Sync.Manager
             {
                 // 1 means one retry is left. After one failure it drops to 0 and the page is
                 // requested again. A second failure takes it to -1 and ends with an error.
-                int retryCount = 1;
+                int retryCount = MaxRetryCount;
                 int currentPageCounter = 0;
                 do
                 {
-                    if (!haveItems && retryCount == 1)
+                    if (!haveItems && retryCount == MaxRetryCount)
                         break;
 
                     #region IOListTreePersons
@@ -305,7 +305,7 @@ namespace FTM.Sync.Manager
 
                     // A new page number is claimed only on a first attempt. A retry reuses the
                     // same page number instead of skipping one.
-                    if (retryCount == 1)
+                    if (retryCount == MaxRetryCount)
                     {
                         lock (currentPageLock)
                         {
@@ -398,7 +398,7 @@ namespace FTM.Sync.Manager
 
                     // The count is reset only after a page succeeds, so each page gets its own
                     // single retry.
-                    retryCount = 1; // restore default retry count for the next page
+                    retryCount = MaxRetryCount; // restore default retry count for the next page
 
                     List<MemberTreePersonGid> downList = new List<MemberTreePersonGid>();
                     foreach (Person listedPerson in listPersonsResponse.Container.Persons)

@@ -33,7 +33,7 @@ namespace FTM.Sync.Manager
             // get all Citation-Gids on server
             int page = 1;
             int count = 0;
-            int retryrowcount = 1;
+            int retryrowcount = MaxRetryCount;
             Guid generateanerrorGuid;
             do
             {
@@ -93,7 +93,7 @@ namespace FTM.Sync.Manager
 
                 // This is reached only after a successful page or the last failed retry. Resetting
                 // retryrowcount here gives the next page its own single retry.
-                retryrowcount = 1;
+                retryrowcount = MaxRetryCount;
                 page++;
 
                 // Gids already gathered are still deleted after a break. Stopping here only ends
@@ -135,10 +135,10 @@ namespace FTM.Sync.Manager
                 foreach (string gidcitation in citationsforremove )
                 {
                     // Each entry carries only its Gid and Us = D. All other fields stay null.
-                    Citation report = new Citation(null, null, null, null, null, null, null, null, null, null, null,null, null, null, null)
+                    Citation deletedCitation = new Citation(null, null, null, null, null, null, null, null, null, null, null,null, null, null, null)
                                             { Us = EntityBase.UsEnum.D,
                                                 Gid = new Gid(gidcitation, null) };
-                    updatecontainer.Container.Citations.Add(report);
+                    updatecontainer.Container.Citations.Add(deletedCitation);
                     cntr++;
                     // When a batch is full it is queued, and a fresh container is started for the
                     // following Gids.
@@ -158,17 +158,17 @@ namespace FTM.Sync.Manager
                 }
                 foreach (API3UpdateContainerRequest requestremove in requestlist)
                 {
-                    UpdateContainerResponse updateRepoResponse = new UpdateContainerProvider(requestremove).SendRequest();
+                    UpdateContainerResponse updateCitationResponse = new UpdateContainerProvider(requestremove).SendRequest();
                     // A failed delete is logged and the remaining batches are still sent.
                     // HasErrors is left unchanged, so the sync carries on.
-                    if (updateRepoResponse == null || (updateRepoResponse.Errors != null && updateRepoResponse.Errors.Any()))
+                    if (updateCitationResponse == null || (updateCitationResponse.Errors != null && updateCitationResponse.Errors.Any()))
                     {
                         // One GUID prefixes both the request line and the response line, so the
                         // two can be matched in the log.
                         Guid generategidguid = Guid.NewGuid();
                         SyncLog.AddLogEntry(generategidguid.ToString() + " Error delete Citation request : " + requestremove?.ToJson());
 
-                        SyncLog.AddLogEntry(generategidguid.ToString() + " Error delete Citation response : " + updateRepoResponse?.ToJson());
+                        SyncLog.AddLogEntry(generategidguid.ToString() + " Error delete Citation response : " + updateCitationResponse?.ToJson());
                     }
                 }
             }
@@ -190,7 +190,7 @@ namespace FTM.Sync.Manager
             // get all Source-Gids on server
             int page = 1;
             int count = 0;
-            int retryrowcount = 1;
+            int retryrowcount = MaxRetryCount;
             Guid generateanerrorGuid;
             do
             {
@@ -239,7 +239,7 @@ namespace FTM.Sync.Manager
                     DownloadException = ex;
                 }
 
-                retryrowcount = 1;
+                retryrowcount = MaxRetryCount;
                 page++;
 
                 if (containerResponse?.Container == null || HasErrors == true)
@@ -274,12 +274,12 @@ namespace FTM.Sync.Manager
 
                 foreach (string gidsource in sourcesforremove)
                 {
-                    CitationSource report = new CitationSource(null, null, null, null, null, null, null, null, null, null, null, null, null)
+                    CitationSource deletedSource = new CitationSource(null, null, null, null, null, null, null, null, null, null, null, null, null)
                     {
                         Us = EntityBase.UsEnum.D,
                         Gid = new Gid(gidsource, null)
                     };
-                    updatecontainer.Container.Sources.Add(report);
+                    updatecontainer.Container.Sources.Add(deletedSource);
                     cntr++;
                     // Batches hold at most MaxCount sources each. The remainder goes into a final
                     // request below.
@@ -297,14 +297,14 @@ namespace FTM.Sync.Manager
                 }
                 foreach (API3UpdateContainerRequest requestremove in requestlist)
                 {
-                    UpdateContainerResponse updateRepoResponse = new UpdateContainerProvider(requestremove).SendRequest();
+                    UpdateContainerResponse updateSourceResponse = new UpdateContainerProvider(requestremove).SendRequest();
                     // Failed deletes are logged only. Later batches are still sent.
-                    if (updateRepoResponse == null || (updateRepoResponse.Errors != null && updateRepoResponse.Errors.Any()))
+                    if (updateSourceResponse == null || (updateSourceResponse.Errors != null && updateSourceResponse.Errors.Any()))
                     {
                         Guid generategidguid = Guid.NewGuid();
                         SyncLog.AddLogEntry(generategidguid.ToString() + " Error delete Source request : " + requestremove?.ToJson());
 
-                        SyncLog.AddLogEntry(generategidguid.ToString() + " Error delete Source response : " + updateRepoResponse?.ToJson());
+                        SyncLog.AddLogEntry(generategidguid.ToString() + " Error delete Source response : " + updateSourceResponse?.ToJson());
                     }
                 }
             }
@@ -374,12 +374,12 @@ namespace FTM.Sync.Manager
 
                 foreach (string gidrepo in reposforremove)
                 {
-                    CitationRepository report = new CitationRepository(null, null, null, null, null, null, null, null, null, null)
+                    CitationRepository deletedRepository = new CitationRepository(null, null, null, null, null, null, null, null, null, null)
                     {
                         Us = EntityBase.UsEnum.D,
                         Gid = new Gid(gidrepo, null)
                     };
-                    updatecontainer.Container.Repositories.Add(report);
+                    updatecontainer.Container.Repositories.Add(deletedRepository);
                     cntr++;
                     // Batches hold at most MaxCount repositories each. The remainder is sent in a
                     // final request.
