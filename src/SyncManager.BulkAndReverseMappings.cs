@@ -592,7 +592,7 @@ namespace FTM.Sync.Manager
                     {
                         foreach (ArtifactReference ar in person.Artifacts)
                         {
-                            DF.ISyncProvider artifactProvider = (DF.ISyncProvider)dataProvider.SyncArtifactProvider;
+                            DF.ISyncProvider artifactProvider = dataProvider.SyncArtifactProvider;
                             string artifactFtmId = artifactProvider.GetItemFtmId(ar.AmtId);
                             if (artifactFtmId != null)
                             {
@@ -693,7 +693,7 @@ namespace FTM.Sync.Manager
             }
             foreach (Artifact a in project.Artifacts)
             {
-                DF.ISyncProvider artifactProvider = (DF.ISyncProvider)dataProvider.SyncArtifactProvider;
+                DF.ISyncProvider artifactProvider = dataProvider.SyncArtifactProvider;
                 string artifactFtmId = artifactProvider.GetItemFtmId(a.AmtId);
                 if (artifactFtmId != null)
                 {

@@ -438,7 +438,7 @@ namespace FTM.Sync.Manager
         {
             if (syncService != null)
             {
-                ((IDisposable)syncService).Dispose();
+                syncService.Dispose();
                 syncService = null;
             }
         }
@@ -481,7 +481,7 @@ namespace FTM.Sync.Manager
         private bool IsJournalAllowed(string tablename)
         {
             var journalProvider = dataProvider.JournalProvider as FTM.Data.DF.SQLiteImpl.DataObjectProvider.ISQLiteJournalProvider;
-            return journalProvider != null && ((FTM.Data.DF.DataObjectProvider.IJournalProvider)journalProvider).IsJournalExist() && journalProvider.IsTableSupported(tablename);
+            return journalProvider != null && journalProvider.IsJournalExist() && journalProvider.IsTableSupported(tablename);
         }
 
         private void AddOperationToJournalIfPossible(string tableName, FTM.Data.DF.DataObjectProvider.Journal.OperationType operationType, System.Collections.Generic.IDictionary<string, object> initialValues)
@@ -867,7 +867,7 @@ namespace FTM.Sync.Manager
                 return string.Empty;
             }
 
-            return ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncNoteProvider).GetItemFtmId(amtId) ?? string.Empty;
+            return this.dataProvider.SyncNoteProvider.GetItemFtmId(amtId) ?? string.Empty;
         }
 
         public string GetNoteAmtId(string ftmId)
@@ -877,7 +877,7 @@ namespace FTM.Sync.Manager
                 return string.Empty;
             }
 
-            return ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncNoteProvider).GetItemAmtId(ftmId) ?? string.Empty;
+            return this.dataProvider.SyncNoteProvider.GetItemAmtId(ftmId) ?? string.Empty;
         }
 
         public FTM.Data.DF.Sync.DataObjects.Note GetNote(long ownerId, Sync.Data.NoteOwnerType ownerType = Sync.Data.NoteOwnerType.None, bool isResearchNote = false)
@@ -1124,7 +1124,7 @@ namespace FTM.Sync.Manager
                 return string.Empty;
             }
 
-            return ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncCitationProvider).GetItemAmtId(ftmId) ?? string.Empty;
+            return this.dataProvider.SyncCitationProvider.GetItemAmtId(ftmId) ?? string.Empty;
         }
 
         public long GetCitationCitationId(string amtId)
@@ -1152,7 +1152,7 @@ namespace FTM.Sync.Manager
         public bool IsTemplatePerson(string amtId)
         {
             // False when there is no sync database, without asking the provider.
-            return IsSyncDataBaseExists() && ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncPersonProvider).IsTemplate(amtId);
+            return IsSyncDataBaseExists() && this.dataProvider.SyncPersonProvider.IsTemplate(amtId);
         }
 
         /// <summary>
@@ -1173,7 +1173,7 @@ namespace FTM.Sync.Manager
         /// <returns>True if the repository is a template</returns>
         public bool IsTemplateRepository(string amtId)
         {
-            return IsSyncDataBaseExists() && ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncRepositoryProvider).IsTemplate(amtId);
+            return IsSyncDataBaseExists() && this.dataProvider.SyncRepositoryProvider.IsTemplate(amtId);
         }
 
         /// <summary>
@@ -1183,7 +1183,7 @@ namespace FTM.Sync.Manager
         /// <returns>True if the source is a template</returns>
         public bool IsTemplateSource(string amtId)
         {
-            return IsSyncDataBaseExists() && ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncSourceProvider).IsTemplate(amtId);
+            return IsSyncDataBaseExists() && this.dataProvider.SyncSourceProvider.IsTemplate(amtId);
         }
 
         /// <summary>
@@ -1193,7 +1193,7 @@ namespace FTM.Sync.Manager
         /// <returns>True if the citation is a template</returns>
         public bool IsTemplateCitation(string amtId)
         {
-            return IsSyncDataBaseExists() && ((FTM.Data.DF.Sync.ISyncProvider)this.dataProvider.SyncCitationProvider).IsTemplate(amtId);
+            return IsSyncDataBaseExists() && this.dataProvider.SyncCitationProvider.IsTemplate(amtId);
         }
     }
 }
