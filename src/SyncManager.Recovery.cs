@@ -246,10 +246,10 @@ namespace FTM.Sync.Manager
                         // matched by an ordinal compare of the person gid. Events for persons not
                         // yet present are not kept.
                         var events = response.PersonsCollection.SelectMany(person => person.Events ?? new List<ModelEvent>()).ToList();
-                        foreach (var persons in downloadTree.PersonsCollection)
+                        foreach (var person in downloadTree.PersonsCollection)
                         {
-                            persons.Events = persons.Events ?? new List<ModelEvent>();
-                            persons.Events.AddRange(events.Where(ev => string.Compare(ev.PersonGid.V, persons.Gid.V, StringComparison.Ordinal) == 0 && !persons.Events.Contains(ev)));
+                            person.Events = person.Events ?? new List<ModelEvent>();
+                            person.Events.AddRange(events.Where(ev => string.Compare(ev.PersonGid.V, person.Gid.V, StringComparison.Ordinal) == 0 && !person.Events.Contains(ev)));
                         }
                     }
                     //events finished

@@ -129,14 +129,14 @@ namespace FTM.Sync.Manager
             {
                 // Item1 is the local FTM id and Item2 the online id; a null result or empty id
                 // means the artifact has no local mapping.
-                var retDta = dataProvider.SyncArtifactProvider.GetItemFtmIdWithWID(artifact.AmtId);
+                var ftmIdAndWid = dataProvider.SyncArtifactProvider.GetItemFtmIdWithWID(artifact.AmtId);
 
-                var ftmId = retDta == null ? null : retDta.Item1;
+                var ftmId = ftmIdAndWid == null ? null : ftmIdAndWid.Item1;
                 if (!string.IsNullOrEmpty(ftmId))
                 {
                     artifact.ClientId = ftmId;
                     artifact.Id = ftmId;
-                    artifact.Wid = retDta.Item2;
+                    artifact.Wid = ftmIdAndWid.Item2;
                     if (artifact.Operation != OperationType.Delete)
                     {
                         // Starts as an error and is cleared only when the media file exists
