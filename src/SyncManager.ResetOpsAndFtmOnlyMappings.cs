@@ -225,7 +225,7 @@ namespace FTM.Sync.Manager
                     dataProvider.SyncStateProvider.ClearMappings();
                     trans.Commit();
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     trans.Rollback();
                     throw;
@@ -430,7 +430,7 @@ namespace FTM.Sync.Manager
                                             dataProvider.SyncArtifactReferenceProvider.AddArtifactReference(person.Id,
                                                             artifactReference.AmtId, (int)ftmPersonId, (int)ftmPersonId, (int)EntityType.Person, pReference.CreateDate, pReference.UpdateDate);
                                         }
-                                        catch (Exception exception)
+                                        catch (Exception)
                                         {
                                             SyncLog.AddLogEntry("Person: " + person.ToString("f"));
                                             SyncLog.AddLogEntry("Artifact: " + artifactReference.ToString("f"));
@@ -458,7 +458,7 @@ namespace FTM.Sync.Manager
                                                 dataProvider.SyncArtifactReferenceProvider.AddArtifactReference(fReference.ClientId,
                                                         artifactReference.AmtId, (int)ftmPersonId, (int)factId, (int)EntityType.Fact, fReference.CreateDate, fReference.UpdateDate);
                                             }
-                                            catch (Exception exception)
+                                            catch (Exception)
                                             {
                                                 SyncLog.AddLogEntry("Person: " + person.ToString("f"));
                                                 SyncLog.AddLogEntry("Artifact: " + artifactReference.ToString("f"));
@@ -486,7 +486,7 @@ namespace FTM.Sync.Manager
                                                 dataProvider.SyncArtifactReferenceProvider.AddArtifactReference(cReference.ClientId,
                                                         artifactReference.AmtId, (int)ftmPersonId, (int)citationID, (int)EntityType.Citation, cReference.CreateDate, cReference.UpdateDate);
                                             }
-                                            catch (Exception exception)
+                                            catch (Exception)
                                             {
                                                 SyncLog.AddLogEntry("Person: " + person.ToString("f"));
                                                 SyncLog.AddLogEntry("Artifact: " + artifactReference.ToString("f"));

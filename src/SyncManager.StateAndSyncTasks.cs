@@ -296,7 +296,7 @@ namespace FTM.Sync.Manager
 					}
 				}
 			}
-			catch (Exception ex) {
+			catch (Exception) {
 				syncState = null;
 			}
 
