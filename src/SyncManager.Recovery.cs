@@ -116,14 +116,15 @@ namespace FTM.Sync.Manager
 
             var treeGid = GidHelper.GenerateMemberTreeGID(GidHelper.GenerateTreeGID(treeId));
 
-            // All person requests are serialized on hayterLock. Hayter(false) is paired with
-            // Hayter(true) in finally, so the second call runs even when the request throws.
+            // All person requests are serialized on personRequestLock. HoldChangesTimer(false) is
+            // paired with HoldChangesTimer(true) in finally, so the second call runs even when the
+            // request throws.
             Func<List<MemberTreePersonGid>, GetPersonsResponse> downloadPersonsNoteInfoOneByOne = (personGids) =>
             {
-                lock (hayterLock)
+                lock (personRequestLock)
                 {
                     GetPersonsResponse response = null;
-                    Hayter(false);
+                    HoldChangesTimer(false);
                     try
                     {
                         GetPersonsServiceProvider personsServiceProvider = new GetPersonsServiceProvider();
@@ -132,7 +133,7 @@ namespace FTM.Sync.Manager
                     }
                     finally
                     {
-                        Hayter(true);
+                        HoldChangesTimer(true);
                     }
                     return response;
                 }
@@ -170,10 +171,10 @@ namespace FTM.Sync.Manager
             // the first gid is used to look the person up.
             Func<List<MemberTreePersonGid>, GetPersonsResponse> downloadPersonsInfoOneByOne = (personGids) =>
             {
-                lock (hayterLock)
+                lock (personRequestLock)
                 {
                     GetPersonsResponse response = null;
-                    Hayter(false);
+                    HoldChangesTimer(false);
                     try
                     {
                         var personGid = personGids.FirstOrDefault();
@@ -188,7 +189,7 @@ namespace FTM.Sync.Manager
                     }
                     finally
                     {
-                        Hayter(true);
+                        HoldChangesTimer(true);
                     }
                     return response;
                 }
@@ -245,10 +246,10 @@ namespace FTM.Sync.Manager
                         // matched by an ordinal compare of the person gid. Events for persons not
                         // yet present are not kept.
                         var events = response.PersonsCollection.SelectMany(person => person.Events ?? new List<ModelEvent>()).ToList();
-                        foreach (var persons in downloadTree.PersonsCollection)
+                        foreach (var person in downloadTree.PersonsCollection)
                         {
-                            persons.Events = persons.Events ?? new List<ModelEvent>();
-                            persons.Events.AddRange(events.Where(ev => string.Compare(ev.PersonGid.V, persons.Gid.V, StringComparison.Ordinal) == 0 && !persons.Events.Contains(ev)));
+                            person.Events = person.Events ?? new List<ModelEvent>();
+                            person.Events.AddRange(events.Where(ev => string.Compare(ev.PersonGid.V, person.Gid.V, StringComparison.Ordinal) == 0 && !person.Events.Contains(ev)));
                         }
                     }
                     //events finished
@@ -388,7 +389,7 @@ namespace FTM.Sync.Manager
 
                     // Person gids are rewritten into member-tree form before they are compared
                     // with the queued equivalent gids below.
-                    downloadTree.PersonsCollection?.ForEach(personGid => personGid.Gid = GenerateMemberTreePersonGid(personGid.Gid));
+                    downloadTree.PersonsCollection?.ForEach(person => person.Gid = GenerateMemberTreePersonGid(person.Gid));
 
                     if (downloadTree.PersonsCollection == null || downloadTree.PersonsCollection.Count == 0)
                     {

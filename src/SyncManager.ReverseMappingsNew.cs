@@ -129,14 +129,14 @@ namespace FTM.Sync.Manager
             {
                 // Item1 is the local FTM id and Item2 the online id; a null result or empty id
                 // means the artifact has no local mapping.
-                var retDta = dataProvider.SyncArtifactProvider.GetItemFtmIdWithWID(artifact.AmtId);
+                var ftmIdAndWid = dataProvider.SyncArtifactProvider.GetItemFtmIdWithWID(artifact.AmtId);
 
-                var ftmId = retDta == null ? null : retDta.Item1;
+                var ftmId = ftmIdAndWid == null ? null : ftmIdAndWid.Item1;
                 if (!string.IsNullOrEmpty(ftmId))
                 {
                     artifact.ClientId = ftmId;
                     artifact.Id = ftmId;
-                    artifact.Wid = retDta.Item2;
+                    artifact.Wid = ftmIdAndWid.Item2;
                     if (artifact.Operation != OperationType.Delete)
                     {
                         // Starts as an error and is cleared only when the media file exists
@@ -442,12 +442,12 @@ namespace FTM.Sync.Manager
 
                                             if (addTargetPerson || isTargetPersonMissingReverseRelation)
                                             {
-                                                var isTargetPersonInFtm = false;
+                                                var isTargetPersonGoneFromFtm = false;
                                                 var targetPersonFtmId = GetPersonFtmId(targetAmtID);
                                                 if (targetPersonFtmId > 0 && ftmDatabase.DbPersonManager.Get((int)targetPersonFtmId) == null)
-                                                    isTargetPersonInFtm = true;
+                                                    isTargetPersonGoneFromFtm = true;
 
-                                                if (!isTargetPersonInFtm)
+                                                if (!isTargetPersonGoneFromFtm)
                                                 {
                                                     if (addTargetPerson)
                                                     {
@@ -753,9 +753,9 @@ namespace FTM.Sync.Manager
                                         artref.Id = artFtmId;
                                         artref.ClientId = artFtmId;
 
-                                        // Despite the name, true here means the media file is gone
+                                        // True here means the media file is gone
                                         // and every reference under it must be sent again as new.
-                                        var isReferenceValid = false;
+                                        var isMediaMissing = false;
                                         int artinid;
                                         if (int.TryParse(artFtmId, out artinid))
                                         {
@@ -766,13 +766,13 @@ namespace FTM.Sync.Manager
                                                 artref.Id = String.Empty;
                                                 artref.ClientId = String.Empty;
                                                 
-                                                isReferenceValid = true;
+                                                isMediaMissing = true;
                                             }
                                             if (artref.PersonReferences != null)
                                             {
                                                 foreach (var pr in artref.PersonReferences)
                                                 {
-                                                    if (isReferenceValid)
+                                                    if (isMediaMissing)
                                                     {
                                                         pr.Operation = OperationType.New;
                                                     }
@@ -781,7 +781,7 @@ namespace FTM.Sync.Manager
                                                         // Reference kind 1 is a person reference, keyed by
                                                         // the person's FTM id; kinds 2 and 3 below are fact
                                                         // and citation references.
-                                                        var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, personFtmId, 1);
+                                                        var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, personFtmId, (int)EntityType.Person);
                                                         if (prId != null)
                                                         {
                                                             pr.Id = prId;
@@ -801,7 +801,7 @@ namespace FTM.Sync.Manager
                                             {
                                                 foreach (var fr in artref.FactReferences)
                                                 {
-                                                    if (isReferenceValid)
+                                                    if (isMediaMissing)
                                                     {
                                                         fr.Operation = FTM.Sync.Data.OperationType.New;
                                                     }
@@ -814,7 +814,7 @@ namespace FTM.Sync.Manager
                                                         // keep their operation.
                                                         if (factIDLookup.TryGetValue(fr.AmtId, out newFactId) && long.TryParse(newFactId, out retrievedId))
                                                         {
-                                                            var dbFrId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, 2);
+                                                            var dbFrId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, (int)EntityType.Fact);
                                                             if (dbFrId != null)
                                                             {
                                                                 fr.Id = dbFrId;
@@ -833,7 +833,7 @@ namespace FTM.Sync.Manager
                                             {
                                                 foreach (var pr in artref.CitationReferences)
                                                 {
-                                                    if (isReferenceValid)
+                                                    if (isMediaMissing)
                                                     {
                                                         pr.Operation = OperationType.New;
                                                     }
@@ -845,7 +845,7 @@ namespace FTM.Sync.Manager
                                                         // mapped earlier for this person in the same way.
                                                         if (citeAmtFtmIdLookup.TryGetValue(pr.AmtId, out newCiteId) && long.TryParse(newCiteId, out retrievedId))
                                                         {
-                                                            var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, 3);
+                                                            var prId = dataProvider.SyncArtifactReferenceProvider.GetArtifactReferenceFtmId(artref.AmtId, retrievedId, (int)EntityType.Citation);
                                                             if (prId != null)
                                                             {
                                                                 pr.Id = prId;

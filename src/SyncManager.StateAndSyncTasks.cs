@@ -196,7 +196,7 @@ namespace FTM.Sync.Manager
                         {
                             syncState = SyncManager.GetCurrentState(cmd, getRestoreEntry);
                         }
-                        catch (System.Data.SQLite.SQLiteException ex1)
+                        catch (System.Data.SQLite.SQLiteException)
                         {
                             // Only a database that lacks the expected Sync_ tables is marked for
                             // deletion; a query failure on a well-formed database leaves the file
@@ -287,7 +287,7 @@ namespace FTM.Sync.Manager
 
 						        syncState.HintsSyncState = (HintsSyncState)s;
                             }
-						    catch (Exception ex2) {}
+						    catch (Exception) {}
 						}
 					}
 
@@ -296,7 +296,7 @@ namespace FTM.Sync.Manager
 					}
 				}
 			}
-			catch (Exception ex) {
+			catch (Exception) {
 				syncState = null;
 			}
 
@@ -315,8 +315,7 @@ namespace FTM.Sync.Manager
 				var projId = dataProvider.SyncStateProvider.GetFtmId();
 				if (!projId.HasValue)
 					return;
-				var syncProjects = new SyncProjects(false);
-                using (syncProjects)
+                using (var syncProjects = new SyncProjects(false))
 				{
 					var bulkState = syncProjects.FindProject(projId.Value);
 					if (bulkState != null)
@@ -404,8 +403,6 @@ namespace FTM.Sync.Manager
                     FTM.Data.DF.Sync.DataObjects.State state = null;
 
                     // Get the existing state
-                    state = null;
-
                     state = dataProvider.SyncStateProvider.GetState(false);
                     if (state != null) {
                         state.TreeModified = tree.DateModified;
@@ -784,7 +781,7 @@ namespace FTM.Sync.Manager
             }
         }
 
-        public void ValidateSyncState(object blah)
+        public void ValidateSyncState(object forceRefresh)
         {
             // If there is a tree in sync, get the ft attributes and state.
             var state = GetCurrentState();
@@ -808,9 +805,9 @@ namespace FTM.Sync.Manager
 
             // The thread-pool argument can carry a boxed bool; true forces a fresh read of the
             // tree attributes.
-            if (blah != null && blah is bool?)
+            if (forceRefresh != null && forceRefresh is bool?)
             {
-                if ((blah as bool?).GetValueOrDefault(false))
+                if ((forceRefresh as bool?).GetValueOrDefault(false))
                     force = true;
             }
 
