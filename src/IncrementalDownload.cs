@@ -42,7 +42,7 @@ namespace FTM.Sync.Manager
 		private List<string> _mediasAmtIds;
 		private DownloadChangesTreeServiceProvider _serviceProviderAPI3;
 		private int _currentChangePercent;
-		private long _totalChangeAnalizeItems;
+		private long _totalChangeAnalyzeItems;
 		#endregion
 
 		#region Internal Methods
@@ -168,7 +168,7 @@ namespace FTM.Sync.Manager
 				_serviceProviderAPI3 = new DownloadChangesTreeServiceProvider(currentState.TreeId, currentState?.TreeModified);
 				_serviceProviderAPI3.AmtOfMediasToDownloadInfo = _mediasAmtIds;
 
-				API3DownloadTreeResponse downloadTreeResponsAP3  = null;
+				API3DownloadTreeResponse downloadTreeResponse  = null;
 				try
 				{
 					_serviceProviderAPI3.OnPeopleChangesLoaded += OnPeopleChangesLoaded;
@@ -181,7 +181,7 @@ namespace FTM.Sync.Manager
 					_serviceProviderAPI3.OnIndefiniteProcessStarted += OnIndefiniteProcessStarted;
 
 					_serviceProviderAPI3.GetAssosiatedWithMediaPersons = (x) => GetAssosiatedWithMediaPersons(x);
-					downloadTreeResponsAP3 =_serviceProviderAPI3.SendRequest();
+					downloadTreeResponse =_serviceProviderAPI3.SendRequest();
 				}
 				finally
 				{
@@ -219,7 +219,7 @@ namespace FTM.Sync.Manager
 					throw new ApplicationException("Download changes with errors. Please retry again");
 				}
 
-				Dictionary<Gid, List<Gid>> failedCitaions = _serviceProviderAPI3.FailedCitationsLinks;
+				Dictionary<Gid, List<Gid>> failedCitations = _serviceProviderAPI3.FailedCitationsLinks;
 				Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources = _serviceProviderAPI3.FailedSourcesLinks;
 				Dictionary<Gid, List<Gid>> failedRepos = _serviceProviderAPI3.FailedRepositoryLinks;
 
@@ -256,9 +256,9 @@ namespace FTM.Sync.Manager
 				IncrementalRecover recover = new IncrementalRecover(syncManager, _dataService); // perform recovering
 				// The recovery runs on the raw response before it is read into project data. Its
 				// delete maps are stored on the sync manager for later steps.
-				syncManager.InstumentalDeleteMaps = recover.Recovering(downloadTreeResponsAP3);
+				syncManager.InstumentalDeleteMaps = recover.Recovering(downloadTreeResponse);
 
-				IProvideData apiProvider = ProvideDataCreator.Create(downloadTreeResponsAP3);
+				IProvideData apiProvider = ProvideDataCreator.Create(downloadTreeResponse);
 
 				onlineFacts.Clear();
 				onlineRelations.Clear();
@@ -268,7 +268,7 @@ namespace FTM.Sync.Manager
 
 				downloadState = DownloadState.Download;
 				AP3TreesDataReader reader = new AP3TreesDataReader(currentState.TreeId, SchemaType.Aurora);
-				reader.SetFailedItems(failedCitaions, failedSources, failedRepos);
+				reader.SetFailedItems(failedCitations, failedSources, failedRepos);
 				reader.SetLastUpdateDateTime(currentState.TreeModified.Ticks);
 				reader.SetGetMediaWidthHeightByAmtID(mediasAmtId => {
 					Artifact artifact = syncManager.GetArtifactByAmtId(mediasAmtId);
@@ -304,13 +304,13 @@ namespace FTM.Sync.Manager
 				projectData.ProjectModificationDate = lastTreeModDate.Value;
 
 				projectData.Statistics = new Statistics();
-				projectData.Statistics.NumPeopleInTree = downloadTreeResponsAP3.TotalPersonsCount;
+				projectData.Statistics.NumPeopleInTree = downloadTreeResponse.TotalPersonsCount;
 
 				syncManager.OnCurrentProgressIsBlock(GlobalStrings.AnalyzingOnlineChanges, 100);
 				_currentChangePercent = 0;
 				// The item count is set to the people downloaded so far. ProcessDeletedItemsNew
 				// resets it after it adds the deleted people.
-				_totalChangeAnalizeItems = projectData.People.Count;
+				_totalChangeAnalyzeItems = projectData.People.Count;
 
 				//Analize Phase
 				syncManager.OnCurrentProgressIsMargee(GlobalStrings.AnalyzingOnlineChanges);
@@ -331,11 +331,11 @@ namespace FTM.Sync.Manager
 				// Citations, sources and repositories whose links failed to download are dropped
 				// from the sync table. An error on one item is ignored so the others are still
 				// tried.
-				RemoveFromSyncBase(failedCitaions, failedSources, failedRepos);
+				RemoveFromSyncBase(failedCitations, failedSources, failedRepos);
 
 				// Deletions must be worked out before the crop rects are processed, because they
 				// add the Delete crop entries that ProcessCropRects then skips.
-				ProcessDeletedItemsNew(downloadTreeResponsAP3);
+				ProcessDeletedItemsNew(downloadTreeResponse);
 
 
 
@@ -350,10 +350,10 @@ namespace FTM.Sync.Manager
 			}
 		}
 
-		private void RemoveFromSyncBase(Dictionary<Gid, List<Gid>> failedCitaions, Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources, Dictionary<Gid, List<Gid>> failedRepos)
+		private void RemoveFromSyncBase(Dictionary<Gid, List<Gid>> failedCitations, Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources, Dictionary<Gid, List<Gid>> failedRepos)
 		{
 			//Gid':[Gid', Gid', Gid']
-			foreach (var item in failedCitaions)
+			foreach (var item in failedCitations)
 			{
 				try
 				{
@@ -407,9 +407,9 @@ namespace FTM.Sync.Manager
 		/// </summary>
 		private void ReportAnalyzeChanges(int currentItem)
 		{
-			if (_totalChangeAnalizeItems > 0)
+			if (_totalChangeAnalyzeItems > 0)
 			{
-				var percent = (int)((currentItem * 100) / _totalChangeAnalizeItems);
+				var percent = (int)((currentItem * 100) / _totalChangeAnalyzeItems);
 				if (percent > _currentChangePercent)
 				{
 					_currentChangePercent = percent;
@@ -543,17 +543,17 @@ namespace FTM.Sync.Manager
 		/// citations, references and media links of modified people that are no longer online. It
 		/// then handles deleted sources, repositories and media, and crops that are gone.
 		/// </summary>
-		private void ProcessDeletedItemsNew(API3DownloadTreeResponse downloadTreeResponsAP3)
+		private void ProcessDeletedItemsNew(API3DownloadTreeResponse downloadTreeResponse)
 		{
 			var deletedCropRects = new HashSet<string>();
-			var deletedPeopleMediaIDs = new HashSet<string>();
+			var deletedPeopleFtmIds = new HashSet<string>();
 
 			//Process deleted tasks/persons
 			syncManager.OnCurrentProgressIsMargee(GlobalStrings.AnalyzingOnlineChanges);
 
-			if (downloadTreeResponsAP3?.DeletedPersonsIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedPersonsIDs?.Count > 0)
 			{
-				foreach (var deletedGid in downloadTreeResponsAP3.DeletedPersonsIDs)
+				foreach (var deletedGid in downloadTreeResponse.DeletedPersonsIDs)
 				{
 					string amtID = GidHelper.GetIdentifier(deletedGid);
 					if (!string.IsNullOrEmpty(amtID))
@@ -570,7 +570,7 @@ namespace FTM.Sync.Manager
 							person.IsSelfClosing = true;
 
 							this.projectData.People.Add(person);
-							deletedPeopleMediaIDs.Add(ftmId);
+							deletedPeopleFtmIds.Add(ftmId);
 							DeleteAllCropsForPerson(projectData, amtID, deletedCropRects);
 						}
 					}
@@ -584,7 +584,7 @@ namespace FTM.Sync.Manager
 			syncManager.OnCurrentProgressIsBlock(GlobalStrings.AnalyzingOnlineChanges, 100);
 			// The deleted people added above are included here. Only modified people are checked
 			// below.
-			_totalChangeAnalizeItems = this.projectData.People.Count;
+			_totalChangeAnalyzeItems = this.projectData.People.Count;
 			_currentChangePercent = 0;
 			int id = 0;
 			foreach (var person in this.projectData.People)
@@ -643,7 +643,7 @@ namespace FTM.Sync.Manager
 								{
 									// A relationship to a person deleted in this run is left to
 									// that person's delete.
-									if (!deletedPeopleMediaIDs.Contains(relationship.Target))
+									if (!deletedPeopleFtmIds.Contains(relationship.Target))
 									{
 										Relationship deletedRelationship = new Relationship();
 										deletedRelationship.Operation = OperationType.Delete;
@@ -672,7 +672,7 @@ namespace FTM.Sync.Manager
 						{
 							if (!string.IsNullOrEmpty(citationAmtId))
 							{
-								if (downloadTreeResponsAP3?.DeletedCitationsIDs?.Count > 0)
+								if (downloadTreeResponse?.DeletedCitationsIDs?.Count > 0)
 								{
 									if (syncState?.TreeId > 0)
 									{
@@ -688,7 +688,7 @@ namespace FTM.Sync.Manager
 											continue;
 										}
 
-										if (downloadTreeResponsAP3?.DeletedCitationsIDs?.Contains(citationGid) == true)
+										if (downloadTreeResponse?.DeletedCitationsIDs?.Contains(citationGid) == true)
 										{
 											Citation deletedCitation = new Citation();
 											deletedCitation.Operation = OperationType.Delete;
@@ -886,9 +886,9 @@ namespace FTM.Sync.Manager
 
 			//Process deleted Sources
 			syncManager.OnCurrentProgressIsMargee(GlobalStrings.AnalyzingOnlineChanges);
-			if (downloadTreeResponsAP3?.DeletedSourcesIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedSourcesIDs?.Count > 0)
 			{
-				foreach (var deletedGid in downloadTreeResponsAP3.DeletedSourcesIDs)
+				foreach (var deletedGid in downloadTreeResponse.DeletedSourcesIDs)
 				{
 					string amtID = GidHelper.GetIdentifier(deletedGid);
 
@@ -906,9 +906,9 @@ namespace FTM.Sync.Manager
 
 			//Process deleted Repositories
 
-			if (downloadTreeResponsAP3?.DeletedRepoIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedRepoIDs?.Count > 0)
 			{
-				foreach (var deletedGid in downloadTreeResponsAP3.DeletedRepoIDs)
+				foreach (var deletedGid in downloadTreeResponse.DeletedRepoIDs)
 				{
 					string amtID = GidHelper.GetIdentifier(deletedGid);
 					if (!string.IsNullOrEmpty(amtID) && !string.IsNullOrEmpty(syncManager.GetRepositoryFtmId(amtID)))
@@ -925,9 +925,9 @@ namespace FTM.Sync.Manager
 
 			//Process deleted Medias
 
-			if (downloadTreeResponsAP3?.DeletedMediasIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedMediasIDs?.Count > 0)
 			{
-				foreach (var deletedGidString in downloadTreeResponsAP3.DeletedMediasIDs)
+				foreach (var deletedGidString in downloadTreeResponse.DeletedMediasIDs)
 				{
 					// Deleted media ids are used as AmtIds directly, with no GID parsing.
 					if (!string.IsNullOrEmpty(deletedGidString) && syncManager.GetArtifactFtmIdByAmtId(deletedGidString) != null)
@@ -990,7 +990,7 @@ namespace FTM.Sync.Manager
 			DeleteCropItemsImpl(projectData, deletedCrops, cropsForDelete);
 		}
 
-		private void DeleteAllCropsForMedia(Project prtojectData, string mediaAmtID, HashSet<string> deletedCrops)
+		private void DeleteAllCropsForMedia(Project projectData, string mediaAmtID, HashSet<string> deletedCrops)
 		{
 			var cropsForDelete = syncManager.Provider.SyncMediaTagProvider.GetMediaTagsByMediaAmtId(mediaAmtID);
 			DeleteCropItemsImpl(projectData, deletedCrops, cropsForDelete);
