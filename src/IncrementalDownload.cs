@@ -485,29 +485,29 @@ namespace FTM.Sync.Manager
 		{
 			// ToDictionary throws on duplicate AmtIds, so AmtIds must be unique in both the sync
 			// table and the downloaded artifacts.
-			var _artifactsOnline = syncManager.GetArtifacts().ToDictionary(art => art.AmtId);
-			var _artifactsOffline = projectData.Artifacts.ToDictionary(art => art.AmtId);
-			var _peopleOffline = projectData.People.ToDictionary(p => p.AmtId);
+			var storedArtifacts = syncManager.GetArtifacts().ToDictionary(art => art.AmtId);
+			var downloadedArtifacts = projectData.Artifacts.ToDictionary(art => art.AmtId);
+			var downloadedPeople = projectData.People.ToDictionary(p => p.AmtId);
 			foreach (var crop in projectData.CropRects)
 			{
 				if (crop.Operation != OperationType.Delete)
 				{
-					Artifact artifactOnline, artifactOffline;
-					artifactOnline = null;
-					bool artifactOnlineExists = _artifactsOnline.TryGetValue(crop.AmtPreferredMediaId, out artifactOnline);
-					bool artifactOfflineExists = _artifactsOffline.TryGetValue(crop.AmtPreferredMediaId, out artifactOffline);
-					if (artifactOnlineExists)
+					Artifact storedArtifact, downloadedArtifact;
+					storedArtifact = null;
+					bool storedArtifactExists = storedArtifacts.TryGetValue(crop.AmtPreferredMediaId, out storedArtifact);
+					bool downloadedArtifactExists = downloadedArtifacts.TryGetValue(crop.AmtPreferredMediaId, out downloadedArtifact);
+					if (storedArtifactExists)
 					{
-						if (artifactOfflineExists && artifactOffline.Operation != OperationType.Delete)
+						if (downloadedArtifactExists && downloadedArtifact.Operation != OperationType.Delete)
 						{
-							var cropRect = syncManager.Provider.SyncMediaTagProvider.GetMediaTagsByMediaAmtId(crop.AmtPreferredMediaId).Any(mt => mt.PersonAmtId == crop.AmtId);
+							var tagExists = syncManager.Provider.SyncMediaTagProvider.GetMediaTagsByMediaAmtId(crop.AmtPreferredMediaId).Any(mt => mt.PersonAmtId == crop.AmtId);
 							// When the media is unchanged, the artifact itself is not rewritten.
 							// Only the crop is added or modified, depending on whether a tag
 							// already exists for this person.
-							if (artifactOnline.EqualsAsMedia(artifactOffline))
+							if (storedArtifact.EqualsAsMedia(downloadedArtifact))
 							{
-								artifactOffline.Operation = OperationType.None;
-								if (cropRect)
+								downloadedArtifact.Operation = OperationType.None;
+								if (tagExists)
 								{
 									crop.Operation = OperationType.Modify;
 								}
@@ -522,7 +522,7 @@ namespace FTM.Sync.Manager
 					{
 						// A media item missing from the sync table but downloaded now is new, so
 						// its crop is always added.
-						if (artifactOfflineExists)
+						if (downloadedArtifactExists)
 						{
 							crop.Operation = OperationType.Add;
 						}
@@ -530,9 +530,9 @@ namespace FTM.Sync.Manager
 				}
 				if (crop.Operation != OperationType.None)
 				{
-					if (_peopleOffline.ContainsKey(crop.AmtId))
+					if (downloadedPeople.ContainsKey(crop.AmtId))
 					{
-						_peopleOffline[crop.AmtId].Operation = OperationType.Modify;
+						downloadedPeople[crop.AmtId].Operation = OperationType.Modify;
 					}
 				}
 			}
@@ -586,10 +586,10 @@ namespace FTM.Sync.Manager
 			// below.
 			_totalChangeAnalyzeItems = this.projectData.People.Count;
 			_currentChangePercent = 0;
-			int id = 0;
+			int personIndex = 0;
 			foreach (var person in this.projectData.People)
 			{
-				ReportAnalyzeChanges(id++);
+				ReportAnalyzeChanges(personIndex++);
 				if (person.Operation == OperationType.Modify)
 				{
 					long ftmPersonId = syncManager.GetPersonFtmId(person.AmtId);
@@ -733,11 +733,11 @@ namespace FTM.Sync.Manager
 					{
 						if (!string.IsNullOrEmpty(artRef.AmtId))
 						{
-							var arRef = person.Artifacts?.Where(x => x.AmtId == artRef.AmtId)?.FirstOrDefault();
+							var onlineArtifactRef = person.Artifacts?.Where(x => x.AmtId == artRef.AmtId)?.FirstOrDefault();
 							// The media is still linked online, so only the references missing
 							// online are deleted. The artifact is added only if at least one such
 							// reference exists.
-							if (arRef != null && arRef.AmtId.Equals(artRef.AmtId))
+							if (onlineArtifactRef != null && onlineArtifactRef.AmtId.Equals(artRef.AmtId))
 							{
 								ArtifactReference artifactForDelete = new ArtifactReference();
 								artifactForDelete.AmtId = artRef.AmtId;
@@ -746,9 +746,9 @@ namespace FTM.Sync.Manager
 								{
 									foreach (CitationReference artCirRef in artRef.CitationReferences)
 									{
-										if (arRef.CitationReferences != null)
+										if (onlineArtifactRef.CitationReferences != null)
 										{
-											var cirRef = arRef.CitationReferences?.Where(x => x.AmtId == artCirRef.AmtId)?.FirstOrDefault()?.AmtId;
+											var cirRef = onlineArtifactRef.CitationReferences?.Where(x => x.AmtId == artCirRef.AmtId)?.FirstOrDefault()?.AmtId;
 											if (!string.IsNullOrEmpty(cirRef))
 												continue;
 										}
@@ -763,39 +763,39 @@ namespace FTM.Sync.Manager
 										cirRefTrgt.IsSelfClosing = true;
 										artifactForDelete.AddCitationReference(cirRefTrgt);
 									}
-									foreach (FactReference artCirRef in artRef.FactReferences)
+									foreach (FactReference artFactRef in artRef.FactReferences)
 									{
-										if (arRef.FactReferences != null)
+										if (onlineArtifactRef.FactReferences != null)
 										{
-											var cirRef = arRef.FactReferences?.Where(x => x.AmtId == artCirRef.AmtId)?.FirstOrDefault()?.AmtId;
-											if (!string.IsNullOrEmpty(cirRef))
+											var factRef = onlineArtifactRef.FactReferences?.Where(x => x.AmtId == artFactRef.AmtId)?.FirstOrDefault()?.AmtId;
+											if (!string.IsNullOrEmpty(factRef))
 												continue;
 										}
-										FactReference cirRefTrgt = new FactReference();
-										cirRefTrgt.AmtId = artCirRef.AmtId;
-										cirRefTrgt.Operation = OperationType.Delete;
-										cirRefTrgt.ClientId = artRef.ClientId;
-										cirRefTrgt.FactId = artCirRef.FactId;
-										cirRefTrgt.PersonId = artCirRef.PersonId;
-										cirRefTrgt.Id = artCirRef.Id;
-										cirRefTrgt.IsSelfClosing = true;
-										artifactForDelete.AddFactReference(cirRefTrgt);
+										FactReference factRefTrgt = new FactReference();
+										factRefTrgt.AmtId = artFactRef.AmtId;
+										factRefTrgt.Operation = OperationType.Delete;
+										factRefTrgt.ClientId = artRef.ClientId;
+										factRefTrgt.FactId = artFactRef.FactId;
+										factRefTrgt.PersonId = artFactRef.PersonId;
+										factRefTrgt.Id = artFactRef.Id;
+										factRefTrgt.IsSelfClosing = true;
+										artifactForDelete.AddFactReference(factRefTrgt);
 									}
 									foreach (PersonReference artPerRef in artRef.PersonReferences)
 									{
-										if (arRef.PersonReferences != null)
+										if (onlineArtifactRef.PersonReferences != null)
 										{
-											var perRef = arRef.PersonReferences?.Where(x => x.AmtId == artPerRef.AmtId)?.FirstOrDefault()?.AmtId;
+											var perRef = onlineArtifactRef.PersonReferences?.Where(x => x.AmtId == artPerRef.AmtId)?.FirstOrDefault()?.AmtId;
 											if (!string.IsNullOrEmpty(perRef))
 												continue;
 										}
-										PersonReference cirRefTrgt = new PersonReference();
-										cirRefTrgt.AmtId = artPerRef.AmtId;
-										cirRefTrgt.Operation = OperationType.Delete;
-										cirRefTrgt.ClientId = artPerRef.ClientId;
-										cirRefTrgt.Id = artPerRef.Id;
-										cirRefTrgt.IsSelfClosing = true;
-										artifactForDelete.AddPersonReference(cirRefTrgt);
+										PersonReference perRefTrgt = new PersonReference();
+										perRefTrgt.AmtId = artPerRef.AmtId;
+										perRefTrgt.Operation = OperationType.Delete;
+										perRefTrgt.ClientId = artPerRef.ClientId;
+										perRefTrgt.Id = artPerRef.Id;
+										perRefTrgt.IsSelfClosing = true;
+										artifactForDelete.AddPersonReference(perRefTrgt);
 									}
 								}
 								if (artifactForDelete.AllReferences.Count > 0)
@@ -814,15 +814,15 @@ namespace FTM.Sync.Manager
 								ArtifactReference artifactForDelete = new ArtifactReference();
 								artifactForDelete.AmtId = artRef.AmtId;
 								artifactForDelete.ClientId = artRef.ClientId;
-								foreach (FactReference factFerence in artRef.FactReferences)
+								foreach (FactReference factReference in artRef.FactReferences)
 								{
 									FactReference factRef = new FactReference();
-									factRef.AmtId = factFerence.AmtId;
+									factRef.AmtId = factReference.AmtId;
 									factRef.Operation = OperationType.Delete;
 									factRef.ClientId = artRef.ClientId;
-									factRef.FactId = factFerence.FactId;
-									factRef.PersonId = factFerence.PersonId;
-									factRef.Id = factFerence.Id;
+									factRef.FactId = factReference.FactId;
+									factRef.PersonId = factReference.PersonId;
+									factRef.Id = factReference.Id;
 									factRef.IsSelfClosing = true;
 									artifactForDelete.AddFactReference(factRef);
 								}
@@ -861,16 +861,16 @@ namespace FTM.Sync.Manager
 					// The downloaded media links without a stored reference are new for this
 					// person. Each is sent as a modify with the person reference as an add. If the
 					// person reference is missing, First throws and that media is left as it is.
-					var newArtifactsLeft = person.Artifacts.Where(_ao => !artifactReferences.Any(_al => _al.AmtId == _ao.AmtId));
+					var newArtifactsLeft = person.Artifacts.Where(downloaded => !artifactReferences.Any(stored => stored.AmtId == downloaded.AmtId));
 					if (newArtifactsLeft.Count() > 0)
 					{
-						foreach (var _n in newArtifactsLeft)
+						foreach (var newArtifact in newArtifactsLeft)
 						{
 							try
 							{
-								_n.Operation = OperationType.Modify;
-								_n.PersonReferences.First(pr => pr.AmtId == person.AmtId).Operation = OperationType.Add;
-								_n.PersonReferences.First(pr => pr.AmtId == person.AmtId).SkipMapping = true;
+								newArtifact.Operation = OperationType.Modify;
+								newArtifact.PersonReferences.First(pr => pr.AmtId == person.AmtId).Operation = OperationType.Add;
+								newArtifact.PersonReferences.First(pr => pr.AmtId == person.AmtId).SkipMapping = true;
 							}
 							catch(InvalidOperationException)
 							{
