@@ -126,7 +126,7 @@ namespace FTM.Sync.Manager
 			return true;
 		}
 
-		private HashSet<string> GetAssosiatedWithMediaPersons(string amtMediaID)
+		private HashSet<string> GetPersonsAssociatedWithMedia(string amtMediaID)
 		{
 			HashSet<string> result = new HashSet<string>();
 			if (!string.IsNullOrEmpty(amtMediaID))
@@ -180,7 +180,7 @@ namespace FTM.Sync.Manager
 					_serviceProviderAPI3.OnMediaDownload += OnMediaDownload;
 					_serviceProviderAPI3.OnIndefiniteProcessStarted += OnIndefiniteProcessStarted;
 
-					_serviceProviderAPI3.GetAssosiatedWithMediaPersons = (x) => GetAssosiatedWithMediaPersons(x);
+					_serviceProviderAPI3.GetAssosiatedWithMediaPersons = (x) => GetPersonsAssociatedWithMedia(x);
 					downloadTreeResponse =_serviceProviderAPI3.SendRequest();
 				}
 				finally
@@ -308,7 +308,7 @@ namespace FTM.Sync.Manager
 
 				syncManager.OnCurrentProgressIsBlock(GlobalStrings.AnalyzingOnlineChanges, 100);
 				_currentChangePercent = 0;
-				// The item count is set to the people downloaded so far. ProcessDeletedItemsNew
+				// The item count is set to the people downloaded so far. ProcessDeletedItems
 				// resets it after it adds the deleted people.
 				_totalChangeAnalyzeItems = projectData.People.Count;
 
@@ -335,7 +335,7 @@ namespace FTM.Sync.Manager
 
 				// Deletions must be worked out before the crop rects are processed, because they
 				// add the Delete crop entries that ProcessCropRects then skips.
-				ProcessDeletedItemsNew(downloadTreeResponse);
+				ProcessDeletedItems(downloadTreeResponse);
 
 
 
@@ -543,7 +543,7 @@ namespace FTM.Sync.Manager
 		/// citations, references and media links of modified people that are no longer online. It
 		/// then handles deleted sources, repositories and media, and crops that are gone.
 		/// </summary>
-		private void ProcessDeletedItemsNew(API3DownloadTreeResponse downloadTreeResponse)
+		private void ProcessDeletedItems(API3DownloadTreeResponse downloadTreeResponse)
 		{
 			var deletedCropRects = new HashSet<string>();
 			var deletedPeopleFtmIds = new HashSet<string>();
