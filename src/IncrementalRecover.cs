@@ -52,13 +52,13 @@ namespace FTM.Sync.Manager
                 CitationsAtmIds = RecoverCitation(tree),
             };
 
-            (List<(Gid, string)> NameList, List<(Gid, string)> GenderList, List<(Gid, string)> EventList)? evntTuple = RecoverFact(tree);
+            (List<(Gid, string)> NameList, List<(Gid, string)> GenderList, List<(Gid, string)> EventList)? factLists = RecoverFact(tree);
             // Fact lists stay unset when the tree has no persons collection.
-            if (evntTuple.HasValue)
+            if (factLists.HasValue)
             {
-                ret.NameList = evntTuple.Value.NameList;
-                ret.GenderList = evntTuple.Value.GenderList;
-                ret.EventList = evntTuple.Value.EventList;
+                ret.NameList = factLists.Value.NameList;
+                ret.GenderList = factLists.Value.GenderList;
+                ret.EventList = factLists.Value.EventList;
             }
             return ret;
         }
@@ -75,7 +75,7 @@ namespace FTM.Sync.Manager
             if (downloadTree?.RepositoriesCollection == null) return null;
 
             var recoveredIds = new Dictionary<string, string>();
-            var atmId_list = new List<string>();
+            var removedAtmIds = new List<string>();
             var deleteList = new List<CitationRepository>();
             foreach (CitationRepository repository in downloadTree.RepositoriesCollection)
             {
@@ -107,9 +107,9 @@ namespace FTM.Sync.Manager
                 }
 
                 // Each online id is listed once even if several records share it.
-                if (!atmId_list.Contains(atmId)) 
+                if (!removedAtmIds.Contains(atmId)) 
                 {
-                    atmId_list.Add(atmId);
+                    removedAtmIds.Add(atmId);
                     deleteList.Add(repository);
                 }
             }
@@ -121,7 +121,7 @@ namespace FTM.Sync.Manager
             // Called even when recoveredIds is empty, with the same current time for both
             // timestamps.
             _syncManager.ImportRepositoryMapping(recoveredIds, DateTime.UtcNow, DateTime.UtcNow);
-            return atmId_list;
+            return removedAtmIds;
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace FTM.Sync.Manager
             if (downloadTree?.SourcesCollection == null) return null;
 
             var recoveredIds = new Dictionary<string, string>();
-            var atmId_list = new List<string>();
+            var removedAtmIds = new List<string>();
             var deleteList = new List<CitationSource>();
             foreach (CitationSource source in downloadTree.SourcesCollection)
             {
@@ -157,9 +157,9 @@ namespace FTM.Sync.Manager
                     }
                 }
 
-                if (!atmId_list.Contains(atmId))
+                if (!removedAtmIds.Contains(atmId))
                 {
-                    atmId_list.Add(atmId);
+                    removedAtmIds.Add(atmId);
                     deleteList.Add(source);
                 }
             }
@@ -167,7 +167,7 @@ namespace FTM.Sync.Manager
             downloadTree.SourcesCollection.RemoveAll(s => deleteList.Contains(s));
 
             _syncManager.ImportSourceMapping(recoveredIds, DateTime.UtcNow, DateTime.UtcNow);
-            return atmId_list;
+            return removedAtmIds;
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace FTM.Sync.Manager
             if (downloadTree?.CitationsCollection == null) return null;
 
             var recoveredIds = new Dictionary<string, string>();
-            var atmId_list = new List<string>();
+            var removedAtmIds = new List<string>();
             var deleteList = new List<Citation>();
             foreach (Citation citation in downloadTree.CitationsCollection)
             {
@@ -205,9 +205,9 @@ namespace FTM.Sync.Manager
                     }
                 }
 
-                if (!atmId_list.Contains(atmId))
+                if (!removedAtmIds.Contains(atmId))
                 {
-                    atmId_list.Add(atmId);
+                    removedAtmIds.Add(atmId);
                     deleteList.Add(citation);
                 }
             }
@@ -215,7 +215,7 @@ namespace FTM.Sync.Manager
             downloadTree.CitationsCollection.RemoveAll(c => deleteList.Contains(c));
 
             _syncManager.ImportCitationsMapping(null, recoveredIds, DateTime.UtcNow, DateTime.UtcNow);
-            return atmId_list;
+            return removedAtmIds;
         }
 
         /// <summary>
