@@ -330,8 +330,8 @@ namespace FTM.Sync.Manager
 
                 try
                 {
-                    var result1 = syncManager.GetSyncAttributes(syncState.TreeId, true);
-                    syncState.TreeModified = DateTime.SpecifyKind(result1.DateModified, DateTimeKind.Utc);
+                    var treeAttributes = syncManager.GetSyncAttributes(syncState.TreeId, true);
+                    syncState.TreeModified = DateTime.SpecifyKind(treeAttributes.DateModified, DateTimeKind.Utc);
                     syncState.LastSync = projectData?.ProjectModificationDate ?? DateTime.UtcNow;
                 }
                 catch (Exception)
@@ -384,9 +384,9 @@ namespace FTM.Sync.Manager
         private void ProcessUploadMediaToAncestry(ref Project project,List<MediaUploaded> mediaToUpload, List<Tuple<int, Exception>> failedMediaIDs, Dictionary<string, string> successMedias)
         {
             syncManager.OnCurrentProgressIsBlock(GlobalStrings.UploadingMediaFiles, mediaToUpload?.Count ?? 0);
-            Action<FTM.Shared.ProcessEventArgs> totalMediaCount = (FTM.Shared.ProcessEventArgs args) => { _totalMediaToUpload = args.TotalCount; };
+            Action<FTM.Shared.ProcessEventArgs> onTotalMediaCount = (FTM.Shared.ProcessEventArgs args) => { _totalMediaToUpload = args.TotalCount; };
             API3MediaFilesUploader.Instance.MediaFileProcessed += this.Instance_MediaFileProcessed;
-            API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess += totalMediaCount;
+            API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess += onTotalMediaCount;
             try
             {
                 // Reports an initial zero so progress shows before the first file finishes.
@@ -403,7 +403,7 @@ namespace FTM.Sync.Manager
             finally
             {
                 API3MediaFilesUploader.Instance.MediaFileProcessed -= this.Instance_MediaFileProcessed;
-                API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess -= totalMediaCount;
+                API3MediaFilesUploader.Instance.NotifyTotalMediaCountToProcess -= onTotalMediaCount;
             }
         }
 
