@@ -15,7 +15,7 @@ namespace FTM.Sync.Manager
         /// <summary>
         /// The delay time in milliseconds between monitor events.
         /// </summary>
-        private const int MonitorDelay = 5000;
+        private const int DefaultMonitorDelay = 5000;
 
         /// <summary>
         /// Gets fired as the sync status gets updates during the monitoring process.
@@ -35,7 +35,7 @@ namespace FTM.Sync.Manager
         /// <summary>
         /// Initializes a new instance of the <see cref="ProcessMonitor"/> class.
         /// </summary>
-        public ProcessMonitor() : this(MonitorDelay)
+        public ProcessMonitor() : this(DefaultMonitorDelay)
         {
         }
 
