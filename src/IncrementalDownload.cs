@@ -42,7 +42,7 @@ namespace FTM.Sync.Manager
 		private List<string> _mediasAmtIds;
 		private DownloadChangesTreeServiceProvider _serviceProviderAPI3;
 		private int _currentChangePercent;
-		private long _totalChangeAnalizeItems;
+		private long _totalChangeAnalyzeItems;
 		#endregion
 
 		#region Internal Methods
@@ -126,7 +126,7 @@ namespace FTM.Sync.Manager
 			return true;
 		}
 
-		private HashSet<string> GetAssosiatedWithMediaPersons(string amtMediaID)
+		private HashSet<string> GetPersonsAssociatedWithMedia(string amtMediaID)
 		{
 			HashSet<string> result = new HashSet<string>();
 			if (!string.IsNullOrEmpty(amtMediaID))
@@ -168,7 +168,7 @@ namespace FTM.Sync.Manager
 				_serviceProviderAPI3 = new DownloadChangesTreeServiceProvider(currentState.TreeId, currentState?.TreeModified);
 				_serviceProviderAPI3.AmtOfMediasToDownloadInfo = _mediasAmtIds;
 
-				API3DownloadTreeResponse downloadTreeResponsAP3  = null;
+				API3DownloadTreeResponse downloadTreeResponse  = null;
 				try
 				{
 					_serviceProviderAPI3.OnPeopleChangesLoaded += OnPeopleChangesLoaded;
@@ -180,8 +180,8 @@ namespace FTM.Sync.Manager
 					_serviceProviderAPI3.OnMediaDownload += OnMediaDownload;
 					_serviceProviderAPI3.OnIndefiniteProcessStarted += OnIndefiniteProcessStarted;
 
-					_serviceProviderAPI3.GetAssosiatedWithMediaPersons = (x) => GetAssosiatedWithMediaPersons(x);
-					downloadTreeResponsAP3 =_serviceProviderAPI3.SendRequest();
+					_serviceProviderAPI3.GetAssosiatedWithMediaPersons = (x) => GetPersonsAssociatedWithMedia(x);
+					downloadTreeResponse =_serviceProviderAPI3.SendRequest();
 				}
 				finally
 				{
@@ -219,7 +219,7 @@ namespace FTM.Sync.Manager
 					throw new ApplicationException("Download changes with errors. Please retry again");
 				}
 
-				Dictionary<Gid, List<Gid>> failedCitaions = _serviceProviderAPI3.FailedCitationsLinks;
+				Dictionary<Gid, List<Gid>> failedCitations = _serviceProviderAPI3.FailedCitationsLinks;
 				Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources = _serviceProviderAPI3.FailedSourcesLinks;
 				Dictionary<Gid, List<Gid>> failedRepos = _serviceProviderAPI3.FailedRepositoryLinks;
 
@@ -256,9 +256,9 @@ namespace FTM.Sync.Manager
 				IncrementalRecover recover = new IncrementalRecover(syncManager, _dataService); // perform recovering
 				// The recovery runs on the raw response before it is read into project data. Its
 				// delete maps are stored on the sync manager for later steps.
-				syncManager.InstumentalDeleteMaps = recover.Recovering(downloadTreeResponsAP3);
+				syncManager.InstumentalDeleteMaps = recover.Recovering(downloadTreeResponse);
 
-				IProvideData apiProvider = ProvideDataCreator.Create(downloadTreeResponsAP3);
+				IProvideData apiProvider = ProvideDataCreator.Create(downloadTreeResponse);
 
 				onlineFacts.Clear();
 				onlineRelations.Clear();
@@ -268,7 +268,7 @@ namespace FTM.Sync.Manager
 
 				downloadState = DownloadState.Download;
 				AP3TreesDataReader reader = new AP3TreesDataReader(currentState.TreeId, SchemaType.Aurora);
-				reader.SetFailedItems(failedCitaions, failedSources, failedRepos);
+				reader.SetFailedItems(failedCitations, failedSources, failedRepos);
 				reader.SetLastUpdateDateTime(currentState.TreeModified.Ticks);
 				reader.SetGetMediaWidthHeightByAmtID(mediasAmtId => {
 					Artifact artifact = syncManager.GetArtifactByAmtId(mediasAmtId);
@@ -304,13 +304,13 @@ namespace FTM.Sync.Manager
 				projectData.ProjectModificationDate = lastTreeModDate.Value;
 
 				projectData.Statistics = new Statistics();
-				projectData.Statistics.NumPeopleInTree = downloadTreeResponsAP3.TotalPersonsCount;
+				projectData.Statistics.NumPeopleInTree = downloadTreeResponse.TotalPersonsCount;
 
 				syncManager.OnCurrentProgressIsBlock(GlobalStrings.AnalyzingOnlineChanges, 100);
 				_currentChangePercent = 0;
-				// The item count is set to the people downloaded so far. ProcessDeletedItemsNew
+				// The item count is set to the people downloaded so far. ProcessDeletedItems
 				// resets it after it adds the deleted people.
-				_totalChangeAnalizeItems = projectData.People.Count;
+				_totalChangeAnalyzeItems = projectData.People.Count;
 
 				//Analize Phase
 				syncManager.OnCurrentProgressIsMargee(GlobalStrings.AnalyzingOnlineChanges);
@@ -331,11 +331,11 @@ namespace FTM.Sync.Manager
 				// Citations, sources and repositories whose links failed to download are dropped
 				// from the sync table. An error on one item is ignored so the others are still
 				// tried.
-				RemoveFromSyncBase(failedCitaions, failedSources, failedRepos);
+				RemoveFromSyncBase(failedCitations, failedSources, failedRepos);
 
 				// Deletions must be worked out before the crop rects are processed, because they
 				// add the Delete crop entries that ProcessCropRects then skips.
-				ProcessDeletedItemsNew(downloadTreeResponsAP3);
+				ProcessDeletedItems(downloadTreeResponse);
 
 
 
@@ -350,10 +350,10 @@ namespace FTM.Sync.Manager
 			}
 		}
 
-		private void RemoveFromSyncBase(Dictionary<Gid, List<Gid>> failedCitaions, Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources, Dictionary<Gid, List<Gid>> failedRepos)
+		private void RemoveFromSyncBase(Dictionary<Gid, List<Gid>> failedCitations, Dictionary<Gid, List<Tuple<Gid, Gid>>> failedSources, Dictionary<Gid, List<Gid>> failedRepos)
 		{
 			//Gid':[Gid', Gid', Gid']
-			foreach (var item in failedCitaions)
+			foreach (var item in failedCitations)
 			{
 				try
 				{
@@ -407,9 +407,9 @@ namespace FTM.Sync.Manager
 		/// </summary>
 		private void ReportAnalyzeChanges(int currentItem)
 		{
-			if (_totalChangeAnalizeItems > 0)
+			if (_totalChangeAnalyzeItems > 0)
 			{
-				var percent = (int)((currentItem * 100) / _totalChangeAnalizeItems);
+				var percent = (int)((currentItem * 100) / _totalChangeAnalyzeItems);
 				if (percent > _currentChangePercent)
 				{
 					_currentChangePercent = percent;
@@ -485,29 +485,29 @@ namespace FTM.Sync.Manager
 		{
 			// ToDictionary throws on duplicate AmtIds, so AmtIds must be unique in both the sync
 			// table and the downloaded artifacts.
-			var _artifactsOnline = syncManager.GetArtifacts().ToDictionary(art => art.AmtId);
-			var _artifactsOffline = projectData.Artifacts.ToDictionary(art => art.AmtId);
-			var _peopleOffline = projectData.People.ToDictionary(p => p.AmtId);
+			var storedArtifacts = syncManager.GetArtifacts().ToDictionary(art => art.AmtId);
+			var downloadedArtifacts = projectData.Artifacts.ToDictionary(art => art.AmtId);
+			var downloadedPeople = projectData.People.ToDictionary(p => p.AmtId);
 			foreach (var crop in projectData.CropRects)
 			{
 				if (crop.Operation != OperationType.Delete)
 				{
-					Artifact artifactOnline, artifactOffline;
-					artifactOnline = null;
-					bool artifactOnlineExists = _artifactsOnline.TryGetValue(crop.AmtPreferredMediaId, out artifactOnline);
-					bool artifactOfflineExists = _artifactsOffline.TryGetValue(crop.AmtPreferredMediaId, out artifactOffline);
-					if (artifactOnlineExists)
+					Artifact storedArtifact, downloadedArtifact;
+					storedArtifact = null;
+					bool storedArtifactExists = storedArtifacts.TryGetValue(crop.AmtPreferredMediaId, out storedArtifact);
+					bool downloadedArtifactExists = downloadedArtifacts.TryGetValue(crop.AmtPreferredMediaId, out downloadedArtifact);
+					if (storedArtifactExists)
 					{
-						if (artifactOfflineExists && artifactOffline.Operation != OperationType.Delete)
+						if (downloadedArtifactExists && downloadedArtifact.Operation != OperationType.Delete)
 						{
-							var cropRect = syncManager.Provider.SyncMediaTagProvider.GetMediaTagsByMediaAmtId(crop.AmtPreferredMediaId).Any(mt => mt.PersonAmtId == crop.AmtId);
+							var tagExists = syncManager.Provider.SyncMediaTagProvider.GetMediaTagsByMediaAmtId(crop.AmtPreferredMediaId).Any(mt => mt.PersonAmtId == crop.AmtId);
 							// When the media is unchanged, the artifact itself is not rewritten.
 							// Only the crop is added or modified, depending on whether a tag
 							// already exists for this person.
-							if (artifactOnline.EqualsAsMedia(artifactOffline))
+							if (storedArtifact.EqualsAsMedia(downloadedArtifact))
 							{
-								artifactOffline.Operation = OperationType.None;
-								if (cropRect)
+								downloadedArtifact.Operation = OperationType.None;
+								if (tagExists)
 								{
 									crop.Operation = OperationType.Modify;
 								}
@@ -522,7 +522,7 @@ namespace FTM.Sync.Manager
 					{
 						// A media item missing from the sync table but downloaded now is new, so
 						// its crop is always added.
-						if (artifactOfflineExists)
+						if (downloadedArtifactExists)
 						{
 							crop.Operation = OperationType.Add;
 						}
@@ -530,9 +530,9 @@ namespace FTM.Sync.Manager
 				}
 				if (crop.Operation != OperationType.None)
 				{
-					if (_peopleOffline.ContainsKey(crop.AmtId))
+					if (downloadedPeople.ContainsKey(crop.AmtId))
 					{
-						_peopleOffline[crop.AmtId].Operation = OperationType.Modify;
+						downloadedPeople[crop.AmtId].Operation = OperationType.Modify;
 					}
 				}
 			}
@@ -543,17 +543,17 @@ namespace FTM.Sync.Manager
 		/// citations, references and media links of modified people that are no longer online. It
 		/// then handles deleted sources, repositories and media, and crops that are gone.
 		/// </summary>
-		private void ProcessDeletedItemsNew(API3DownloadTreeResponse downloadTreeResponsAP3)
+		private void ProcessDeletedItems(API3DownloadTreeResponse downloadTreeResponse)
 		{
 			var deletedCropRects = new HashSet<string>();
-			var deletedPeopleMediaIDs = new HashSet<string>();
+			var deletedPeopleFtmIds = new HashSet<string>();
 
 			//Process deleted tasks/persons
 			syncManager.OnCurrentProgressIsMargee(GlobalStrings.AnalyzingOnlineChanges);
 
-			if (downloadTreeResponsAP3?.DeletedPersonsIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedPersonsIDs?.Count > 0)
 			{
-				foreach (var deletedGid in downloadTreeResponsAP3.DeletedPersonsIDs)
+				foreach (var deletedGid in downloadTreeResponse.DeletedPersonsIDs)
 				{
 					string amtID = GidHelper.GetIdentifier(deletedGid);
 					if (!string.IsNullOrEmpty(amtID))
@@ -570,7 +570,7 @@ namespace FTM.Sync.Manager
 							person.IsSelfClosing = true;
 
 							this.projectData.People.Add(person);
-							deletedPeopleMediaIDs.Add(ftmId);
+							deletedPeopleFtmIds.Add(ftmId);
 							DeleteAllCropsForPerson(projectData, amtID, deletedCropRects);
 						}
 					}
@@ -584,12 +584,12 @@ namespace FTM.Sync.Manager
 			syncManager.OnCurrentProgressIsBlock(GlobalStrings.AnalyzingOnlineChanges, 100);
 			// The deleted people added above are included here. Only modified people are checked
 			// below.
-			_totalChangeAnalizeItems = this.projectData.People.Count;
+			_totalChangeAnalyzeItems = this.projectData.People.Count;
 			_currentChangePercent = 0;
-			int id = 0;
+			int personIndex = 0;
 			foreach (var person in this.projectData.People)
 			{
-				ReportAnalyzeChanges(id++);
+				ReportAnalyzeChanges(personIndex++);
 				if (person.Operation == OperationType.Modify)
 				{
 					long ftmPersonId = syncManager.GetPersonFtmId(person.AmtId);
@@ -643,7 +643,7 @@ namespace FTM.Sync.Manager
 								{
 									// A relationship to a person deleted in this run is left to
 									// that person's delete.
-									if (!deletedPeopleMediaIDs.Contains(relationship.Target))
+									if (!deletedPeopleFtmIds.Contains(relationship.Target))
 									{
 										Relationship deletedRelationship = new Relationship();
 										deletedRelationship.Operation = OperationType.Delete;
@@ -672,7 +672,7 @@ namespace FTM.Sync.Manager
 						{
 							if (!string.IsNullOrEmpty(citationAmtId))
 							{
-								if (downloadTreeResponsAP3?.DeletedCitationsIDs?.Count > 0)
+								if (downloadTreeResponse?.DeletedCitationsIDs?.Count > 0)
 								{
 									if (syncState?.TreeId > 0)
 									{
@@ -688,7 +688,7 @@ namespace FTM.Sync.Manager
 											continue;
 										}
 
-										if (downloadTreeResponsAP3?.DeletedCitationsIDs?.Contains(citationGid) == true)
+										if (downloadTreeResponse?.DeletedCitationsIDs?.Contains(citationGid) == true)
 										{
 											Citation deletedCitation = new Citation();
 											deletedCitation.Operation = OperationType.Delete;
@@ -733,11 +733,11 @@ namespace FTM.Sync.Manager
 					{
 						if (!string.IsNullOrEmpty(artRef.AmtId))
 						{
-							var arRef = person.Artifacts?.Where(x => x.AmtId == artRef.AmtId)?.FirstOrDefault();
+							var onlineArtifactRef = person.Artifacts?.Where(x => x.AmtId == artRef.AmtId)?.FirstOrDefault();
 							// The media is still linked online, so only the references missing
 							// online are deleted. The artifact is added only if at least one such
 							// reference exists.
-							if (arRef != null && arRef.AmtId.Equals(artRef.AmtId))
+							if (onlineArtifactRef != null && onlineArtifactRef.AmtId.Equals(artRef.AmtId))
 							{
 								ArtifactReference artifactForDelete = new ArtifactReference();
 								artifactForDelete.AmtId = artRef.AmtId;
@@ -746,9 +746,9 @@ namespace FTM.Sync.Manager
 								{
 									foreach (CitationReference artCirRef in artRef.CitationReferences)
 									{
-										if (arRef.CitationReferences != null)
+										if (onlineArtifactRef.CitationReferences != null)
 										{
-											var cirRef = arRef.CitationReferences?.Where(x => x.AmtId == artCirRef.AmtId)?.FirstOrDefault()?.AmtId;
+											var cirRef = onlineArtifactRef.CitationReferences?.Where(x => x.AmtId == artCirRef.AmtId)?.FirstOrDefault()?.AmtId;
 											if (!string.IsNullOrEmpty(cirRef))
 												continue;
 										}
@@ -763,39 +763,39 @@ namespace FTM.Sync.Manager
 										cirRefTrgt.IsSelfClosing = true;
 										artifactForDelete.AddCitationReference(cirRefTrgt);
 									}
-									foreach (FactReference artCirRef in artRef.FactReferences)
+									foreach (FactReference artFactRef in artRef.FactReferences)
 									{
-										if (arRef.FactReferences != null)
+										if (onlineArtifactRef.FactReferences != null)
 										{
-											var cirRef = arRef.FactReferences?.Where(x => x.AmtId == artCirRef.AmtId)?.FirstOrDefault()?.AmtId;
-											if (!string.IsNullOrEmpty(cirRef))
+											var factRef = onlineArtifactRef.FactReferences?.Where(x => x.AmtId == artFactRef.AmtId)?.FirstOrDefault()?.AmtId;
+											if (!string.IsNullOrEmpty(factRef))
 												continue;
 										}
-										FactReference cirRefTrgt = new FactReference();
-										cirRefTrgt.AmtId = artCirRef.AmtId;
-										cirRefTrgt.Operation = OperationType.Delete;
-										cirRefTrgt.ClientId = artRef.ClientId;
-										cirRefTrgt.FactId = artCirRef.FactId;
-										cirRefTrgt.PersonId = artCirRef.PersonId;
-										cirRefTrgt.Id = artCirRef.Id;
-										cirRefTrgt.IsSelfClosing = true;
-										artifactForDelete.AddFactReference(cirRefTrgt);
+										FactReference factRefTrgt = new FactReference();
+										factRefTrgt.AmtId = artFactRef.AmtId;
+										factRefTrgt.Operation = OperationType.Delete;
+										factRefTrgt.ClientId = artRef.ClientId;
+										factRefTrgt.FactId = artFactRef.FactId;
+										factRefTrgt.PersonId = artFactRef.PersonId;
+										factRefTrgt.Id = artFactRef.Id;
+										factRefTrgt.IsSelfClosing = true;
+										artifactForDelete.AddFactReference(factRefTrgt);
 									}
 									foreach (PersonReference artPerRef in artRef.PersonReferences)
 									{
-										if (arRef.PersonReferences != null)
+										if (onlineArtifactRef.PersonReferences != null)
 										{
-											var perRef = arRef.PersonReferences?.Where(x => x.AmtId == artPerRef.AmtId)?.FirstOrDefault()?.AmtId;
+											var perRef = onlineArtifactRef.PersonReferences?.Where(x => x.AmtId == artPerRef.AmtId)?.FirstOrDefault()?.AmtId;
 											if (!string.IsNullOrEmpty(perRef))
 												continue;
 										}
-										PersonReference cirRefTrgt = new PersonReference();
-										cirRefTrgt.AmtId = artPerRef.AmtId;
-										cirRefTrgt.Operation = OperationType.Delete;
-										cirRefTrgt.ClientId = artPerRef.ClientId;
-										cirRefTrgt.Id = artPerRef.Id;
-										cirRefTrgt.IsSelfClosing = true;
-										artifactForDelete.AddPersonReference(cirRefTrgt);
+										PersonReference perRefTrgt = new PersonReference();
+										perRefTrgt.AmtId = artPerRef.AmtId;
+										perRefTrgt.Operation = OperationType.Delete;
+										perRefTrgt.ClientId = artPerRef.ClientId;
+										perRefTrgt.Id = artPerRef.Id;
+										perRefTrgt.IsSelfClosing = true;
+										artifactForDelete.AddPersonReference(perRefTrgt);
 									}
 								}
 								if (artifactForDelete.AllReferences.Count > 0)
@@ -814,15 +814,15 @@ namespace FTM.Sync.Manager
 								ArtifactReference artifactForDelete = new ArtifactReference();
 								artifactForDelete.AmtId = artRef.AmtId;
 								artifactForDelete.ClientId = artRef.ClientId;
-								foreach (FactReference factFerence in artRef.FactReferences)
+								foreach (FactReference factReference in artRef.FactReferences)
 								{
 									FactReference factRef = new FactReference();
-									factRef.AmtId = factFerence.AmtId;
+									factRef.AmtId = factReference.AmtId;
 									factRef.Operation = OperationType.Delete;
 									factRef.ClientId = artRef.ClientId;
-									factRef.FactId = factFerence.FactId;
-									factRef.PersonId = factFerence.PersonId;
-									factRef.Id = factFerence.Id;
+									factRef.FactId = factReference.FactId;
+									factRef.PersonId = factReference.PersonId;
+									factRef.Id = factReference.Id;
 									factRef.IsSelfClosing = true;
 									artifactForDelete.AddFactReference(factRef);
 								}
@@ -861,16 +861,16 @@ namespace FTM.Sync.Manager
 					// The downloaded media links without a stored reference are new for this
 					// person. Each is sent as a modify with the person reference as an add. If the
 					// person reference is missing, First throws and that media is left as it is.
-					var newArtifactsLeft = person.Artifacts.Where(_ao => !artifactReferences.Any(_al => _al.AmtId == _ao.AmtId));
+					var newArtifactsLeft = person.Artifacts.Where(downloaded => !artifactReferences.Any(stored => stored.AmtId == downloaded.AmtId));
 					if (newArtifactsLeft.Count() > 0)
 					{
-						foreach (var _n in newArtifactsLeft)
+						foreach (var newArtifact in newArtifactsLeft)
 						{
 							try
 							{
-								_n.Operation = OperationType.Modify;
-								_n.PersonReferences.First(pr => pr.AmtId == person.AmtId).Operation = OperationType.Add;
-								_n.PersonReferences.First(pr => pr.AmtId == person.AmtId).SkipMapping = true;
+								newArtifact.Operation = OperationType.Modify;
+								newArtifact.PersonReferences.First(pr => pr.AmtId == person.AmtId).Operation = OperationType.Add;
+								newArtifact.PersonReferences.First(pr => pr.AmtId == person.AmtId).SkipMapping = true;
 							}
 							catch(InvalidOperationException)
 							{
@@ -886,9 +886,9 @@ namespace FTM.Sync.Manager
 
 			//Process deleted Sources
 			syncManager.OnCurrentProgressIsMargee(GlobalStrings.AnalyzingOnlineChanges);
-			if (downloadTreeResponsAP3?.DeletedSourcesIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedSourcesIDs?.Count > 0)
 			{
-				foreach (var deletedGid in downloadTreeResponsAP3.DeletedSourcesIDs)
+				foreach (var deletedGid in downloadTreeResponse.DeletedSourcesIDs)
 				{
 					string amtID = GidHelper.GetIdentifier(deletedGid);
 
@@ -906,9 +906,9 @@ namespace FTM.Sync.Manager
 
 			//Process deleted Repositories
 
-			if (downloadTreeResponsAP3?.DeletedRepoIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedRepoIDs?.Count > 0)
 			{
-				foreach (var deletedGid in downloadTreeResponsAP3.DeletedRepoIDs)
+				foreach (var deletedGid in downloadTreeResponse.DeletedRepoIDs)
 				{
 					string amtID = GidHelper.GetIdentifier(deletedGid);
 					if (!string.IsNullOrEmpty(amtID) && !string.IsNullOrEmpty(syncManager.GetRepositoryFtmId(amtID)))
@@ -925,9 +925,9 @@ namespace FTM.Sync.Manager
 
 			//Process deleted Medias
 
-			if (downloadTreeResponsAP3?.DeletedMediasIDs?.Count > 0)
+			if (downloadTreeResponse?.DeletedMediasIDs?.Count > 0)
 			{
-				foreach (var deletedGidString in downloadTreeResponsAP3.DeletedMediasIDs)
+				foreach (var deletedGidString in downloadTreeResponse.DeletedMediasIDs)
 				{
 					// Deleted media ids are used as AmtIds directly, with no GID parsing.
 					if (!string.IsNullOrEmpty(deletedGidString) && syncManager.GetArtifactFtmIdByAmtId(deletedGidString) != null)
@@ -990,7 +990,7 @@ namespace FTM.Sync.Manager
 			DeleteCropItemsImpl(projectData, deletedCrops, cropsForDelete);
 		}
 
-		private void DeleteAllCropsForMedia(Project prtojectData, string mediaAmtID, HashSet<string> deletedCrops)
+		private void DeleteAllCropsForMedia(Project projectData, string mediaAmtID, HashSet<string> deletedCrops)
 		{
 			var cropsForDelete = syncManager.Provider.SyncMediaTagProvider.GetMediaTagsByMediaAmtId(mediaAmtID);
 			DeleteCropItemsImpl(projectData, deletedCrops, cropsForDelete);
