@@ -40,8 +40,8 @@ namespace FTM.Sync.Manager.Tasks
             List<FTM.Sync.Data.Citation> deletedCitationsList = new List<FTM.Sync.Data.Citation>();
 
             int syncedCitations = 0;
-            int subtractFromTotalCount = 0;
-            int substractAfterFiltering = 0;
+            int createdCitationsCount = 0;
+            int updatedCitationsCount = 0;
             foreach (var person in _project.People.Where(x => x.Citations != null && x.Citations.Count() > 0).ToList())
             {
                 List<FTM.Sync.Data.Citation> deletedCitations = person.Citations
@@ -56,10 +56,10 @@ namespace FTM.Sync.Manager.Tasks
                     bool hasChangesInArtifactReferences = person.Artifacts.Where(a => a.CitationReferences.FirstOrDefault(cr => cr.Operation != OperationType.Default && cr.Operation != OperationType.Unchanged) != null).Count() > 0;
                     // Runs only for people that already have a server id. People without one
                     // contribute only through their Created and deleted citations.
-                    substractAfterFiltering += person.Citations.Where(x => x.Operation == OperationType.Updated || hasChangesInArtifactReferences).Count();
+                    updatedCitationsCount += person.Citations.Where(x => x.Operation == OperationType.Updated || hasChangesInArtifactReferences).Count();
                 }
                 // Created citations are counted whether or not the person has a server id.
-                subtractFromTotalCount += person.Citations.Where(c => c.Operation == OperationType.Created).Count();
+                createdCitationsCount += person.Citations.Where(c => c.Operation == OperationType.Created).Count();
 
 
                 if (deletedCitations != null && deletedCitations.Count > 0)
@@ -71,7 +71,7 @@ namespace FTM.Sync.Manager.Tasks
             // Only an estimate for the progress bar. For example, 3 deletions, 5 creations and 4
             // updates give a total of 12. The synced count can go past it, because the create and
             // update batches are counted from what the writer actually produces.
-            int totalSyncCitations = deletedCitationsList.Count + subtractFromTotalCount + substractAfterFiltering;
+            int totalSyncCitations = deletedCitationsList.Count + createdCitationsCount + updatedCitationsCount;
 
             syncedCitations = 0;
             _syncManager.OnCurrentProgressIsBlock(string.Format(GlobalStrings.SyncCitationsFormatter, syncedCitations, totalSyncCitations), totalSyncCitations);
@@ -103,14 +103,13 @@ namespace FTM.Sync.Manager.Tasks
                 }
             };
             int index = 0;
-            // The id list is named for people, but each entry becomes a citation Gid. "9000" is
-            // passed the same way as in Delete.
-            foreach (var personAmtId in engineeringDeleteIds)
+            // Each id becomes a citation Gid. "9000" is passed the same way as in Delete.
+            foreach (var citationAmtId in engineeringDeleteIds)
             {
                 var citation = new Citation()
                 {
                     Us = EntityBase.UsEnum.Delete,
-                    Gid = GidHelper.GenerateGID(personAmtId, "9000", treeId.ToString())
+                    Gid = GidHelper.GenerateGID(citationAmtId, "9000", treeId.ToString())
                 };
 
                 request.Container.Citations.Add(citation);
