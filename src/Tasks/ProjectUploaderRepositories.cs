@@ -218,15 +218,15 @@ namespace FTM.Sync.Manager.Tasks
                 return syncedRepos;
             }
 
-            var secretId = _syncManager.GetSettings()?.FTMSyncID;
+            var ftmSyncId = _syncManager.GetSettings()?.FTMSyncID;
             // The writer keeps a position across Increment calls. Clearing it makes batching start
             // from the first repository, and the loop ends when the writer returns null or an
             // invalid batch.
             _writer.ClearIndex();
             Dictionary<string, Gid> syncRepoGidMap = new Dictionary<string, Gid>();
-            for (var repoList = _writer.IncrementCreateRepositories(addRepoList, secretId);
+            for (var repoList = _writer.IncrementCreateRepositories(addRepoList, ftmSyncId);
                 repoList != null && repoList.IsValid;
-                repoList = _writer.IncrementCreateRepositories(addRepoList, secretId))
+                repoList = _writer.IncrementCreateRepositories(addRepoList, ftmSyncId))
             {
                 var updateProvider = new UpdateContainerProvider(repoList.Dummy);
                 syncedRepos += repoList.Dummy.Container.Repositories.Count;
@@ -272,12 +272,12 @@ namespace FTM.Sync.Manager.Tasks
                         }
                     }
 
-                    var updateProviderWithMedia = new UpdateContainerProvider(repoList.Actual);
-                    var repositoryResponseWithMedia = updateProviderWithMedia.SendRequest();
+                    var actualProvider = new UpdateContainerProvider(repoList.Actual);
+                    var actualResponse = actualProvider.SendRequest();
 
-                    if (repositoryResponseWithMedia == null || (repositoryResponseWithMedia.Errors?.Any() ?? false))
+                    if (actualResponse == null || (actualResponse.Errors?.Any() ?? false))
                     {
-                        Log(repoList.Actual, repositoryResponseWithMedia, "Error add Repo (Update stage)");
+                        Log(repoList.Actual, actualResponse, "Error add Repo (Update stage)");
                         continue;
                     }
 

@@ -216,17 +216,16 @@ namespace FTM.Sync.Manager.Tasks
             // could leave it past the end of the list.
             _writer.ClearIndex();
 
-            var settings = _syncManager.GetSettings();
-            var divTreeId = settings?.FTMSyncID;
+            var ftmSyncId = _syncManager.GetSettings()?.FTMSyncID;
 
             Dictionary<string, Gid> dummyGidMapping = new Dictionary<string, Gid>();
 
             // IncrementCreateSources returns the next pair of batches on each call; the loop stops
             // at a null or invalid pair. ClearIndex above restarts the walk through the list.
             for (PairAPI3ContainerRequest requests = _writer
-                .IncrementCreateSources(addSourceList, repoGidAMT, divTreeId);
+                .IncrementCreateSources(addSourceList, repoGidAMT, ftmSyncId);
                 requests != null && requests.IsValid;
-                requests = _writer.IncrementCreateSources(addSourceList, repoGidAMT, divTreeId))
+                requests = _writer.IncrementCreateSources(addSourceList, repoGidAMT, ftmSyncId))
             {
                 UpdateContainerProvider dummyProvider
                     = new UpdateContainerProvider(requests.Dummy);
