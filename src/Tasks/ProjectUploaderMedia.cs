@@ -104,8 +104,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (x.Operation != OperationType.ModifyOnServer) return false;
                             if (string.IsNullOrEmpty(x.AmtId)) return false;
-                            var value = x.AmtId;
-                            return !Equals(value, Guid.Empty.ToString());
+                            return !Equals(x.AmtId, Guid.Empty.ToString());
                         })
                         .ToList();
             }
@@ -315,13 +314,13 @@ namespace FTM.Sync.Manager.Tasks
                     }
                 };
 
-                var isDeleteSuccses = new WebServiceProxies.API3.ServiceProvider.UpdateContainerProvider(requestDelete).SendRequest();
+                var deleteResponse = new WebServiceProxies.API3.ServiceProvider.UpdateContainerProvider(requestDelete).SendRequest();
 
                 // A withdrawal with a null result or a nonzero error code stops the per-item loop.
                 // Media left in the batch are not retried.
-                if (isDeleteSuccses == null || isDeleteSuccses.ErrorCode != 0)
+                if (deleteResponse == null || deleteResponse.ErrorCode != 0)
                 {
-                    this.Log(requestDelete, isDeleteSuccses, "Error attaching Media to Tree");
+                    this.Log(requestDelete, deleteResponse, "Error attaching Media to Tree");
                     errorMessageAlreadyPrinted = true;
                     break;
                 }
