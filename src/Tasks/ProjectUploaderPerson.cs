@@ -92,7 +92,7 @@ namespace FTM.Sync.Manager.Tasks
 
             // Deletions are grouped per person, so each person appears once per request with all
             // of its events to remove.
-            var listsList = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
+            var personGroups = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
 
             API3UpdateContainerRequest GetNewRequestContainer()
             {
@@ -110,7 +110,7 @@ namespace FTM.Sync.Manager.Tasks
 
             var request = GetNewRequestContainer();
             int addedInRequestCount = 0;
-            foreach (var deleteGroup in listsList)
+            foreach (var deleteGroup in personGroups)
             {
                 var person = new Person() { Us = EntityBase.UsEnum.NoAction, Gid = deleteGroup.Key, Events = new List<ModelEvent>() };
 
@@ -161,7 +161,7 @@ namespace FTM.Sync.Manager.Tasks
                 return;
             }
 
-            var listsList = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
+            var personGroups = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
 
             API3UpdateContainerRequest GetNewRequestContainer()
             {
@@ -179,7 +179,7 @@ namespace FTM.Sync.Manager.Tasks
 
             var request = GetNewRequestContainer();
             int addedInRequestCount = 0;
-            foreach (var deleteGroup in listsList)
+            foreach (var deleteGroup in personGroups)
             {
                 var person = new Person() { Us = EntityBase.UsEnum.NoAction, Gid = deleteGroup.Key, Genders = new List<Gender>() };
 
@@ -227,7 +227,7 @@ namespace FTM.Sync.Manager.Tasks
                 return;
             }
 
-            var listsList = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
+            var personGroups = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
 
             API3UpdateContainerRequest GetNewRequestContainer()
             {
@@ -245,7 +245,7 @@ namespace FTM.Sync.Manager.Tasks
 
             var request = GetNewRequestContainer();
             int addedInRequestCount = 0;
-            foreach (var deleteGroup in listsList)
+            foreach (var deleteGroup in personGroups)
             {
                 var person = new Person() { Us = EntityBase.UsEnum.NoAction, Gid = deleteGroup.Key, Names = new List<Name>() };
 
@@ -356,7 +356,7 @@ namespace FTM.Sync.Manager.Tasks
 
             int totalPeopleCount = people.Count;
             var intervals = new Queue<int>();
-            object intervalsBlocker = new object();
+            object intervalsLocker = new object();
 
             int countTasks = (people.Count / 20) + 1;
 
@@ -365,9 +365,9 @@ namespace FTM.Sync.Manager.Tasks
                 countTasks = 15;
             }
 
-            int kCount = 20;
+            int batchSize = 20;
 
-            for (int i = 0; i < totalPeopleCount; i += kCount)
+            for (int i = 0; i < totalPeopleCount; i += batchSize)
             {
                 intervals.Enqueue(i);
             }
@@ -435,33 +435,33 @@ namespace FTM.Sync.Manager.Tasks
             Action makeEmptyPersonItemsAncestryTree = () =>
             {
                 // -1 marks an empty queue and ends this worker.
-                int someCount = -1;
+                int startItem = -1;
 
                 var createPersonProvider = new CreatePersonsServiceProvider();
                 while (true)
                 {
-                    lock (intervalsBlocker)
+                    lock (intervalsLocker)
                     {
                         if (intervals.Count > 0)
                         {
-                            someCount = intervals.Dequeue();
+                            startItem = intervals.Dequeue();
                         }
                         else
                         {
-                            someCount = -1;
+                            startItem = -1;
                         }
                     }
 
-                    if (someCount == -1)
+                    if (startItem == -1)
                     {
                         break;
                     }
 
-                    int endCount = Utils.GetEndItem(someCount, kCount, people.Count);
+                    int endItem = Utils.GetEndItem(startItem, batchSize, people.Count);
 
                     // Tree id 0 is passed to the writer here, while the one-by-one fallback
                     // receives the same value.
-                    var personList = _writer.CreatePersonsRequest(people, 0L, someCount, endCount);
+                    var personList = _writer.CreatePersonsRequest(people, 0L, startItem, endItem);
 
                     if (personList == null)
                     {
@@ -487,7 +487,7 @@ namespace FTM.Sync.Manager.Tasks
                         SyncLog.AddLogEntry(id + " Error making empty person items response: " + (response?.ToJson() ?? string.Empty));
 
                         // try to add person OneByOne
-                        response = addPersonOneByOne(people, 0L, someCount, endCount);
+                        response = addPersonOneByOne(people, 0L, startItem, endItem);
 
                         if (response == null || response.Errors?.Any() == true)
                         {
@@ -765,7 +765,7 @@ namespace FTM.Sync.Manager.Tasks
 
             int totalPeopleCount = people.Count;
             var intervals = new Queue<int>();
-            object intervalsBlocker = new object();
+            object intervalsLocker = new object();
 
             // One worker per 20 people plus one, capped at 15. For example, 45 people give 3
             // workers and 400 people give 15.
@@ -777,11 +777,11 @@ namespace FTM.Sync.Manager.Tasks
                 countTasks = 15;
             }
 
-            int kCount = 20;
+            int batchSize = 20;
 
             // Queue of batch start offsets: 45 people give 0, 20 and 40. Each worker takes offsets
             // until the queue is empty.
-            for (int i = 0; i < totalPeopleCount; i += kCount)
+            for (int i = 0; i < totalPeopleCount; i += batchSize)
             {
                 intervals.Enqueue(i);
             }
@@ -796,14 +796,14 @@ namespace FTM.Sync.Manager.Tasks
                 int startItem;
                 while (true)
                 {
-                    lock (intervalsBlocker)
+                    lock (intervalsLocker)
                     {
                         if (intervals.Count > 0)
                         {
                             startItem = intervals.Dequeue();
                             // Progress is estimated from what is still queued. With 45 people,
                             // dequeuing the first of 3 batches leaves 2, giving 45 - 40 = 5.
-                            int currentPeopleCount = totalPeopleCount - (intervals.Count * kCount);
+                            int currentPeopleCount = totalPeopleCount - (intervals.Count * batchSize);
 
                             _syncManager.OnCurrentProgressChanged(string.Format(GlobalStrings.SyncPeopleFormatter, currentPeopleCount, totalPeopleCount, peopleString), currentPeopleCount);
                         }
@@ -818,7 +818,7 @@ namespace FTM.Sync.Manager.Tasks
                         break;
                     }
 
-                    int endItem = Utils.GetEndItem(startItem, kCount, people.Count);
+                    int endItem = Utils.GetEndItem(startItem, batchSize, people.Count);
 
                     Dictionary<string, string> personsMapping = new Dictionary<string, string>();
 
@@ -1172,7 +1172,7 @@ namespace FTM.Sync.Manager.Tasks
             var sessionId = _syncManager.GetSettings()?.FTMSyncID;
 
             var intervals = new Queue<int>();
-            object intervalsBlocker = new object();
+            object intervalsLocker = new object();
 
             int countTasks = (listOfPersonsWithNullSpouseSharedFacts.Count / 20) + 1;
 
@@ -1182,8 +1182,8 @@ namespace FTM.Sync.Manager.Tasks
                 countTasks = 15;
             }
 
-            int kCount = 20;
-            for (int i = 0; i < totalPeopleCount; i += kCount)
+            int batchSize = 20;
+            for (int i = 0; i < totalPeopleCount; i += batchSize)
             {
                 intervals.Enqueue(i);
             }
@@ -1194,13 +1194,13 @@ namespace FTM.Sync.Manager.Tasks
                 int startItem;
                 while (true)
                 {
-                    lock (intervalsBlocker)
+                    lock (intervalsLocker)
                     {
                         if (intervals.Count > 0)
                         {
                             startItem = intervals.Dequeue();
 
-                            int currentPeopleCount = totalPeopleCount - (intervals.Count * kCount);
+                            int currentPeopleCount = totalPeopleCount - (intervals.Count * batchSize);
 
                             _syncManager.OnCurrentProgressChanged(string.Format(GlobalStrings.SyncPeopleFormatter, currentPeopleCount, totalPeopleCount, peopleString), currentPeopleCount);
 
@@ -1216,7 +1216,7 @@ namespace FTM.Sync.Manager.Tasks
                         break;
                     }
 
-                    int endItem = Utils.GetEndItem(startItem, kCount, listOfPersonsWithNullSpouseSharedFacts.Count);
+                    int endItem = Utils.GetEndItem(startItem, batchSize, listOfPersonsWithNullSpouseSharedFacts.Count);
 
                     var requestsContainers =
                         _writer.GetPersonsUpdatedSharedFactsWithNullSpousesRequestContainerList(listOfPersonsWithNullSpouseSharedFacts, startItem, endItem);
