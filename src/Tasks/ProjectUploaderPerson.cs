@@ -58,7 +58,7 @@ namespace FTM.Sync.Manager.Tasks
 
             // Returns an empty map when no person qualifies, so the project is then left
             // unchanged.
-            var sharedFactMapping = UploadChangedSharedFactsWithNullSpoused(changedPeople);
+            var sharedFactMapping = UploadChangedSharedFactsWithNullSpouses(changedPeople);
             if (sharedFactMapping != null && sharedFactMapping.Any())
             {
                 _writer.UpdateProject(sharedFactMapping, ref _project);
@@ -1152,7 +1152,7 @@ namespace FTM.Sync.Manager.Tasks
         /// people, in parallel batches of 20. Returns the merged fact id mapping collected from
         /// each request's dummy list.
         /// </summary>
-        private Dictionary<string, string> UploadChangedSharedFactsWithNullSpoused(List<FTM.Sync.Data.Person> changedPersons)
+        private Dictionary<string, string> UploadChangedSharedFactsWithNullSpouses(List<FTM.Sync.Data.Person> changedPersons)
         {
             Dictionary<string, string> mapResult = new Dictionary<string, string>();
 
@@ -1410,8 +1410,8 @@ namespace FTM.Sync.Manager.Tasks
         /// Sends each person of the request separately and repairs any one that fails. Returns true
         /// whenever it does not throw.
         /// </summary>
-        private bool TryToFixAncestryEntityExistValidationOneByOne(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse responce,
-            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMaping,
+        private bool TryToFixAncestryEntityExistValidationOneByOne(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse response,
+            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMapping,
             string sessionId)
         {
             if (updateFactRequest.Container?.Persons?.Count > 0)
@@ -1433,7 +1433,7 @@ namespace FTM.Sync.Manager.Tasks
                         continue;
                     }
 
-                    if (!TryToFixAncestryEntityExistValidation(perPersonRequest, updatePersonResult, dummyAllFactList, updatedPersonIds, oldUpdatedFactsIdsMaping, sessionId))
+                    if (!TryToFixAncestryEntityExistValidation(perPersonRequest, updatePersonResult, dummyAllFactList, updatedPersonIds, oldUpdatedFactsIdsMapping, sessionId))
                     {
                         var id = Guid.NewGuid();
                         SyncLog.AddLogEntry(id + " Error updating person items request : " + (perPersonRequest?.ToJson() ?? string.Empty));
@@ -1453,8 +1453,8 @@ namespace FTM.Sync.Manager.Tasks
         /// original request. Returns true only when a resend succeeds; any exception inside,
         /// including the throws below, turns into false.
         /// </summary>
-        private bool TryToFixAncestryEntityExistValidation(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse responce,
-            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMaping,
+        private bool TryToFixAncestryEntityExistValidation(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse response,
+            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMapping,
             string sessionId)
         {
             try
@@ -1470,19 +1470,19 @@ namespace FTM.Sync.Manager.Tasks
 
                     if (listOfPersonsInfo == null)
                     {
-                        Log(updateFactRequest, responce, "Error updating facts after update");
+                        Log(updateFactRequest, response, "Error updating facts after update");
                         SyncLog.AddLogEntry("Can't get persons info for analyze");
 
-                        throw new WebServiceProxies.API3.Exception.API3ResponseException(responce);
+                        throw new WebServiceProxies.API3.Exception.API3ResponseException(response);
                     }
 
-                    var addFactAndRelationsRequest = AnalyzePersonsInfoAgainstUpdateFactRequest(updateFactRequest, listOfPersonsInfo, dummyAllFactList, oldUpdatedFactsIdsMaping, sessionId);
+                    var addFactAndRelationsRequest = AnalyzePersonsInfoAgainstUpdateFactRequest(updateFactRequest, listOfPersonsInfo, dummyAllFactList, oldUpdatedFactsIdsMapping, sessionId);
                     if (addFactAndRelationsRequest?.Container?.Persons?.Count > 0)
                     {
                         repeatedRepeatCount = 0;
                         if (!UploadAddFactAndRelation(addFactAndRelationsRequest, dummyAllFactList, out var addFactAndRelationResponse))
                         {
-                            Log(updateFactRequest, responce, "Error updating facts after update");
+                            Log(updateFactRequest, response, "Error updating facts after update");
                             Log(addFactAndRelationsRequest, addFactAndRelationResponse, "Error adding expected facts and relations during update");
                             throw new WebServiceProxies.API3.Exception.API3ResponseException(addFactAndRelationResponse);
                         }
@@ -1568,7 +1568,7 @@ namespace FTM.Sync.Manager.Tasks
         /// </summary>
         private API3UpdateContainerRequest AnalyzePersonsInfoAgainstUpdateFactRequest(API3UpdateContainerRequest updateFactRequest, 
             Dictionary<Gid, Tuple<HashSet<string>, Dictionary<Gid, FamilyRelation.TEnum>>> personsInfo, DummyFactList dummyFactList, 
-            Dictionary<string, string> oldUpdatedFactsIdsMaping, string sessionId)
+            Dictionary<string, string> oldUpdatedFactsIdsMapping, string sessionId)
         {
             if ((updateFactRequest?.Container?.Persons?.Count).GetValueOrDefault() == 0)
             {
@@ -1593,9 +1593,9 @@ namespace FTM.Sync.Manager.Tasks
                     _syncManager.DeleteFact(amtId, ownerId, false);
                     dummyFactList.Add(ftmId);
 
-                    if (!oldUpdatedFactsIdsMaping.ContainsKey(amtId))
+                    if (!oldUpdatedFactsIdsMapping.ContainsKey(amtId))
                     {
-                        oldUpdatedFactsIdsMaping.Add(amtId, ftmId);
+                        oldUpdatedFactsIdsMapping.Add(amtId, ftmId);
                     }
                 }
 
@@ -1791,9 +1791,9 @@ namespace FTM.Sync.Manager.Tasks
             {
                 lock (cacheForPersonInfoLocker)
                 {
-                    if (cacheForPersonInfo.TryGetValue(personId, out var personIfo))
+                    if (cacheForPersonInfo.TryGetValue(personId, out var personInfo))
                     {
-                        result[personId] = personIfo;
+                        result[personId] = personInfo;
                     }
                     else
                     {
@@ -1904,9 +1904,9 @@ namespace FTM.Sync.Manager.Tasks
                             cacheForPersonInfo.Add(responsePerson.Gid, personTuple);
                         }
 
-                        if (cacheForPersonInfo.TryGetValue(responsePerson.Gid, out var personIfo) && !result.ContainsKey(responsePerson.Gid))
+                        if (cacheForPersonInfo.TryGetValue(responsePerson.Gid, out var personInfo) && !result.ContainsKey(responsePerson.Gid))
                         {
-                            result.Add(responsePerson.Gid, personIfo);
+                            result.Add(responsePerson.Gid, personInfo);
                         }
                     }
                 }
