@@ -1034,14 +1034,14 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             int repeatTryCount = 0;
 
-                            UpdateContainerResponse repeatHcIssuresResult;
+                            UpdateContainerResponse repeatResult;
                             // Each follow-up request is tried at most 3 times; if the last attempt
                             // still fails, the whole upload stops with an exception.
                             do
                             {
-                                repeatHcIssuresResult = new UpdateContainerProvider(requestsItem).SendRequest();
+                                repeatResult = new UpdateContainerProvider(requestsItem).SendRequest();
 
-                                if (repeatHcIssuresResult == null || repeatHcIssuresResult.UpdatePersonsResponse?.Errors?.Any() == true)
+                                if (repeatResult == null || repeatResult.UpdatePersonsResponse?.Errors?.Any() == true)
                                 {
                                     repeatTryCount++;
                                     continue;
@@ -1049,10 +1049,10 @@ namespace FTM.Sync.Manager.Tasks
 
                                 break;
                             } while (repeatTryCount < 3);
-                            if (repeatHcIssuresResult == null || repeatHcIssuresResult.UpdatePersonsResponse?.Errors?.Any() == true)
+                            if (repeatResult == null || repeatResult.UpdatePersonsResponse?.Errors?.Any() == true)
                             {
-                                Log(requestsItem, repeatHcIssuresResult, "Error updating facts after update");
-                                throw new WebServiceProxies.API3.Exception.API3ResponseException(repeatHcIssuresResult);
+                                Log(requestsItem, repeatResult, "Error updating facts after update");
+                                throw new WebServiceProxies.API3.Exception.API3ResponseException(repeatResult);
                             }
                         }
                     }
@@ -1459,7 +1459,7 @@ namespace FTM.Sync.Manager.Tasks
         {
             try
             {
-                int repeatedRepeatCount = 2;
+                int roundsLeft = 2;
                 // Rounds counter: with no missing items found the update is resent twice (2, then
                 // 1). When items are added it drops to 0 and then to -1, so the request is resent
                 // exactly once after the additions.
@@ -1479,7 +1479,7 @@ namespace FTM.Sync.Manager.Tasks
                     var addFactAndRelationsRequest = AnalyzePersonsInfoAgainstUpdateFactRequest(updateFactRequest, listOfPersonsInfo, dummyAllFactList, oldUpdatedFactsIdsMapping, sessionId);
                     if (addFactAndRelationsRequest?.Container?.Persons?.Count > 0)
                     {
-                        repeatedRepeatCount = 0;
+                        roundsLeft = 0;
                         if (!UploadAddFactAndRelation(addFactAndRelationsRequest, dummyAllFactList, out var addFactAndRelationResponse))
                         {
                             Log(updateFactRequest, response, "Error updating facts after update");
@@ -1490,23 +1490,23 @@ namespace FTM.Sync.Manager.Tasks
                         UpdatePersonsFactIdsWithDummyFactList(updateFactRequest.Container.Persons, updatedPersonIds, dummyAllFactList);
                     }
 
-                    var repeatHcIssuresResult = new UpdateContainerProvider(updateFactRequest).SendRequest();
+                    var repeatResult = new UpdateContainerProvider(updateFactRequest).SendRequest();
 
-                    if (repeatHcIssuresResult != null)
+                    if (repeatResult != null)
                     {
-                        if (repeatHcIssuresResult.UpdatePersonsResponse?.Errors?.Any() != true && repeatHcIssuresResult.Errors?.Any() != true)
+                        if (repeatResult.UpdatePersonsResponse?.Errors?.Any() != true && repeatResult.Errors?.Any() != true)
                         {
                             return true;
                         }
 
                         var logGuid = Guid.NewGuid();
                         SyncLog.AddLogEntry(logGuid + " Error updating person items request : " + (updateFactRequest?.ToJson() ?? string.Empty));
-                        SyncLog.AddLogEntry(logGuid + " Error updating person items response: " + (repeatHcIssuresResult.ToJson() ?? repeatHcIssuresResult.ToJson() ?? string.Empty));
+                        SyncLog.AddLogEntry(logGuid + " Error updating person items response: " + (repeatResult.ToJson() ?? repeatResult.ToJson() ?? string.Empty));
                     }
 
-                    repeatedRepeatCount--;
+                    roundsLeft--;
                 }
-                while (repeatedRepeatCount > 0);
+                while (roundsLeft > 0);
 
             }
             catch
@@ -1629,7 +1629,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (!personContent.Item1.Contains(name.Id))
                             {
-                                string temp = TryToMakeTemplateByAmtId(name.Id, dummyFactPersonFtmId, (fact_id) =>
+                                string templateFtmId = TryToMakeTemplateByAmtId(name.Id, dummyFactPersonFtmId, (fact_id) =>
                                 {
                                     needAdd = true;
 
@@ -1651,9 +1651,9 @@ namespace FTM.Sync.Manager.Tasks
                                 // The original fact is rewritten to an Insert under its local id.
                                 // UpdatePersonsFactIdsWithDummyFactList then swaps it to the new
                                 // online id and NoAction once the insert has been mapped.
-                                if (!string.IsNullOrEmpty(temp))
+                                if (!string.IsNullOrEmpty(templateFtmId))
                                 {
-                                    name.Id = temp;
+                                    name.Id = templateFtmId;
                                     name.Us = EntityBase.UsEnum.Insert;
                                 }
                             }
@@ -1666,7 +1666,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (!personContent.Item1.Contains(gender.Id))
                             {
-                                string temp = TryToMakeTemplateByAmtId(gender.Id, dummyFactPersonFtmId, (fact_id) =>
+                                string templateFtmId = TryToMakeTemplateByAmtId(gender.Id, dummyFactPersonFtmId, (fact_id) =>
                                 {
                                     needAdd = true;
 
@@ -1686,9 +1686,9 @@ namespace FTM.Sync.Manager.Tasks
                                     requestPerson.Genders.Add(fact);
                                 });
 
-                                if (!string.IsNullOrEmpty(temp))
+                                if (!string.IsNullOrEmpty(templateFtmId))
                                 {
-                                    gender.Id = temp;
+                                    gender.Id = templateFtmId;
                                     gender.Us = EntityBase.UsEnum.Insert;
                                 }
                             }
@@ -1701,7 +1701,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (!personContent.Item1.Contains(evn.Id))
                             {
-                                string temp = TryToMakeTemplateByAmtId(evn.Id, dummyFactPersonFtmId, (fact_id) =>
+                                string templateFtmId = TryToMakeTemplateByAmtId(evn.Id, dummyFactPersonFtmId, (fact_id) =>
                                 {
                                     needAdd = true;
 
@@ -1722,9 +1722,9 @@ namespace FTM.Sync.Manager.Tasks
                                     requestPerson.Events.Add(fact);
                                 });
 
-                                if (!string.IsNullOrEmpty(temp))
+                                if (!string.IsNullOrEmpty(templateFtmId))
                                 {
-                                    evn.Id = temp;
+                                    evn.Id = templateFtmId;
                                     evn.Us = EntityBase.UsEnum.Insert; 
                                 }
                             }
