@@ -575,7 +575,7 @@ namespace FTM.Sync.Manager.Tasks
 
             foreach (var person in deletedPerson)
             {
-                var personGid = GidHelper.GenerateGID(person.AmtId, "1030", treeId.ToString());
+                var personGid = GidHelper.GenerateGID(person.AmtId, GidHelper.PersonType, treeId.ToString());
                 deletePersonsRequest.PersonGids.Add(new MemberTreePersonGid(personGid.V));
                 addedCount++;
 
