@@ -58,7 +58,7 @@ namespace FTM.Sync.Manager.Tasks
 
             // Returns an empty map when no person qualifies, so the project is then left
             // unchanged.
-            var sharedFactMapping = UploadChangedSharedFactsWithNullSpoused(changedPeople);
+            var sharedFactMapping = UploadChangedSharedFactsWithNullSpouses(changedPeople);
             if (sharedFactMapping != null && sharedFactMapping.Any())
             {
                 _writer.UpdateProject(sharedFactMapping, ref _project);
@@ -92,7 +92,7 @@ namespace FTM.Sync.Manager.Tasks
 
             // Deletions are grouped per person, so each person appears once per request with all
             // of its events to remove.
-            var listsList = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
+            var personGroups = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
 
             API3UpdateContainerRequest GetNewRequestContainer()
             {
@@ -110,7 +110,7 @@ namespace FTM.Sync.Manager.Tasks
 
             var request = GetNewRequestContainer();
             int addedInRequestCount = 0;
-            foreach (var deleteGroup in listsList)
+            foreach (var deleteGroup in personGroups)
             {
                 var person = new Person() { Us = EntityBase.UsEnum.NoAction, Gid = deleteGroup.Key, Events = new List<ModelEvent>() };
 
@@ -161,7 +161,7 @@ namespace FTM.Sync.Manager.Tasks
                 return;
             }
 
-            var listsList = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
+            var personGroups = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
 
             API3UpdateContainerRequest GetNewRequestContainer()
             {
@@ -179,7 +179,7 @@ namespace FTM.Sync.Manager.Tasks
 
             var request = GetNewRequestContainer();
             int addedInRequestCount = 0;
-            foreach (var deleteGroup in listsList)
+            foreach (var deleteGroup in personGroups)
             {
                 var person = new Person() { Us = EntityBase.UsEnum.NoAction, Gid = deleteGroup.Key, Genders = new List<Gender>() };
 
@@ -227,7 +227,7 @@ namespace FTM.Sync.Manager.Tasks
                 return;
             }
 
-            var listsList = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
+            var personGroups = engineeringDeleteList.GroupBy(fact => fact.PersonGid).Select(group => group);
 
             API3UpdateContainerRequest GetNewRequestContainer()
             {
@@ -245,7 +245,7 @@ namespace FTM.Sync.Manager.Tasks
 
             var request = GetNewRequestContainer();
             int addedInRequestCount = 0;
-            foreach (var deleteGroup in listsList)
+            foreach (var deleteGroup in personGroups)
             {
                 var person = new Person() { Us = EntityBase.UsEnum.NoAction, Gid = deleteGroup.Key, Names = new List<Name>() };
 
@@ -356,7 +356,7 @@ namespace FTM.Sync.Manager.Tasks
 
             int totalPeopleCount = people.Count;
             var intervals = new Queue<int>();
-            object intervalsBlocker = new object();
+            object intervalsLocker = new object();
 
             int countTasks = (people.Count / 20) + 1;
 
@@ -365,9 +365,9 @@ namespace FTM.Sync.Manager.Tasks
                 countTasks = 15;
             }
 
-            int kCount = 20;
+            int batchSize = 20;
 
-            for (int i = 0; i < totalPeopleCount; i += kCount)
+            for (int i = 0; i < totalPeopleCount; i += batchSize)
             {
                 intervals.Enqueue(i);
             }
@@ -435,33 +435,33 @@ namespace FTM.Sync.Manager.Tasks
             Action makeEmptyPersonItemsAncestryTree = () =>
             {
                 // -1 marks an empty queue and ends this worker.
-                int someCount = -1;
+                int startItem = -1;
 
                 var createPersonProvider = new CreatePersonsServiceProvider();
                 while (true)
                 {
-                    lock (intervalsBlocker)
+                    lock (intervalsLocker)
                     {
                         if (intervals.Count > 0)
                         {
-                            someCount = intervals.Dequeue();
+                            startItem = intervals.Dequeue();
                         }
                         else
                         {
-                            someCount = -1;
+                            startItem = -1;
                         }
                     }
 
-                    if (someCount == -1)
+                    if (startItem == -1)
                     {
                         break;
                     }
 
-                    int endCount = Utils.GetEndItem(someCount, kCount, people.Count);
+                    int endItem = Utils.GetEndItem(startItem, batchSize, people.Count);
 
                     // Tree id 0 is passed to the writer here, while the one-by-one fallback
                     // receives the same value.
-                    var personList = _writer.CreatePersonsRequest(people, 0L, someCount, endCount);
+                    var personList = _writer.CreatePersonsRequest(people, 0L, startItem, endItem);
 
                     if (personList == null)
                     {
@@ -487,7 +487,7 @@ namespace FTM.Sync.Manager.Tasks
                         SyncLog.AddLogEntry(id + " Error making empty person items response: " + (response?.ToJson() ?? string.Empty));
 
                         // try to add person OneByOne
-                        response = addPersonOneByOne(people, 0L, someCount, endCount);
+                        response = addPersonOneByOne(people, 0L, startItem, endItem);
 
                         if (response == null || response.Errors?.Any() == true)
                         {
@@ -575,7 +575,7 @@ namespace FTM.Sync.Manager.Tasks
 
             foreach (var person in deletedPerson)
             {
-                var personGid = GidHelper.GenerateGID(person.AmtId, "1030", treeId.ToString());
+                var personGid = GidHelper.GenerateGID(person.AmtId, GidHelper.PersonType, treeId.ToString());
                 deletePersonsRequest.PersonGids.Add(new MemberTreePersonGid(personGid.V));
                 addedCount++;
 
@@ -765,7 +765,7 @@ namespace FTM.Sync.Manager.Tasks
 
             int totalPeopleCount = people.Count;
             var intervals = new Queue<int>();
-            object intervalsBlocker = new object();
+            object intervalsLocker = new object();
 
             // One worker per 20 people plus one, capped at 15. For example, 45 people give 3
             // workers and 400 people give 15.
@@ -777,11 +777,11 @@ namespace FTM.Sync.Manager.Tasks
                 countTasks = 15;
             }
 
-            int kCount = 20;
+            int batchSize = 20;
 
             // Queue of batch start offsets: 45 people give 0, 20 and 40. Each worker takes offsets
             // until the queue is empty.
-            for (int i = 0; i < totalPeopleCount; i += kCount)
+            for (int i = 0; i < totalPeopleCount; i += batchSize)
             {
                 intervals.Enqueue(i);
             }
@@ -796,14 +796,14 @@ namespace FTM.Sync.Manager.Tasks
                 int startItem;
                 while (true)
                 {
-                    lock (intervalsBlocker)
+                    lock (intervalsLocker)
                     {
                         if (intervals.Count > 0)
                         {
                             startItem = intervals.Dequeue();
                             // Progress is estimated from what is still queued. With 45 people,
                             // dequeuing the first of 3 batches leaves 2, giving 45 - 40 = 5.
-                            int currentPeopleCount = totalPeopleCount - (intervals.Count * kCount);
+                            int currentPeopleCount = totalPeopleCount - (intervals.Count * batchSize);
 
                             _syncManager.OnCurrentProgressChanged(string.Format(GlobalStrings.SyncPeopleFormatter, currentPeopleCount, totalPeopleCount, peopleString), currentPeopleCount);
                         }
@@ -818,7 +818,7 @@ namespace FTM.Sync.Manager.Tasks
                         break;
                     }
 
-                    int endItem = Utils.GetEndItem(startItem, kCount, people.Count);
+                    int endItem = Utils.GetEndItem(startItem, batchSize, people.Count);
 
                     Dictionary<string, string> personsMapping = new Dictionary<string, string>();
 
@@ -1034,14 +1034,14 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             int repeatTryCount = 0;
 
-                            UpdateContainerResponse repeatHcIssuresResult;
+                            UpdateContainerResponse repeatResult;
                             // Each follow-up request is tried at most 3 times; if the last attempt
                             // still fails, the whole upload stops with an exception.
                             do
                             {
-                                repeatHcIssuresResult = new UpdateContainerProvider(requestsItem).SendRequest();
+                                repeatResult = new UpdateContainerProvider(requestsItem).SendRequest();
 
-                                if (repeatHcIssuresResult == null || repeatHcIssuresResult.UpdatePersonsResponse?.Errors?.Any() == true)
+                                if (repeatResult == null || repeatResult.UpdatePersonsResponse?.Errors?.Any() == true)
                                 {
                                     repeatTryCount++;
                                     continue;
@@ -1049,10 +1049,10 @@ namespace FTM.Sync.Manager.Tasks
 
                                 break;
                             } while (repeatTryCount < 3);
-                            if (repeatHcIssuresResult == null || repeatHcIssuresResult.UpdatePersonsResponse?.Errors?.Any() == true)
+                            if (repeatResult == null || repeatResult.UpdatePersonsResponse?.Errors?.Any() == true)
                             {
-                                Log(requestsItem, repeatHcIssuresResult, "Error updating facts after update");
-                                throw new WebServiceProxies.API3.Exception.API3ResponseException(repeatHcIssuresResult);
+                                Log(requestsItem, repeatResult, "Error updating facts after update");
+                                throw new WebServiceProxies.API3.Exception.API3ResponseException(repeatResult);
                             }
                         }
                     }
@@ -1152,7 +1152,7 @@ namespace FTM.Sync.Manager.Tasks
         /// people, in parallel batches of 20. Returns the merged fact id mapping collected from
         /// each request's dummy list.
         /// </summary>
-        private Dictionary<string, string> UploadChangedSharedFactsWithNullSpoused(List<FTM.Sync.Data.Person> changedPersons)
+        private Dictionary<string, string> UploadChangedSharedFactsWithNullSpouses(List<FTM.Sync.Data.Person> changedPersons)
         {
             Dictionary<string, string> mapResult = new Dictionary<string, string>();
 
@@ -1172,7 +1172,7 @@ namespace FTM.Sync.Manager.Tasks
             var sessionId = _syncManager.GetSettings()?.FTMSyncID;
 
             var intervals = new Queue<int>();
-            object intervalsBlocker = new object();
+            object intervalsLocker = new object();
 
             int countTasks = (listOfPersonsWithNullSpouseSharedFacts.Count / 20) + 1;
 
@@ -1182,8 +1182,8 @@ namespace FTM.Sync.Manager.Tasks
                 countTasks = 15;
             }
 
-            int kCount = 20;
-            for (int i = 0; i < totalPeopleCount; i += kCount)
+            int batchSize = 20;
+            for (int i = 0; i < totalPeopleCount; i += batchSize)
             {
                 intervals.Enqueue(i);
             }
@@ -1194,13 +1194,13 @@ namespace FTM.Sync.Manager.Tasks
                 int startItem;
                 while (true)
                 {
-                    lock (intervalsBlocker)
+                    lock (intervalsLocker)
                     {
                         if (intervals.Count > 0)
                         {
                             startItem = intervals.Dequeue();
 
-                            int currentPeopleCount = totalPeopleCount - (intervals.Count * kCount);
+                            int currentPeopleCount = totalPeopleCount - (intervals.Count * batchSize);
 
                             _syncManager.OnCurrentProgressChanged(string.Format(GlobalStrings.SyncPeopleFormatter, currentPeopleCount, totalPeopleCount, peopleString), currentPeopleCount);
 
@@ -1216,7 +1216,7 @@ namespace FTM.Sync.Manager.Tasks
                         break;
                     }
 
-                    int endItem = Utils.GetEndItem(startItem, kCount, listOfPersonsWithNullSpouseSharedFacts.Count);
+                    int endItem = Utils.GetEndItem(startItem, batchSize, listOfPersonsWithNullSpouseSharedFacts.Count);
 
                     var requestsContainers =
                         _writer.GetPersonsUpdatedSharedFactsWithNullSpousesRequestContainerList(listOfPersonsWithNullSpouseSharedFacts, startItem, endItem);
@@ -1410,8 +1410,8 @@ namespace FTM.Sync.Manager.Tasks
         /// Sends each person of the request separately and repairs any one that fails. Returns true
         /// whenever it does not throw.
         /// </summary>
-        private bool TryToFixAncestryEntityExistValidationOneByOne(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse responce,
-            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMaping,
+        private bool TryToFixAncestryEntityExistValidationOneByOne(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse response,
+            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMapping,
             string sessionId)
         {
             if (updateFactRequest.Container?.Persons?.Count > 0)
@@ -1433,7 +1433,7 @@ namespace FTM.Sync.Manager.Tasks
                         continue;
                     }
 
-                    if (!TryToFixAncestryEntityExistValidation(perPersonRequest, updatePersonResult, dummyAllFactList, updatedPersonIds, oldUpdatedFactsIdsMaping, sessionId))
+                    if (!TryToFixAncestryEntityExistValidation(perPersonRequest, updatePersonResult, dummyAllFactList, updatedPersonIds, oldUpdatedFactsIdsMapping, sessionId))
                     {
                         var id = Guid.NewGuid();
                         SyncLog.AddLogEntry(id + " Error updating person items request : " + (perPersonRequest?.ToJson() ?? string.Empty));
@@ -1453,13 +1453,13 @@ namespace FTM.Sync.Manager.Tasks
         /// original request. Returns true only when a resend succeeds; any exception inside,
         /// including the throws below, turns into false.
         /// </summary>
-        private bool TryToFixAncestryEntityExistValidation(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse responce,
-            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMaping,
+        private bool TryToFixAncestryEntityExistValidation(API3UpdateContainerRequest updateFactRequest, UpdateContainerResponse response,
+            DummyFactList dummyAllFactList, List<string> updatedPersonIds, Dictionary<string, string> oldUpdatedFactsIdsMapping,
             string sessionId)
         {
             try
             {
-                int repeatedRepeatCount = 2;
+                int roundsLeft = 2;
                 // Rounds counter: with no missing items found the update is resent twice (2, then
                 // 1). When items are added it drops to 0 and then to -1, so the request is resent
                 // exactly once after the additions.
@@ -1470,19 +1470,19 @@ namespace FTM.Sync.Manager.Tasks
 
                     if (listOfPersonsInfo == null)
                     {
-                        Log(updateFactRequest, responce, "Error updating facts after update");
+                        Log(updateFactRequest, response, "Error updating facts after update");
                         SyncLog.AddLogEntry("Can't get persons info for analyze");
 
-                        throw new WebServiceProxies.API3.Exception.API3ResponseException(responce);
+                        throw new WebServiceProxies.API3.Exception.API3ResponseException(response);
                     }
 
-                    var addFactAndRelationsRequest = AnalyzePersonsInfoAgainstUpdateFactRequest(updateFactRequest, listOfPersonsInfo, dummyAllFactList, oldUpdatedFactsIdsMaping, sessionId);
+                    var addFactAndRelationsRequest = AnalyzePersonsInfoAgainstUpdateFactRequest(updateFactRequest, listOfPersonsInfo, dummyAllFactList, oldUpdatedFactsIdsMapping, sessionId);
                     if (addFactAndRelationsRequest?.Container?.Persons?.Count > 0)
                     {
-                        repeatedRepeatCount = 0;
+                        roundsLeft = 0;
                         if (!UploadAddFactAndRelation(addFactAndRelationsRequest, dummyAllFactList, out var addFactAndRelationResponse))
                         {
-                            Log(updateFactRequest, responce, "Error updating facts after update");
+                            Log(updateFactRequest, response, "Error updating facts after update");
                             Log(addFactAndRelationsRequest, addFactAndRelationResponse, "Error adding expected facts and relations during update");
                             throw new WebServiceProxies.API3.Exception.API3ResponseException(addFactAndRelationResponse);
                         }
@@ -1490,23 +1490,23 @@ namespace FTM.Sync.Manager.Tasks
                         UpdatePersonsFactIdsWithDummyFactList(updateFactRequest.Container.Persons, updatedPersonIds, dummyAllFactList);
                     }
 
-                    var repeatHcIssuresResult = new UpdateContainerProvider(updateFactRequest).SendRequest();
+                    var repeatResult = new UpdateContainerProvider(updateFactRequest).SendRequest();
 
-                    if (repeatHcIssuresResult != null)
+                    if (repeatResult != null)
                     {
-                        if (repeatHcIssuresResult.UpdatePersonsResponse?.Errors?.Any() != true && repeatHcIssuresResult.Errors?.Any() != true)
+                        if (repeatResult.UpdatePersonsResponse?.Errors?.Any() != true && repeatResult.Errors?.Any() != true)
                         {
                             return true;
                         }
 
                         var logGuid = Guid.NewGuid();
                         SyncLog.AddLogEntry(logGuid + " Error updating person items request : " + (updateFactRequest?.ToJson() ?? string.Empty));
-                        SyncLog.AddLogEntry(logGuid + " Error updating person items response: " + (repeatHcIssuresResult.ToJson() ?? repeatHcIssuresResult.ToJson() ?? string.Empty));
+                        SyncLog.AddLogEntry(logGuid + " Error updating person items response: " + (repeatResult.ToJson() ?? repeatResult.ToJson() ?? string.Empty));
                     }
 
-                    repeatedRepeatCount--;
+                    roundsLeft--;
                 }
-                while (repeatedRepeatCount > 0);
+                while (roundsLeft > 0);
 
             }
             catch
@@ -1568,7 +1568,7 @@ namespace FTM.Sync.Manager.Tasks
         /// </summary>
         private API3UpdateContainerRequest AnalyzePersonsInfoAgainstUpdateFactRequest(API3UpdateContainerRequest updateFactRequest, 
             Dictionary<Gid, Tuple<HashSet<string>, Dictionary<Gid, FamilyRelation.TEnum>>> personsInfo, DummyFactList dummyFactList, 
-            Dictionary<string, string> oldUpdatedFactsIdsMaping, string sessionId)
+            Dictionary<string, string> oldUpdatedFactsIdsMapping, string sessionId)
         {
             if ((updateFactRequest?.Container?.Persons?.Count).GetValueOrDefault() == 0)
             {
@@ -1593,9 +1593,9 @@ namespace FTM.Sync.Manager.Tasks
                     _syncManager.DeleteFact(amtId, ownerId, false);
                     dummyFactList.Add(ftmId);
 
-                    if (!oldUpdatedFactsIdsMaping.ContainsKey(amtId))
+                    if (!oldUpdatedFactsIdsMapping.ContainsKey(amtId))
                     {
-                        oldUpdatedFactsIdsMaping.Add(amtId, ftmId);
+                        oldUpdatedFactsIdsMapping.Add(amtId, ftmId);
                     }
                 }
 
@@ -1629,7 +1629,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (!personContent.Item1.Contains(name.Id))
                             {
-                                string temp = TryToMakeTemplateByAmtId(name.Id, dummyFactPersonFtmId, (fact_id) =>
+                                string templateFtmId = TryToMakeTemplateByAmtId(name.Id, dummyFactPersonFtmId, (fact_id) =>
                                 {
                                     needAdd = true;
 
@@ -1651,9 +1651,9 @@ namespace FTM.Sync.Manager.Tasks
                                 // The original fact is rewritten to an Insert under its local id.
                                 // UpdatePersonsFactIdsWithDummyFactList then swaps it to the new
                                 // online id and NoAction once the insert has been mapped.
-                                if (!string.IsNullOrEmpty(temp))
+                                if (!string.IsNullOrEmpty(templateFtmId))
                                 {
-                                    name.Id = temp;
+                                    name.Id = templateFtmId;
                                     name.Us = EntityBase.UsEnum.Insert;
                                 }
                             }
@@ -1666,7 +1666,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (!personContent.Item1.Contains(gender.Id))
                             {
-                                string temp = TryToMakeTemplateByAmtId(gender.Id, dummyFactPersonFtmId, (fact_id) =>
+                                string templateFtmId = TryToMakeTemplateByAmtId(gender.Id, dummyFactPersonFtmId, (fact_id) =>
                                 {
                                     needAdd = true;
 
@@ -1686,9 +1686,9 @@ namespace FTM.Sync.Manager.Tasks
                                     requestPerson.Genders.Add(fact);
                                 });
 
-                                if (!string.IsNullOrEmpty(temp))
+                                if (!string.IsNullOrEmpty(templateFtmId))
                                 {
-                                    gender.Id = temp;
+                                    gender.Id = templateFtmId;
                                     gender.Us = EntityBase.UsEnum.Insert;
                                 }
                             }
@@ -1701,7 +1701,7 @@ namespace FTM.Sync.Manager.Tasks
                         {
                             if (!personContent.Item1.Contains(evn.Id))
                             {
-                                string temp = TryToMakeTemplateByAmtId(evn.Id, dummyFactPersonFtmId, (fact_id) =>
+                                string templateFtmId = TryToMakeTemplateByAmtId(evn.Id, dummyFactPersonFtmId, (fact_id) =>
                                 {
                                     needAdd = true;
 
@@ -1722,9 +1722,9 @@ namespace FTM.Sync.Manager.Tasks
                                     requestPerson.Events.Add(fact);
                                 });
 
-                                if (!string.IsNullOrEmpty(temp))
+                                if (!string.IsNullOrEmpty(templateFtmId))
                                 {
-                                    evn.Id = temp;
+                                    evn.Id = templateFtmId;
                                     evn.Us = EntityBase.UsEnum.Insert; 
                                 }
                             }
@@ -1791,9 +1791,9 @@ namespace FTM.Sync.Manager.Tasks
             {
                 lock (cacheForPersonInfoLocker)
                 {
-                    if (cacheForPersonInfo.TryGetValue(personId, out var personIfo))
+                    if (cacheForPersonInfo.TryGetValue(personId, out var personInfo))
                     {
-                        result[personId] = personIfo;
+                        result[personId] = personInfo;
                     }
                     else
                     {
@@ -1904,9 +1904,9 @@ namespace FTM.Sync.Manager.Tasks
                             cacheForPersonInfo.Add(responsePerson.Gid, personTuple);
                         }
 
-                        if (cacheForPersonInfo.TryGetValue(responsePerson.Gid, out var personIfo) && !result.ContainsKey(responsePerson.Gid))
+                        if (cacheForPersonInfo.TryGetValue(responsePerson.Gid, out var personInfo) && !result.ContainsKey(responsePerson.Gid))
                         {
-                            result.Add(responsePerson.Gid, personIfo);
+                            result.Add(responsePerson.Gid, personInfo);
                         }
                     }
                 }
