@@ -20,7 +20,7 @@ namespace FTM.Sync.Manager
         }
 
         /// <summary>
-        /// Nothing was imported: the tree id stays, and the session is ended by EndIncremenalSync.
+        /// Nothing was imported: the tree id stays, and the session is ended by EndIncrementalSync.
         /// </summary>
         protected override void ChangesUploaded()
         {
@@ -36,7 +36,7 @@ namespace FTM.Sync.Manager
         /// <summary>
         /// Ends the incremental session the download began.
         /// </summary>
-        internal void EndIncremenalSync()
+        internal void EndIncrementalSync()
         {
             SyncStatus status = syncManager.EndIncrementalSync(syncState.SyncId);
             SyncLog.AddLogEntry($"Incremental sync {syncState.SyncId} ended: {status?.State}");

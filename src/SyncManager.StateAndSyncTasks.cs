@@ -1113,7 +1113,7 @@ namespace FTM.Sync.Manager
             {
                 // The upload is ended before the field is cleared, so that its media errors cannot
                 // be read afterwards.
-                this._incrementalUpload.EndIncremenalSync();
+                this._incrementalUpload.EndIncrementalSync();
                 this._incrementalUpload = null;
             }
         }
